@@ -1,0 +1,100 @@
+using Zallavo.SemiFramework.DefaultConfig.Config;
+using Zallavo.SemiFramework.DefaultConfig.Config.SystemConfig;
+using Zallavo.SemiFramework.DefaultConfig.Config.WaferConfig;
+using MwFramework.Controls.UIControl;
+using MwFramework.Device.Motion;
+using Zallavo.SemiFramework.DefaultConfig.Data;
+using Zallavo.SemiFramework.DefaultConfig.Motion;
+using Zallavo.SemiFramework.DefaultConfig.Vision;
+using Zallavo.SemiFramework.WaferCalibration.Operation;
+using Zallavo.SemiFramework.WaferCalibration.Parameter;
+using SemiconductorVisionAlgorithm.Parameter;
+using System;
+using System.Runtime.Remoting.Messaging;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Reflection;
+
+namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
+{
+    /// <summary>
+    /// Singleton that forwards high-magnification angle conversions to a strategy chosen from the
+    /// step configuration.
+    /// </summary>
+    public class HighAngleCalculate
+    {
+        private static volatile HighAngleCalculate instance;
+        private static readonly object obj = new object();
+        public HighAngleCalculate()
+        {
+            // A configured class name is resolved as <assembly>.CalibrationMotion.Strategy.<name>
+            // in this assembly; with no name the wafer-based strategy is the default.
+            var stepItem = StepConfigManager.Instance.GetStepItem("高倍角度");
+            if (stepItem != null && stepItem.CaliClass != "")
+            {
+                var className = Assembly.GetExecutingAssembly().GetName().Name;
+                var classNameFromSw = string.Format("{0}.CalibrationMotion.Strategy.{1}", className, stepItem.CaliClass);
+                _highAngleCalculate = CreateInstance(className, classNameFromSw);
+            }
+            else
+            {
+                _highAngleCalculate = new HighAngleCalculateBaseOnWafer();
+            }
+        }
+
+        private IHighAngleCalculate _highAngleCalculate;
+
+        public static HighAngleCalculate Instance
+        {
+            get
+            {
+                // Double-checked locking on a volatile field so that only one instance, and one
+                // strategy lookup, is ever created.
+                if (instance == null)
+                {
+                    lock (obj)
+                    {
+                        if (instance == null)
+                        {
+                            instance = new HighAngleCalculate();
+                        }
+                    }
+                }
+                return instance;
+            }
+        }
+
+        /// <summary>
+        /// 移动到角度模板的中心
+        /// </summary>
+        public void MoveToBaseCenter(MwCameraExtend useCamera)
+        {
+            _highAngleCalculate.MoveToBaseCenter(useCamera);
+        }
+
+        /// <summary>
+        /// 角度模板坐标系到空间坐标系
+        /// </summary>
+        public Point GetPointFromRulerToBase(MwCameraExtend useCamera, double desAngle, Point point_ruler)
+        {
+            return _highAngleCalculate.GetPointFromRulerToBase(useCamera, desAngle, point_ruler);
+        }
+        /// <summary>
+        /// 转塔用空间坐标系到角度模板坐标系
+        /// </summary>
+        public Point GetPointFromBaseToRuler(MwCameraExtend useCamera, double desAngle, Point point_in_base)
+        {
+            return _highAngleCalculate.GetPointFromBaseToRuler(useCamera, desAngle, point_in_base);
+        }
+
+        private IHighAngleCalculate CreateInstance(string assemblyName, string parameterName)
+        {
+            System.Runtime.Remoting.ObjectHandle obj = Activator.CreateInstance(assemblyName, parameterName);
+            // The as cast gives null when the configured type does not implement
+            // IHighAngleCalculate, and later calls would then throw.
+            IHighAngleCalculate instance = obj.Unwrap() as IHighAngleCalculate;
+            return instance;
+        }
+
+    }
+}

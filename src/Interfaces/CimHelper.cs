@@ -1,0 +1,181 @@
+using System;
+using System.Reflection;
+using System.Collections;
+using System.Collections.Generic;
+
+
+namespace Zallavo.SemiFramework.WaferCalibration.Interfaces
+{
+    /// <summary>
+    /// CIM配方忽略
+    /// </summary>
+    public class CimIgnoreAttribute : Attribute
+    {
+        /// <summary>
+        /// Properties with this attribute are skipped entirely by PorpertiesValue, both when read
+        /// and when written.
+        /// </summary>
+        public CimIgnoreAttribute() { }
+    }
+
+    /// <summary>
+    /// Flattens an object graph into recipe key/value strings and can write such values back.
+    /// </summary>
+    public class CimHelper
+    {
+        /// <summary>
+        /// 实体对象与Recipe直接互转
+        /// </summary>
+        /// <param name="keyName"></param>
+        /// <param name="recipevalue"></param>
+        /// <param name="info"></param>
+        /// <param name="obj"></param>
+        /// <returns></returns>
+        public bool SetValue(string keyName, Dictionary<string, string> recipevalue, PropertyInfo info, Object obj)
+        {
+            string value;
+            // A missing key leaves the property unchanged and still returns true. A value that
+            // fails to parse or convert throws.
+            if (recipevalue.TryGetValue(keyName, out value))
+            {
+                if (info.PropertyType.IsEnum)
+                {
+                    // Enum values are parsed by name (or numeric string). PorpertiesValue emits
+                    // numbers, and Enum.Parse accepts those too.
+                    System.Enum vaslues = (System.Enum)Enum.Parse(info.PropertyType, value);
+                    info.SetValue(obj, Convert.ChangeType(vaslues, info.PropertyType), null);
+                }
+                else
+                {
+                    info.SetValue(obj, Convert.ChangeType(value, info.PropertyType), null);
+                }
+                return true;
+
+            }
+            else
+            {
+                return true;
+            }
+
+
+        }
+
+        /// <summary>
+        /// Cim协议平台值转换
+        /// </summary>
+        /// <param name="obj"></param>
+        /// <param name="isSet"></param>
+        /// <param name="recipevalue"></param>
+        /// <param name="qianzui"></param>
+        /// <returns></returns>
+        public Dictionary<string, string> PorpertiesValue(object obj, bool isSet = false, Dictionary<string, string> recipevalue = null, string qianzui = "")
+        {
+            Dictionary<string, string> dictionary = new Dictionary<string, string>();
+            // DeclaredOnly leaves out inherited properties, so base-class members are neither
+            // exported nor set.
+            PropertyInfo[] properties = obj.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+            foreach (PropertyInfo item in properties)
+            {
+
+                if (item.GetCustomAttribute(typeof(CimIgnoreAttribute), true) == null)
+                {
+                    if (item.PropertyType.IsValueType || item.PropertyType == typeof(string))
+                    {
+                        string Keyname = qianzui + item.Name;
+                        // When writing, each value is set from the dictionary first, so the
+                        // exported entry reflects the updated value.
+                        if (isSet == true)
+                        {
+                            this.SetValue(Keyname, recipevalue, item, obj);
+                        }
+                        // Enums are exported as their integer value, not their name.
+                        if (item.PropertyType.IsEnum)
+                        {
+                            int dddd = GetEnumValue(item.PropertyType, item.GetValue(obj).ToString());
+                            dictionary.Add(Keyname, dddd.ToString());
+                        }
+                        else
+                        {
+                            // A null string property throws here through ToString on null.
+                            dictionary.Add(Keyname, item.GetValue(obj).ToString());
+                        }
+
+                    }
+                    else if (typeof(ICollection).IsAssignableFrom(item.PropertyType))
+                    {
+                        IEnumerable coll = item.GetValue(obj) as IEnumerable;
+                        if (coll == null)
+                        {
+                            continue;
+                        }
+
+                        // Collection elements are numbered from 1. For example, the second
+                        // element's Name under Items with prefix P- becomes "P-Items[2]-Name".
+                        int i = 0;
+                        foreach (object cobj in coll)
+                        {
+                            i += 1;
+                            Dictionary<string, string> dictionaries = PorpertiesValue(cobj, isSet, recipevalue, $"{qianzui}{item.Name}[{i}]-");
+                            foreach (var dit in dictionaries)
+                            {
+                                // Add throws on a duplicate key. Distinct property names and
+                                // indices keep the keys unique.
+                                dictionary.Add(dit.Key, dit.Value);
+                            }
+                        }
+                    }
+                    else
+                    {
+
+                        object value = item.GetValue(obj);
+                        if (value == null)
+                        {
+                            continue;
+                        }
+                        // Nested objects extend the prefix with "Name-". Null references are
+                        // skipped and add no keys.
+                        Dictionary<string, string> dictionaries = PorpertiesValue(value, isSet, recipevalue, qianzui + item.Name + "-");
+                        foreach (var dit in dictionaries)
+                        {
+                            dictionary.Add(dit.Key, dit.Value);
+                        }
+                    }
+                }
+            }
+            return dictionary;
+        }
+
+
+        public static int GetEnumValue(Type enumType, string enumName)
+        {
+            try
+            {
+                if (!enumType.IsEnum) throw new ArgumentException("enumType必须是枚举类型");
+                Array arr = Enum.GetValues(enumType);
+                Hashtable hash = new Hashtable();
+                // Each value is cast to int, so enums whose underlying type is not int fail here.
+                // An unknown name makes hash[enumName] null, and the unboxing cast throws.
+                foreach (int value in arr)
+                {
+                    hash.Add(Enum.GetName(enumType, value), value);
+                }
+                return (int)hash[enumName];
+            }
+            catch (Exception ex)
+            {
+
+                throw ex;
+            }
+
+        }
+    }
+
+    /// <summary>
+    /// Pairs a flattened dictionary with the object it came from.
+    /// </summary>
+    public class CimPorperty
+    {
+        public Dictionary<string, string> Dic { get; set; } = new Dictionary<string, string>();
+        public object Obj { get; set; } = null;
+    }
+}

@@ -1,0 +1,46 @@
+using Zallavo.SemiFramework.WaferCalibration.Model;
+using Zallavo.SemiFramework.WaferCalibration.ViewModel;
+using MwFramework.CommonModel.Basic;
+using MwFramework.Controls.Device;
+using MwFramework.Controls.Device.ViewModel;
+using MwFramework.Controls.PatternTemplate.ViewModel;
+using MwFramework.Controls.VisionFileView.ViewModel;
+using MwFramework.Controls.VisionFileView.ViewModel.Interface;
+using MwFramework.Device.VisionDevice.Lighting;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace Zallavo.SemiFramework.WaferCalibration.View
+{
+    /// <summary>
+    /// ManualAngleAdjust_Cali.xaml 的交互逻辑
+    /// </summary>
+    public partial class ManualAngleAdjust_Cali : UserControl
+    {
+        /// <summary>
+        /// Binds two-way by default, so bindings in the markup write changes back to their source.
+        /// </summary>
+        public static readonly DependencyProperty IsInRecipeProperty = DependencyProperty.Register(
+            "IsInRecipe", typeof(bool), typeof(ManualAngleAdjust_Cali),
+            new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, null));
+
+        ManualAngleAdjust_CaliModel _viewModel;
+
+        public bool IsInRecipe
+        {
+            get { return (bool)GetValue(IsInRecipeProperty); }
+            set { SetValue(IsInRecipeProperty, value); }
+        }
+
+        /// <summary>
+        /// The view model receives IsInRecipe as it is at construction, when no binding has applied
+        /// yet, so this is the default false. Later changes are not passed on to the view model.
+        /// </summary>
+        public ManualAngleAdjust_Cali()
+        {
+            InitializeComponent();
+            _viewModel = new ManualAngleAdjust_CaliModel(IsInRecipe);
+            this.DataContext = _viewModel;
+        }
+    }
+}

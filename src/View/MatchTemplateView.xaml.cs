@@ -1,0 +1,26 @@
+using MwFramework.Controls.Device;
+using MwFramework.Controls.Device.ViewModel;
+using MwFramework.Controls.PatternTemplate.ViewModel;
+using MwFramework.Controls.VisionFileView.ViewModel;
+using MwFramework.Device.VisionDevice.Lighting;
+using System.Windows;
+using System.Windows.Automation.Peers;
+using System.Windows.Controls;
+
+namespace Zallavo.SemiFramework.WaferCalibration.View
+{
+    /// <summary>
+    /// MatchTemplateView.xaml 的交互逻辑
+    /// </summary>
+    public partial class MatchTemplateView : UserControl
+    {
+        /// <summary>
+        /// The data context is supplied by the host; ModelEditWindow sets it on its
+        /// matchTemplateView.
+        /// </summary>
+        public MatchTemplateView()
+        {
+            InitializeComponent();
+        }
+    }
+}

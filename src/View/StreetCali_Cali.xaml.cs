@@ -1,0 +1,21 @@
+using System.Windows;
+using System.Windows.Controls;
+using Zallavo.SemiFramework.WaferCalibration.Cali;
+using Zallavo.SemiFramework.WaferCalibration.ViewModel;
+
+namespace Zallavo.SemiFramework.WaferCalibration.View
+{
+    /// <summary>
+    /// StreetCali_Cali.xaml 的交互逻辑
+    /// </summary>
+    public partial class StreetCali_Cali : UserControl
+    {
+        /// <summary>
+        /// The data context is set by the host; StreetCaliView assigns a StreetCali_CaliModel.
+        /// </summary>
+        public StreetCali_Cali()
+        {
+            InitializeComponent();
+        }
+    }
+}

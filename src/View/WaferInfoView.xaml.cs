@@ -1,0 +1,24 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using Zallavo.SemiFramework.WaferCalibration.ViewModel;
+using Zallavo.SemiFramework.WaferCalibration.Service;
+using Zallavo.SemiFramework.DefaultConfig.Config;
+using ZalmeFen.Controls.UIControl.Windows;
+
+namespace Zallavo.SemiFramework.WaferCalibration.View
+{
+    /// <summary>
+    /// WaferInfoView.xaml 的交互逻辑
+    /// </summary>
+    public partial class WaferInfoView : UserControl
+    {
+        /// <summary>
+        /// Only loads XAML; bindings rely on an inherited DataContext.
+        /// </summary>
+        public WaferInfoView()
+        {
+            InitializeComponent();
+        }
+    }
+}
