@@ -13,10 +13,10 @@ using System.Threading;
 using Zallavo.SemiFramework.DefaultConfig;
 using Zallavo.SemiFramework.DefaultConfig.Data;
 using Zallavo.SemiFramework.DefaultConfig.Motion;
-using Zallavo.SemiFramework.WaferCalibration.DefaultConfig;
 using Vision = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm;
 using MessageBox = ZallavoControl.Controls.MessageBox;
 using System.Windows;
+using SemiTermDef = Zallavo.SemiFramework.DefaultConfig.SemiTermDef;
 
 namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
 {

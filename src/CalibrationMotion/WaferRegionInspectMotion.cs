@@ -8,7 +8,6 @@ using Zallavo.SemiFramework.DefaultConfig.Config;
 using Zallavo.SemiFramework.DefaultConfig.Data;
 using Zallavo.SemiFramework.DefaultConfig.Motion;
 using Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy;
-using Zallavo.SemiFramework.WaferCalibration.DefaultConfig;
 using Zallavo.SemiFramework.WaferCalibration.Event;
 using Zallavo.SemiFramework.WaferCalibration.Operation;
 using Zallavo.SemiFramework.WaferCalibration.Parameter;
@@ -19,6 +18,7 @@ using System.Windows;
 using Vision = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm;
 using MessageBox = ZallavoControl.Controls.MessageBox;
 using System;
+using SemiTermDef = Zallavo.SemiFramework.DefaultConfig.SemiTermDef;
 
 namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
 {

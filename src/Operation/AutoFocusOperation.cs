@@ -5,7 +5,6 @@ using MwFramework.ATFComponent;
 using MwFramework.Device.Motion;
 using Zallavo.SemiFramework.DefaultConfig;
 using MwFramework.Device;
-using MwFramework.Device.Model;
 using Zallavo.SemiFramework.DefaultConfig.AutoFocus;
 using MwFramework.Controls.UIControl.ViewModel;
 using Zallavo.SemiFramework.DefaultConfig.Motion;

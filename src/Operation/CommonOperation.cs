@@ -112,8 +112,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
             // desAngle and isInRecipe are ignored.
             if (!DefaultConfig.Config.StepConfigManager.Instance.StepConfigItem.IsUseEdgePattern)
             {
-                Point center = Vision.Algorithm.Instance.GetRotateCenter_Real();
-                return center;
+                Point rotateCenter = Vision.Algorithm.Instance.GetRotateCenter_Real();
+                return rotateCenter;
             }
             IParamList gIParamList = (IParamList)IoC.Get<IParameterManager>();
             WaferChannelListItem waferChannelListItem = null;
@@ -153,8 +153,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
             // Without edge pattern the rotation centre is returned directly in camera coordinates.
             if (!DefaultConfig.Config.StepConfigManager.Instance.StepConfigItem.IsUseEdgePattern)
             {
-                Point center = Vision.Algorithm.Instance.GetRotateCenter_Ruler(cameraName);
-                return center;
+                Point rotateCenter = Vision.Algorithm.Instance.GetRotateCenter_Ruler(cameraName);
+                return rotateCenter;
             }
             IParamList gIParamList = (IParamList)IoC.Get<IParameterManager>();
             WaferChannelListItem waferChannelListItem = null;

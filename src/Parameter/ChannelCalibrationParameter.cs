@@ -1,8 +1,9 @@
 using ZallavoFramework.Core.Common;
 using ZallavoFramework.Core.Interfaces;
-using ZalmeFen.ManagerService;
+using MwFramework.ManagerService;
 using Zallavo.SemiFramework.DefaultConfig;
 using System.Xml.Serialization;
+using SemiTermDef = Zallavo.SemiFramework.DefaultConfig.SemiTermDef;
 
 namespace Zallavo.SemiFramework.WaferCalibration.Parameter
 {

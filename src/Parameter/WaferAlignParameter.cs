@@ -6,7 +6,6 @@ using System;
 using System.Windows.Input;
 using Zallavo.SemiFramework.WaferCalibration.ViewModel;
 using ZallavoControl.Controls;
-using Zallavo.SemiFramework.WaferCalibration.Command;
 using Zallavo.SemiFramework.WaferCalibration.Event;
 using Zallavo.SemiFramework.DefaultConfig;
 using Stylet;
@@ -14,6 +13,7 @@ using ZallavoControl.Tools;
 using Zallavo.SemiFramework.WaferCalibration.Interfaces;
 using System.Xml.Serialization;
 using Zallavo.SemiFramework.DefaultConfig.Config;
+using SemiTermDef = Zallavo.SemiFramework.DefaultConfig.SemiTermDef;
 
 namespace Zallavo.SemiFramework.WaferCalibration.Parameter
 {

@@ -2,7 +2,6 @@ using System;
 using System.Windows.Input;
 using ZallavoFramework.Core.Common;
 using ZallavoFramework.Core.Common.Command;
-using Zallavo.SemiFramework.WaferCalibration.Command;
 using Zallavo.SemiFramework.WaferCalibration.Event;
 using Zallavo.SemiFramework.DefaultConfig;
 using Zallavo.SemiFramework.DefaultConfig.Config;

@@ -5,6 +5,7 @@ using Zallavo.SemiFramework.DefaultConfig.Extends;
 using Stylet;
 using Zallavo.SemiFramework.WaferCalibration.Event;
 using System.Xml.Serialization;
+using SemiTermDef = Zallavo.SemiFramework.DefaultConfig.SemiTermDef;
 
 namespace Zallavo.SemiFramework.WaferCalibration.Parameter
 {

@@ -2,13 +2,14 @@ using System;
 using System.Windows.Input;
 using ZallavoFramework.Core.Common;
 using ZallavoFramework.Core.Common.Command;
-using ZalmeFen.ManagerService;
+using MwFramework.ManagerService;
 using Zallavo.SemiFramework.DefaultConfig;
 using Zallavo.SemiFramework.DefaultConfig.Extends;
 using Zallavo.SemiFramework.WaferCalibration.Interfaces;
 using Zallavo.SemiFramework.WaferCalibration.Event;
 using System.Xml.Serialization;
 using Stylet;
+using SemiTermDef = Zallavo.SemiFramework.DefaultConfig.SemiTermDef;
 
 namespace Zallavo.SemiFramework.WaferCalibration.Parameter
 {

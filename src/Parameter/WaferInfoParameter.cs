@@ -13,6 +13,7 @@ using ZallavoFramework.Core.Common;
 using ZallavoFramework.Core.Interfaces;
 using Zallavo.SemiFramework.DefaultConfig.Data;
 using Zallavo.SemiFramework.DefaultConfig.Config;
+using SemiTermDef = Zallavo.SemiFramework.DefaultConfig.SemiTermDef;
 
 namespace Zallavo.SemiFramework.WaferCalibration.Parameter
 {

@@ -1,8 +1,5 @@
 using MwFramework.Controls;
 using MwFramework.Controls.UIControl;
-using MwFramework.Controls.VisionFileView.View;
-using MwFramework.Device.InspectionMode;
-using MwFramework.Device.InspectionMode.Model.Enum;
 using System.Windows.Controls;
 
 namespace Zallavo.SemiFramework.WaferCalibration.View

@@ -1,6 +1,3 @@
-using MwFramework.Controls.Device;
-using MwFramework.Controls.Device.ViewModel;
-using MwFramework.Device.VisionDevice.Lighting;
 using System.Windows;
 using System.Windows.Controls;
 

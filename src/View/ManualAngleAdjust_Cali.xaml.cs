@@ -1,12 +1,6 @@
-using Zallavo.SemiFramework.WaferCalibration.Model;
 using Zallavo.SemiFramework.WaferCalibration.ViewModel;
-using MwFramework.CommonModel.Basic;
-using MwFramework.Controls.Device;
-using MwFramework.Controls.Device.ViewModel;
 using MwFramework.Controls.PatternTemplate.ViewModel;
 using MwFramework.Controls.VisionFileView.ViewModel;
-using MwFramework.Controls.VisionFileView.ViewModel.Interface;
-using MwFramework.Device.VisionDevice.Lighting;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -1,8 +1,5 @@
-using MwFramework.Controls.Device;
-using MwFramework.Controls.Device.ViewModel;
 using MwFramework.Controls.PatternTemplate.ViewModel;
 using MwFramework.Controls.VisionFileView.ViewModel;
-using MwFramework.Device.VisionDevice.Lighting;
 using System.Windows;
 using System.Windows.Automation.Peers;
 using System.Windows.Controls;

@@ -1,9 +1,6 @@
 using Zallavo.SemiFramework.WaferCalibration.ViewModel;
-using MwFramework.Controls.Device;
-using MwFramework.Controls.Device.ViewModel;
 using MwFramework.Controls.PatternTemplate.ViewModel;
 using MwFramework.Controls.VisionFileView.ViewModel;
-using MwFramework.Device.VisionDevice.Lighting;
 using System.Windows;
 using System.Windows.Controls;
 

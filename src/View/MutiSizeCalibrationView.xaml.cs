@@ -1,4 +1,3 @@
-using MwFramework.Controls.Basic;
 using System.Windows;
 using System.Windows.Controls;
 using Zallavo.SemiFramework.WaferCalibration.ViewModel;
@@ -6,8 +5,6 @@ using MwFramework.Controls.PatternTemplate.ViewModel;
 using System.Windows.Threading;
 using Zallavo.SemiFramework.DefaultConfig.Config;
 using Zallavo.SemiFramework.WaferCalibration;
-using ZallavoControl.Window;
-using MwFramework.CommonModel.Basic;
 
 namespace Zallavo.SemiFramework.WaferCalibration.View
 {

@@ -1,7 +1,4 @@
 using Zallavo.SemiFramework.WaferCalibration.ViewModel;
-using MwFramework.Controls.VisionFileView.View;
-using MwFramework.Device.InspectionMode;
-using MwFramework.Device.InspectionMode.Model.Enum;
 using System.Windows.Controls;
 
 namespace Zallavo.SemiFramework.WaferCalibration.View

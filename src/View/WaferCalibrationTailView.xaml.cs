@@ -2,7 +2,7 @@ using ZallavoControl.Controls;
 using ZallavoFramework.Core.Attributes;
 using Zallavo.SemiFramework.WaferCalibration.View;
 using Zallavo.SemiFramework.DefaultConfig.Config;
-using ZalmeFen.Controls.UIControl.ViewModel;
+using MwFramework.Controls.UIControl.ViewModel;
 using System.Windows;
 using System.Windows.Controls;
 

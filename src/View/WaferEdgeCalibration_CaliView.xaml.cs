@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using Zallavo.SemiFramework.WaferCalibration.Service;
 using Zallavo.SemiFramework.WaferCalibration.ViewModel;
-using ZalmeFen.Controls.UIControl.Windows;
 
 namespace Zallavo.SemiFramework.WaferCalibration.View
 {

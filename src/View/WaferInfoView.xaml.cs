@@ -2,9 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using Zallavo.SemiFramework.WaferCalibration.ViewModel;
-using Zallavo.SemiFramework.WaferCalibration.Service;
 using Zallavo.SemiFramework.DefaultConfig.Config;
-using ZalmeFen.Controls.UIControl.Windows;
 
 namespace Zallavo.SemiFramework.WaferCalibration.View
 {

@@ -1,5 +1,5 @@
 using System;
-using ZalmeFen.Controls.UIControl.ViewModel;
+using MwFramework.Controls.UIControl.ViewModel;
 
 namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 {

@@ -15,21 +15,16 @@ using Zallavo.SemiFramework.DefaultConfig.Event;
 using Zallavo.SemiFramework.DefaultConfig.Motion;
 using Zallavo.SemiFramework.DefaultConfig.Vision;
 using Zallavo.SemiFramework.WaferCalibration.CalibrationMotion;
-using Zallavo.SemiFramework.WaferCalibration.Conduct;
 using Zallavo.SemiFramework.WaferCalibration.Event;
 using Zallavo.SemiFramework.WaferCalibration.Interfaces;
-using Zallavo.SemiFramework.WaferCalibration.Model;
 using Zallavo.SemiFramework.WaferCalibration.Operation;
 using Zallavo.SemiFramework.WaferCalibration.Parameter;
 
 using ZallavoControl.Controls;
 
-using ZalmeFen.Controls.ControlCanvas.DrawingControl;
-using ZalmeFen.Controls.ControlCanvas.Model;
-using ZalmeFen.Controls.Definition;
-using ZalmeFen.Controls.UIControl;
-using ZalmeFen.Device.Motion;
-using ZalmeFen.ManagerService;
+using MwFramework.Controls.UIControl;
+using MwFramework.Device.Motion;
+using MwFramework.ManagerService;
 
 using Stylet;
 

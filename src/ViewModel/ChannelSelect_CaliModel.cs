@@ -15,6 +15,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Stylet;
 using MwFramework.Controls.UIControl.ViewModel;
+using MessageBox = ZallavoControl.Controls.MessageBox;
 
 namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 {
@@ -130,7 +131,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                         // Waits on the move only as far as this call does; TurnPosition is read
                         // back afterwards in the finally block, so it shows the axis position even
                         // after a failed move.
-                        Motion.SafeMotorMotion.SafeAbsoluteMove_Turn(chAngle, true, true);
+                        DefaultConfig.Motion.SafeMotorMotion.SafeAbsoluteMove_Turn(chAngle, true, true);
                     }
                 }
                 catch (Exception e)

@@ -4,11 +4,8 @@ using ZallavoControl.Tools;
 using ZallavoFramework.Core.Common.Command;
 using ZallavoFramework.Core.Interfaces;
 using Stylet;
-using MwFramework.ATFComponent.MVVMFramework;
-using MwFramework.Controls.ControlCanvas.DrawingControl;
 using MwFramework.Controls.UIControl;
 using MwFramework.Controls.UIControl.ViewModel;
-using MwFramework.Device.Model;
 using MwFramework.ManagerService;
 using Zallavo.SemiFramework.DefaultConfig;
 using Zallavo.SemiFramework.DefaultConfig.Config;
@@ -21,10 +18,10 @@ using Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy;
 using Zallavo.SemiFramework.WaferCalibration.Event;
 using Zallavo.SemiFramework.WaferCalibration.Operation;
 using Zallavo.SemiFramework.WaferCalibration.Parameter;
-using Zallavo.SemiFramework.WaferCalibration.View;
 using SemiconductorVisionAlgorithm.SemiArithmeticWafer;
 using SemiconductorVisionAlgorithm.SemiParams;
 using SemiconductorVisionAlgorithm.SemiCalib;
+using Zallavo.SemiFramework.WaferCalibration.View;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -34,6 +31,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using System.IO;
 using MessageBox = ZallavoControl.Controls.MessageBox;
+using SemiTermDef = Zallavo.SemiFramework.DefaultConfig.SemiTermDef;
 
 namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 {

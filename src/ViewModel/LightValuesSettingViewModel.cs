@@ -1,17 +1,10 @@
 using System.Windows;
-using Zallavo.SemiFramework.SemiconductorGeneralControl.VisTransformer;
 using Zallavo.SemiFramework.WaferCalibration.Parameter;
-using Zallavo.SemiFramework.WaferCalibration.Transformer;
 using ZallavoFramework.Core.Common;
-using Zallavo.SemiFramework.SemiconductorGeneralControl;
 using MwFramework.Controls.PatternTemplate;
-using MwFramework.Controls.PatternTemplate.SCC;
-using ZallavoFramework.AOI.ManualRun.Dlg;
 
-using ZallavoFramework.AOI.ManualRun.Dlg.MaterialDlg;
 using System.Windows.Controls;
 using MwFramework.Controls.UIControl;
-using MwFramework.Controls.ControlCanvas.Roi.UIRoi;
 
 namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 {

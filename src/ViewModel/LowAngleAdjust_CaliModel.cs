@@ -8,34 +8,27 @@ using System.Windows.Input;
 using System.IO;
 using System.Windows.Threading;
 using ZallavoFramework.Core.Interfaces;
-using ZalmeFen.Device.Camera;
 using ZallavoFramework.Core;
-using ZalmeFen.Controls.UIControl.ViewModel;
-using ZalmeFen.Controls.UIControl;
-using ZalmeFen.ManagerService;
+using MwFramework.Controls.UIControl.ViewModel;
+using MwFramework.Controls.UIControl;
+using MwFramework.ManagerService;
 using System.Windows.Controls;
-using ZallavoFramework.Core.MachineSetting;
 
-using ZallavoFramework.Core.Spreadsheets;
 using Zallavo.SemiFramework.DefaultConfig;
 using Zallavo.SemiFramework.DefaultConfig.Data;
 using Zallavo.SemiFramework.DefaultConfig.Extends;
 using Zallavo.SemiFramework.WaferCalibration.Parameter;
-using Zallavo.SemiFramework.WaferCalibration.Model;
-using Zallavo.SemiFramework.WaferCalibration.View;
 using Zallavo.SemiFramework.WaferCalibration.Operation;
 using Zallavo.SemiFramework.WaferCalibration.CalibrationMotion;
 using Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy;
 using Zallavo.SemiFramework.DefaultConfig.Config;
+using Zallavo.SemiFramework.WaferCalibration.View;
 using Zallavo.SemiFramework.DefaultConfig.Motion;
 using Zallavo.SemiFramework.DefaultConfig.Vision;
-using ZalmeFen.Controls.ControlCanvas.DrawingControl;
-using ZallavoFramework.Core.Auth;
 
-using ZallavoFramework.Core.ATFComponent;
-using ZallavoFramework.Core.Journaling;
 using ZallaVoGeneralLog.Extension;
 using ZallavoControl.Controls;
+using SemiTermDef = Zallavo.SemiFramework.DefaultConfig.SemiTermDef;
 
 namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 {
@@ -323,7 +316,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 // The camera is looked up again by the step's camera name rather than through
                 // _useCamera, so this works from the step configuration as it is now.
                 HardwareDevice item = GlobalDevice.CameraAxisDevices.HardwareDeviceList.Find(w => w.Camera.Id == cameraName);
-                ObservableCollection<ZalmeFen.Controls.UIControl.MwLight> mwLightList = item.Lights;
+                ObservableCollection<MwFramework.Controls.UIControl.MwLight> mwLightList = item.Lights;
                 //保存光源
                 for (int i = 0; i < this._lowAngleCalibrationSetting.LightValueList.Count; i++)
                 {

@@ -1,5 +1,4 @@
 using Controls = ZallavoControl.Controls;
-using ZallavoFramework.Core.AutoWinformManager;
 using ZallavoFramework.Core.Common.Command;
 using ZallavoFramework.Core.Interfaces;
 using Zallavo.SemiFramework.DefaultConfig;
@@ -7,8 +6,8 @@ using Zallavo.SemiFramework.DefaultConfig.Data;
 using Zallavo.SemiFramework.DefaultConfig.Vision;
 using Zallavo.SemiFramework.WaferCalibration.Operation;
 using Zallavo.SemiFramework.WaferCalibration.Parameter;
-using Zallavo.SemiFramework.WaferCalibration.View;
 using System;
+using Zallavo.SemiFramework.WaferCalibration.View;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
@@ -16,6 +15,7 @@ using ZallaVoGeneralLog;
 using ZallaVoGeneralLog.Extension;
 using MwFramework.Controls.UIControl.ViewModel;
 using MwFramework.ManagerService;
+using SemiTermDef = Zallavo.SemiFramework.DefaultConfig.SemiTermDef;
 
 namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 {

@@ -1,7 +1,4 @@
 using ZallavoFramework.Core.Common.Command;
-using MwFramework.Controls.UIControl.Common.Delegates;
-using MwFramework.Controls.UIControl.Models;
-using MwFramework.Controls.UIControl.PrismExtension;
 using MwFramework.Controls.UIControl.ViewModel;
 using System.Collections.Generic;
 using System.Windows;

@@ -1,10 +1,8 @@
 using Zallavo.SemiFramework.DefaultConfig;
-using Zallavo.SemiFramework.DefaultConfig.Log;
 using Zallavo.SemiFramework.DefaultConfig.Motion;
 using Zallavo.SemiFramework.WaferCalibration.Parameter;
 using ZallavoControl.Tools;
 using ZallavoFramework.Core.Common.Command;
-using MwFramework.Controls.UIControl.Common.Delegates;
 using MwFramework.Controls.UIControl.ViewModel;
 using System;
 using System.Windows;

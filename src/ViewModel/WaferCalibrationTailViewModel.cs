@@ -6,7 +6,6 @@ using Zallavo.SemiFramework.WaferCalibration.CalibrationMotion;
 using Zallavo.SemiFramework.WaferCalibration.View;
 using Zallavo.SemiFramework.DefaultConfig.Config;
 using MwFramework.Controls.UIControl.ViewModel;
-using SemiconductorVisionAlgorithm.EdgeDetection;
 using Stylet;
 using System;
 using System.Collections.Generic;
@@ -14,14 +13,10 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using MwFramework.Device;
-using MwFramework.Device.Product;
 using System.Collections.Concurrent;
 using System.Windows.Threading;
-using SemiconductorVisionAlgorithm.StructType;
-using Zallavo.SemiFramework.DefaultConfig.View;
 using Zallavo.SemiFramework.WaferCalibration.Parameter;
 using Zallavo.SemiFramework.WaferCalibration.Event;
-using Zallavo.SemiFramework.WaferCalibration.Calibration;
 
 namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 {

@@ -15,7 +15,6 @@ using MwFramework.Controls.UIControl.ViewModel;
 using ZallavoFramework.Core.Interfaces;
 using ZallavoFramework.Core.Common.Command;
 using MwFramework.ManagerService;
-using MwFramework.Controls.ControlCanvas.DrawingControl;
 using MwFramework.Controls.PatternTemplate;
 using MwFramework.Controls.UIControl;
 
@@ -25,12 +24,9 @@ using Zallavo.SemiFramework.DefaultConfig;
 using Zallavo.SemiFramework.DefaultConfig.Config;
 using Zallavo.SemiFramework.DefaultConfig.Extends;
 using Zallavo.SemiFramework.DefaultConfig.Vision;
-using Zallavo.SemiFramework.DefaultConfig.Interfaces;
 using Zallavo.SemiFramework.DefaultConfig.Motion;
 using Zallavo.SemiFramework.DefaultConfig.Data;
 
-using Zallavo.SemiFramework.SemiconductorGeneralControl.Extends;
-using Zallavo.SemiFramework.SemiconductorGeneralControl.Extension;
 
 using Zallavo.SemiFramework.WaferCalibration.Parameter;
 using Zallavo.SemiFramework.WaferCalibration.Operation;

@@ -1,18 +1,14 @@
-using ZallavoControl.Controls.SideSlipDectctors.ViewModel;
-using ZallavoControl.Controls.VisionDetectors;
 using ZallavoControl.Tools;
 using ZallavoFramework.Core.Common.Command;
 using ZallavoFramework.Core.Interfaces;
 using Zallavo.SemiFramework.DefaultConfig;
 using Zallavo.SemiFramework.DefaultConfig.Config;
-using Zallavo.SemiFramework.DefaultConfig.Device.Common;
 using Zallavo.SemiFramework.DefaultConfig.Extends;
-using Zallavo.SemiFramework.DefaultConfig.Interfaces;
 using Zallavo.SemiFramework.DefaultConfig.Motion;
 using Zallavo.SemiFramework.WaferCalibration.CalibrationMotion;
 using Zallavo.SemiFramework.WaferCalibration.Operation;
 using Zallavo.SemiFramework.WaferCalibration.Parameter;
-using ZalmeFen.Controls.UIControl;
+using MwFramework.Controls.UIControl;
 using Stylet;
 using System;
 using System.Collections.Generic;
@@ -23,9 +19,10 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using ZallavoControl.Controls;
-using ZalmeFen.Controls.UIControl.ViewModel;
-using ZalmeFen.ManagerService;
+using MwFramework.Controls.UIControl.ViewModel;
+using MwFramework.ManagerService;
 using Zallavo.SemiFramework.DefaultConfig.Data;
+using SemiTermDef = Zallavo.SemiFramework.DefaultConfig.SemiTermDef;
 
 namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 {

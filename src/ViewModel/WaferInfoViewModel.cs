@@ -13,7 +13,6 @@ using Stylet;
 using Zallavo.SemiFramework.WaferCalibration.Event;
 using Zallavo.SemiFramework.DefaultConfig.Motion;
 using Zallavo.SemiFramework.WaferCalibration.Operation;
-using ZallavoFramework.Device.Interface;
 using Path = System.IO.Path;
 using Zallavo.SemiFramework.WaferCalibration.Interfaces;
 using MwFramework.Controls.UIControl;
@@ -21,10 +20,6 @@ using System.Windows.Controls;
 using Zallavo.SemiFramework.DefaultConfig.Config;
 using System.IO;
 using MwFramework.Device;
-using Zallavo.SemiFramework.Semiconductor;
-using ZallaVoGeneralLog.Model;
-using ZallaVoGeneralLog.Controls;
-using ZallavoFramework.Object;
 namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 {
     /// <summary>

@@ -11,7 +11,6 @@ using Zallavo.SemiFramework.WaferCalibration.Parameter;
 using ZallavoFramework.Core.Common.Command;
 using ZallavoFramework.Core.Interfaces;
 using ZallaVoGeneralLog.Extension;
-using ZallavoFramework.Device.Interface;
 using Zallavo.SemiFramework.WaferCalibration.Interfaces;
 using Zallavo.SemiFramework.DefaultConfig;
 using MwFramework.ManagerService;
@@ -20,7 +19,6 @@ using ZallavoControl.Controls;
 using Stylet;
 using ZallavoFramework.Core;
 using MwFramework.Controls.UIControl.ViewModel;
-using MwFramework.Controls.UIControl.Views;
 using System.Windows.Controls;
 using MessageBox = ZallavoControl.Controls.MessageBox;
 

@@ -15,7 +15,6 @@ using ZallavoControl.Tools;
 using ZallavoFramework.Core;
 using ZallavoFramework.Core.Common.Command;
 using ZallavoFramework.Core.Interfaces;
-using MwFramework.Controls.ControlCanvas.DrawingControl;
 using MwFramework.Controls.UIControl;
 using MwFramework.ManagerService;
 using System;

@@ -6,42 +6,17 @@ using System.Windows.Input;
 using System.IO.Ports;
 using Zallavo.SemiFramework.WaferCalibration.Parameter;
 using Zallavo.SemiFramework.WaferCalibration.Event;
-using Zallavo.SemiFramework.WaferCalibration.Common;
-using Zallavo.SemiFramework.WaferCalibration.Motion;
-using Zallavo.SemiFramework.WaferCalibration.Context;
 using Zallavo.SemiFramework.WaferCalibration.CalibrationMotion;
-using Zallavo.SemiFramework.WaferCalibration.ResultTemplateManagement;
-using Zallavo.SemiFramework.SemiconductorGeneralControl.Parameter;
-using Zallavo.SemiFramework.SemiconductorGeneralControl.Action;
 using ZallavoFramework.Core.Common;
 using ZallavoFramework.Core.Common.Command;
-using ZalmeFen.Controls.UIControl.ViewModel;
-using ZallavoFramework.Core.Const;
-using ZalmeFen.ManagerService;
-using ZalmeFen.ATFComponent;
-using Zallavo.SemiFramework.DefaultConfig.Manager;
-using ZalmeFen.Device.Motor;
-using ZalmeFen.Lib.Enum;
-using Zallavo.SemiFramework.SemiconductorVision.ResultTemplate.ResultManagement;
-using Zallavo.SemiFramework.SemiconductorVision.ResultTemplate.Model;
-using ZalmeFen.Controls.PatternTemplate.Parameter;
-using ZalmeFen.Controls.PatternTemplate.Action;
-using ZalmeFen.Lib.ParameterBase;
-using ZalmeFen.Controls.ControlCanvas.Shape;
+using MwFramework.Controls.UIControl.ViewModel;
+using MwFramework.ManagerService;
+using MwFramework.ATFComponent;
 using Zallavo.SemiFramework.DefaultConfig.Data;
-using ZalmeFen.Controls.PatternTemplate.Action.NodeDataProcess;
-using Zallavo.SemiFramework.SemiconductorGeneralControl.Action.TeachOperationProcessManagement;
-using ZallavoFramework.Core.Mediator;
-using ZalmeFen.Controls.PatternTemplate.Algorithm;
-using static ZallavoFramework.Core.Helper.MachineError;
-using ZallavoControl.Controls.ModuleDialog;
-using Zallavo.SemiFramework.SemiconductorGeneralControl.Automatic;
-using ZalmeFen.Controls.PatternTemplate.Algorithm.RepairTool;
-using SemiManufacturingFramework.SemiconductorControl_V1.Action;
 
 namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 {
-    public class WaferTeachOperationViewModel : ZalmeFen.Controls.UIControl.ViewModel.BaseViewModel,
+    public class WaferTeachOperationViewModel : MwFramework.Controls.UIControl.ViewModel.BaseViewModel,
         Stylet.IHandle<WaferTeachOperationVisibillityEvent>,
         Stylet.IHandle<MotionStatusEvent>
     {

@@ -1,6 +1,4 @@
 using Zallavo.SemiFramework.DefaultConfig.Config;
-using Zallavo.SemiFramework.DefaultConfig.Config.SystemConfig;
-using Zallavo.SemiFramework.DefaultConfig.Config.WaferConfig;
 using MwFramework.Controls.UIControl;
 using MwFramework.Device.Motion;
 using Zallavo.SemiFramework.DefaultConfig.Data;
@@ -8,7 +6,6 @@ using Zallavo.SemiFramework.DefaultConfig.Motion;
 using Zallavo.SemiFramework.DefaultConfig.Vision;
 using Zallavo.SemiFramework.WaferCalibration.Operation;
 using Zallavo.SemiFramework.WaferCalibration.Parameter;
-using SemiconductorVisionAlgorithm.Parameter;
 using System;
 using System.Runtime.Remoting.Messaging;
 using System.Threading.Tasks;

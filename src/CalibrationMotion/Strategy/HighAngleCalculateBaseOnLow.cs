@@ -4,8 +4,6 @@ using Zallavo.SemiFramework.DefaultConfig.Motion;
 using Zallavo.SemiFramework.DefaultConfig.Vision;
 using Zallavo.SemiFramework.WaferCalibration.Operation;
 using Zallavo.SemiFramework.WaferCalibration.Parameter;
-using SemiconductorVisionAlgorithm.MyVisionFunc;
-using SemiconductorVisionAlgorithm.Parameter;
 using System.Windows;
 
 namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy

@@ -1,4 +1,4 @@
-using ZalmeFen.Controls.UIControl;
+using MwFramework.Controls.UIControl;
 using Zallavo.SemiFramework.WaferCalibration.Parameter;
 using Zallavo.SemiFramework.DefaultConfig.Vision;
 namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy

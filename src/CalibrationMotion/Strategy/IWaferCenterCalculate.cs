@@ -1,8 +1,7 @@
-using ZalmeFen.Controls.UIControl;
-using Zallavo.SemiFramework.SemiconductorGeneralControl.Optimus.Model;
+using MwFramework.Controls.UIControl;
 using Zallavo.SemiFramework.WaferCalibration.Parameter;
 using ZallavoFramework.Core;
-using ZalmeFen.ManagerService;
+using MwFramework.ManagerService;
 
 namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
 {

@@ -12,6 +12,7 @@ using ZallavoFramework.Core.Interfaces;
 using MwFramework.Controls.UIControl;
 using MwFramework.ManagerService;
 using MessageBox = ZallavoControl.Controls.MessageBox;
+using SemiTermDef = Zallavo.SemiFramework.DefaultConfig.SemiTermDef;
 
 namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
 {

@@ -5,7 +5,6 @@ using Zallavo.SemiFramework.DefaultConfig;
 using Zallavo.SemiFramework.DefaultConfig.Config;
 using Zallavo.SemiFramework.DefaultConfig.Data;
 using Zallavo.SemiFramework.DefaultConfig.Motion;
-using Zallavo.SemiFramework.DefaultConfig.Recipe;
 using ZallavoFramework.Core.Interfaces;
 using Zallavo.SemiFramework.DefaultConfig.Vision;
 using Zallavo.SemiFramework.WaferCalibration.Operation;
@@ -14,6 +13,7 @@ using ZallaVoGeneralLog.Extension;
 using MwFramework.Controls.UIControl;
 using MwFramework.ManagerService;
 using Stylet;
+using SemiTermDef = Zallavo.SemiFramework.DefaultConfig.SemiTermDef;
 
 namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
 {
@@ -37,7 +37,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
                 // Commanded (not encoder) X/Y positions are passed so the vision result can be
                 // expressed in machine coordinates for where the camera was told to be.
                 Point axisXY = new Point(GlobalDevice.CameraAxisDevices.AxisX.GetCmdPosition(), GlobalDevice.CameraAxisDevices.AxisY.GetCmdPosition());
-                if (VisionProcess.Instance.PatternModel(useCamera.SnapImage(), useCamera.Id, modelFileName, axisXY, out result))
+                if (VisionProcess.Instance.PatternModel(useCamera.SnapImage(), useCamera.Id, modelFileName, axisXY, ref result))
                 {
                     // PatternModel can report success yet leave result null, so this guard is
                     // needed before result.Cross is read below.

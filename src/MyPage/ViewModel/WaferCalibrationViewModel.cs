@@ -10,12 +10,12 @@ using ZallavoControl.Data;
 using ZallavoFramework.Core.Attributes;
 using ZallavoFramework.Core.Common;
 using ZallavoFramework.Core.Interfaces;
-using ZallavoFramework.Core.MVVM;
 using MwFramework.ManagerService;
 using Stylet;
 using System;
 using System.Windows;
 using System.Windows.Threading;
+using MessageBox = ZallavoControl.Controls.MessageBox;
 
 namespace Zallavo.SemiFramework.WaferCalibration.MyPage.ViewModel
 

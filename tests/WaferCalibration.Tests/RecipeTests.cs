@@ -1,0 +1,46 @@
+using MwFramework.ManagerService;
+using Xunit;
+using Zallavo.SemiFramework;
+using Zallavo.SemiFramework.WaferCalibration.Parameter;
+using Zallavo.SemiFramework.WaferCalibration.ViewModel;
+using ZallavoFramework.Core.Interfaces;
+
+namespace WaferCalibration.Tests
+{
+    public class RecipeTests
+    {
+        private static RecipeService OpenRecipe(string folder)
+        {
+            var manager = new ParameterManager();
+            IoC.Register<IParameterManager>(manager);
+            var service = new RecipeService(manager);
+            var waferInfo = new WaferInfoViewModel();
+            waferInfo.SetRecipeService(service);
+            service.Open(folder, new WaferAlignParameterViewModel(), waferInfo, new WaferChannelListViewModel());
+            return service;
+        }
+
+        [Fact]
+        public void RecipeTabParameters_AreCreatedSavedAndLoadedAgain()
+        {
+            using (var host = new TestHost())
+            {
+                RecipeService service = OpenRecipe(host.RecipeFolder);
+                var list = (IParamList)IoC.Get<IParameterManager>();
+                IRecipeProcessParameter<WaferInfoParameter> info = list.GetRecipeOpenParameter<WaferInfoParameter>();
+                Assert.Equal("ProductA", info.Parameter.WaferName);
+                Assert.Equal(2, list.GetRecipeParameter<WaferChannelListItem>().WaferChannelList.Count);
+                info.Parameter.Diameter = 150;
+                info.Write();
+                list.GetRecipeParameter<WaferAlignParameter>().WaferEdgeCali.Exposure = 2345;
+                list.GetRecipeOpenParameter<WaferAlignParameter>().Write();
+
+                OpenRecipe(host.RecipeFolder);
+                var reloaded = (IParamList)IoC.Get<IParameterManager>();
+                Assert.NotSame(list, reloaded);
+                Assert.Equal(150, reloaded.GetRecipeParameter<WaferInfoParameter>().Diameter);
+                Assert.Equal(2345, reloaded.GetRecipeParameter<WaferAlignParameter>().WaferEdgeCali.Exposure);
+            }
+        }
+    }
+}
