@@ -1209,56 +1209,54 @@ namespace Zallavo.SemiFramework.DefaultConfig.Vision
         }
 
         /// <summary>
-        /// Edge points of the wafer in the image, in pixels and in ruler coordinates.
+        /// Edge points of the wafer in the image: in ruler (camera) coordinates, and in pixels.
         /// </summary>
-        public bool EdgePattern(CameraData image, string cameraId, string modelName, Point position, ref Point[] pointsInCamera, out Point[] pointsInMachine)
+        public bool EdgePattern(CameraData image, string cameraId, string modelName, Point position, ref Point[] rulerPoints, out Point[] pixelPoints)
         {
-            pointsInCamera = EdgePixels(image).ToArray();
-            pointsInMachine = pointsInCamera.Select(p => ToRuler(cameraId, position, p)).ToArray();
-            return pointsInCamera.Length > 0;
+            pixelPoints = EdgePixels(image).ToArray();
+            rulerPoints = pixelPoints.Select(p => ToRuler(cameraId, position, p)).ToArray();
+            return pixelPoints.Length > 0;
         }
 
         /// <summary>
-        /// A wafer fragment: its centroid, its edge point nearest the image centre and its edge
-        /// points, in ruler coordinates.
+        /// A wafer fragment: the machine point and the pixel of its centroid, and its edge pixels.
         /// </summary>
-        public bool InspectFragment(CameraData image, string cameraId, string modelName, Point position, out Point fragmentPoint, out Point edgePoint, out Point[] waferPoints)
+        public bool InspectFragment(CameraData image, string cameraId, string modelName, Point position, out Point centerReal, out Point centerPixel, out Point[] edgePixels)
         {
-            fragmentPoint = new Point();
-            edgePoint = new Point();
-            List<Point> edges = EdgePixels(image);
-            waferPoints = edges.Select(p => ToRuler(cameraId, position, p)).ToArray();
-            if (edges.Count == 0)
+            centerReal = new Point();
+            centerPixel = new Point();
+            edgePixels = EdgePixels(image).ToArray();
+            if (edgePixels.Length == 0)
             {
                 return false;
             }
             List<Point> points = BrightPixels(image);
-            fragmentPoint = ToRuler(cameraId, position, new Point(points.Average(p => p.X), points.Average(p => p.Y)));
-            var middle = new Point(image.Width / 2.0, image.Height / 2.0);
-            edgePoint = ToRuler(cameraId, position, edges.OrderBy(p => (p - middle).Length).First());
+            centerPixel = new Point(points.Average(p => p.X), points.Average(p => p.Y));
+            centerReal = Algorithm.Instance.GetRealByCamera(cameraId, ToRuler(cameraId, position, centerPixel));
             return true;
         }
 
         /// <summary>
-        /// The wafer's circle fitted to its edge: centre in pixels and ruler coordinates, radius in mm.
+        /// The wafer's circle fitted to its edge: centre in ruler coordinates and in pixels,
+        /// radius in mm, and the edge pixels.
         /// </summary>
-        public bool InspectWafer(CameraData image, string cameraId, string modelName, Point position, out Point centerInCamera, out Point center, out double radius, out Point[] edgePoints)
+        public bool InspectWafer(CameraData image, string cameraId, string modelName, Point position, out Point centerRuler, out Point centerPixel, out double radius, out Point[] edgePixels)
         {
-            centerInCamera = new Point();
-            center = new Point();
+            centerRuler = new Point();
+            centerPixel = new Point();
             radius = 0;
-            List<Point> edges = EdgePixels(image);
-            edgePoints = edges.Select(p => ToRuler(cameraId, position, p)).ToArray();
-            if (edges.Count < 3)
+            edgePixels = EdgePixels(image).ToArray();
+            if (edgePixels.Length < 3)
             {
                 return false;
             }
-            double cx, cy;
-            Algorithm.Instance.FitCircle(edgePoints.Select(p => p.X).ToArray(), edgePoints.Select(p => p.Y).ToArray(), out cx, out cy, out radius);
-            center = new Point(cx, cy);
-            double px, py, pr;
-            Algorithm.Instance.FitCircle(edges.Select(p => p.X).ToArray(), edges.Select(p => p.Y).ToArray(), out px, out py, out pr);
-            centerInCamera = new Point(px, py);
+            Point[] rulerPoints = edgePixels.Select(p => ToRuler(cameraId, position, p)).ToArray();
+            double x, y;
+            Algorithm.Instance.FitCircle(rulerPoints.Select(p => p.X).ToArray(), rulerPoints.Select(p => p.Y).ToArray(), out x, out y, out radius);
+            centerRuler = new Point(x, y);
+            double pixelRadius;
+            Algorithm.Instance.FitCircle(edgePixels.Select(p => p.X).ToArray(), edgePixels.Select(p => p.Y).ToArray(), out x, out y, out pixelRadius);
+            centerPixel = new Point(x, y);
             return true;
         }
 

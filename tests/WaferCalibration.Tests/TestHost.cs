@@ -33,7 +33,10 @@ namespace WaferCalibration.Tests
 
         public void Dispose()
         {
-            Directory.Delete(Path.GetDirectoryName(RecipeFolder), true);
+            if (Directory.Exists(Path.GetDirectoryName(RecipeFolder)))
+            {
+                Directory.Delete(Path.GetDirectoryName(RecipeFolder), true);
+            }
         }
     }
 }

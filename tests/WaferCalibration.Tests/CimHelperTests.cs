@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using Xunit;
+using Zallavo.SemiFramework.DefaultConfig.SemiTermDef;
+using Zallavo.SemiFramework.WaferCalibration.Interfaces;
+using Zallavo.SemiFramework.WaferCalibration.Parameter;
+
+namespace WaferCalibration.Tests
+{
+    public class CimHelperTests
+    {
+        private static WaferAlignParameter AlignParameter()
+        {
+            Machine.SetUp();
+            var parameter = new WaferAlignParameter();
+            parameter.WaferEdgeCali.Exposure = 1500;
+            parameter.WaferEdgeCali.LightValueList.Add(new LightValueParameter { Name = "Ring", Value = 10 });
+            parameter.WaferEdgeCali.LightValueList.Add(new LightValueParameter { Name = "Back", Value = 255 });
+            return parameter;
+        }
+
+        [Fact]
+        public void GetPorperties_FlattensNestedParametersWithPrefixesAndOneBasedIndices()
+        {
+            using (new TestHost())
+            {
+                CimPorperty porperty = AlignParameter().GetPorperties();
+
+                Assert.Equal("1500", porperty.Dic["WaferEdgeCali-Exposure"]);
+                Assert.Equal("10", porperty.Dic["WaferEdgeCali-LightValueList[1]-Value"]);
+                Assert.Equal("255", porperty.Dic["WaferEdgeCali-LightValueList[2]-Value"]);
+                Assert.DoesNotContain("WaferEdgeCali-LightValueList[1]-Name", porperty.Dic.Keys);
+                Assert.DoesNotContain("FileName", porperty.Dic.Keys);
+            }
+        }
+
+        [Fact]
+        public void PorpertiesValue_WritesValuesBack_EnumsByNameOrNumber_MissingKeysKeepTheValue()
+        {
+            using (new TestHost())
+            {
+                var info = new WaferInfoParameter { FlatPosition = EFlatPosition.DegreeZero, Diameter = 200 };
+                var cim = new CimHelper();
+                Assert.Equal(((int)EFlatPosition.DegreeZero).ToString(), cim.PorpertiesValue(info)["FlatPosition"]);
+
+                var result = cim.PorpertiesValue(info, true, new Dictionary<string, string> { { "FlatPosition", "DegreeOneEighty" } });
+                Assert.Equal(EFlatPosition.DegreeOneEighty, info.FlatPosition);
+                Assert.Equal(((int)EFlatPosition.DegreeOneEighty).ToString(), result["FlatPosition"]);
+                Assert.Equal(200, info.Diameter);
+
+                cim.PorpertiesValue(info, true, new Dictionary<string, string> { { "FlatPosition", ((int)EFlatPosition.DegreeNintey).ToString() }, { "Diameter", "300" } });
+                Assert.Equal(EFlatPosition.DegreeNintey, info.FlatPosition);
+                Assert.Equal(300, info.Diameter);
+
+                var align = AlignParameter();
+                cim.PorpertiesValue(align, true, new Dictionary<string, string> { { "WaferEdgeCali-LightValueList[2]-Value", "99" } });
+                Assert.Equal(99, align.WaferEdgeCali.LightValueList[1].Value);
+                Assert.Equal(10, align.WaferEdgeCali.LightValueList[0].Value);
+            }
+        }
+
+        [Fact]
+        public void GetEnumValue_ThrowsForAnUnknownName()
+        {
+            Assert.Equal((int)EWaferType.Frame, CimHelper.GetEnumValue(typeof(EWaferType), "Frame"));
+            Assert.ThrowsAny<Exception>(() => CimHelper.GetEnumValue(typeof(EWaferType), "Square"));
+        }
+
+        [Fact]
+        public void Clone_CopiesNestedParametersDeeply()
+        {
+            using (new TestHost())
+            {
+                WaferAlignParameter parameter = AlignParameter();
+                var clone = (WaferAlignParameter)parameter.Clone();
+                clone.WaferEdgeCali.Exposure = 10;
+                clone.WaferEdgeCali.LightValueList[0].Value = 1;
+
+                Assert.Equal(1500, parameter.WaferEdgeCali.Exposure);
+                Assert.Equal(10, parameter.WaferEdgeCali.LightValueList[0].Value);
+                Assert.Equal(2, clone.WaferEdgeCali.LightValueList.Count);
+            }
+        }
+    }
+}
