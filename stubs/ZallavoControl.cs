@@ -29,6 +29,40 @@ namespace ZallavoControl.Controls
     public class StepFrameItem : TabItem
     {
     }
+
+    /// <summary>
+    /// The step wizard: its steps are StepFrameItem tabs. CompleteCommand completes the selected
+    /// step and raises the bubbling CompleteChanged event with that step.
+    /// </summary>
+    public class StepFrame : TabControl
+    {
+        public static readonly RoutedEvent CompleteChangedEvent = EventManager.RegisterRoutedEvent(
+            "CompleteChanged", RoutingStrategy.Bubble, typeof(EventHandler<ZallavoControl.Data.FunctionEventArgs<object>>), typeof(StepFrame));
+
+        public static readonly System.Windows.Input.RoutedCommand CompleteCommand = new System.Windows.Input.RoutedCommand("Complete", typeof(StepFrame));
+
+        public StepFrame()
+        {
+            CommandBindings.Add(new System.Windows.Input.CommandBinding(CompleteCommand, (sender, e) => RaiseEvent(
+                new ZallavoControl.Data.FunctionEventArgs<object>(SelectedItem) { RoutedEvent = CompleteChangedEvent, Source = this })));
+        }
+
+        public event EventHandler<ZallavoControl.Data.FunctionEventArgs<object>> CompleteChanged
+        {
+            add { AddHandler(CompleteChangedEvent, value); }
+            remove { RemoveHandler(CompleteChangedEvent, value); }
+        }
+
+        public static void AddCompleteChangedHandler(DependencyObject element, EventHandler<ZallavoControl.Data.FunctionEventArgs<object>> handler)
+        {
+            ((UIElement)element).AddHandler(CompleteChangedEvent, handler);
+        }
+
+        public static void RemoveCompleteChangedHandler(DependencyObject element, EventHandler<ZallavoControl.Data.FunctionEventArgs<object>> handler)
+        {
+            ((UIElement)element).RemoveHandler(CompleteChangedEvent, handler);
+        }
+    }
 }
 
 namespace ZallavoControl.Data
