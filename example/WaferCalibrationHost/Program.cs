@@ -8,6 +8,7 @@ using MwFramework.ManagerService;
 using Stylet;
 using Zallavo.SemiFramework;
 using Zallavo.SemiFramework.DefaultConfig;
+using Zallavo.SemiFramework.DefaultConfig.Data;
 using Zallavo.SemiFramework.DefaultConfig.Motion;
 using Zallavo.SemiFramework.DefaultConfig.Vision;
 using Zallavo.SemiFramework.WaferCalibration.Interfaces;
@@ -21,7 +22,8 @@ namespace WaferCalibrationHost
 {
     /// <summary>
     /// The host's part: registers its services with IoC, sets up the cameras of
-    /// Config/Calibration.xml, opens the recipe Recipes/Demo and shows the wafer calibration page.
+    /// Config/Calibration.xml, loads the saved cutting data, opens the recipe Recipes/Demo and
+    /// shows the wafer calibration page.
     /// </summary>
     public static class Program
     {
@@ -46,6 +48,10 @@ namespace WaferCalibrationHost
             devices.SelectedIndex = 0;
             GlobalDevice.CameraAxisDevices = devices;
             SafeMotorMotion.MotionInitial = motion;
+            if (File.Exists(CuttingDataManager.FilePath))
+            {
+                CuttingDataManager.Load();
+            }
 
             var recipes = new RecipeService(parameters);
             var waferInfo = new WaferInfoViewModel();
