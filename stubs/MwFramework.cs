@@ -332,15 +332,22 @@ namespace MwFramework.Device.Motion
         public HardwareDevice SelectedHardwareDevice { get; private set; }
 
         /// <summary>
-        /// Selects the device at this index of HardwareDeviceList.
+        /// Selects the device at this index of HardwareDeviceList; a change of camera is published
+        /// as a CameraSelectedChangedEvent.
         /// </summary>
         public int SelectedIndex
         {
             get { return _selectedIndex; }
             set
             {
+                string oldCameraId = SelectedHardwareDevice?.Camera?.Id;
                 _selectedIndex = value;
                 SelectedHardwareDevice = value >= 0 && value < HardwareDeviceList.Count ? HardwareDeviceList[value] : null;
+                string newCameraId = SelectedHardwareDevice?.Camera?.Id;
+                if (newCameraId != null && newCameraId != oldCameraId)
+                {
+                    IoC.Get<Stylet.IEventAggregator>()?.Publish(new Zallavo.SemiFramework.DefaultConfig.Event.CameraSelectedChangedEvent(oldCameraId ?? "", newCameraId));
+                }
             }
         }
 

@@ -132,11 +132,22 @@ namespace ZallavoFramework.Core.Interfaces
     /// <summary>
     /// Position of the wafer edge inspection.
     /// </summary>
-    public class WaferEdgeInspectPosition
+    public class WaferEdgeInspectPosition : ZallavoFramework.Core.Common.ViewModelBase
     {
-        public double WaferEdgeInspectPosX { get; set; }
+        private double _waferEdgeInspectPosX;
+        private double _waferEdgeInspectPosY;
 
-        public double WaferEdgeInspectPosY { get; set; }
+        public double WaferEdgeInspectPosX
+        {
+            get { return _waferEdgeInspectPosX; }
+            set { _waferEdgeInspectPosX = value; RaisePropertyChanged(nameof(WaferEdgeInspectPosX)); }
+        }
+
+        public double WaferEdgeInspectPosY
+        {
+            get { return _waferEdgeInspectPosY; }
+            set { _waferEdgeInspectPosY = value; RaisePropertyChanged(nameof(WaferEdgeInspectPosY)); }
+        }
     }
 
     /// <summary>
