@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using MwFramework.ATFComponent;
 using MwFramework.Device.Motion;
 using Zallavo.SemiFramework.DefaultConfig;

@@ -4,7 +4,6 @@ using MwFramework.ATFComponent.Interface;
 using MwFramework.Device.Motion;
 using Zallavo.SemiFramework.DefaultConfig.Motion;
 using MwFramework.Device;
-using Zallavo.SemiFramework.WaferCalibration.Event;
 using Stylet;
 using Zallavo.SemiFramework.DefaultConfig;
 using MwFramework.ManagerService;

@@ -9,7 +9,6 @@ using Zallavo.SemiFramework.WaferCalibration.Event;
 using Zallavo.SemiFramework.WaferCalibration.Interfaces;
 using MwFramework.Controls.UIControl.ViewModel;
 using Stylet;
-using System;
 using System.Windows.Input;
 using System.Xml.Serialization;
 

@@ -1,7 +1,6 @@
 using MwFramework.ManagerService;
 using Zallavo.SemiFramework.DefaultConfig.Extends;
 using Zallavo.SemiFramework.WaferCalibration.Interfaces;
-using System.Xml.Serialization;
 
 namespace Zallavo.SemiFramework.WaferCalibration.Parameter
 {

@@ -1,7 +1,6 @@
 using ZallavoFramework.Core.Common;
 using MwFramework.ManagerService;
 using Zallavo.SemiFramework.WaferCalibration.Interfaces;
-using System.Xml.Serialization;
 
 namespace Zallavo.SemiFramework.WaferCalibration.Parameter
 {

@@ -7,7 +7,6 @@ using MwFramework.Device;
 using MwFramework.ManagerService;
 using Zallavo.SemiFramework.WaferCalibration.Event;
 using Zallavo.SemiFramework.WaferCalibration.Interfaces;
-using System;
 using System.Windows.Input;
 using Stylet;
 using System.ComponentModel;

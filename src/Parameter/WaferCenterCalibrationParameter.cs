@@ -1,4 +1,3 @@
-using System;
 using System.Windows.Input;
 using ZallavoFramework.Core.Common;
 using ZallavoFramework.Core.Common.Command;

@@ -1,4 +1,3 @@
-using System;
 using ZallavoFramework.Core.Common;
 using Zallavo.SemiFramework.DefaultConfig;
 using Zallavo.SemiFramework.DefaultConfig.Extends;

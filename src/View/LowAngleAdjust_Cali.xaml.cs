@@ -1,5 +1,4 @@
 using Zallavo.SemiFramework.WaferCalibration.ViewModel;
-using System.Windows;
 using System.Windows.Controls;
 
 namespace Zallavo.SemiFramework.WaferCalibration.View

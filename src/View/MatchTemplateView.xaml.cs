@@ -1,7 +1,5 @@
 using MwFramework.Controls.PatternTemplate.ViewModel;
 using MwFramework.Controls.VisionFileView.ViewModel;
-using System.Windows;
-using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 
 namespace Zallavo.SemiFramework.WaferCalibration.View

@@ -2,7 +2,6 @@ using Zallavo.SemiFramework.WaferCalibration.ViewModel;
 using MwFramework.Controls.PatternTemplate.ViewModel;
 using MwFramework.Controls.VisionFileView.ViewModel;
 using System.Windows;
-using System.Windows.Controls;
 
 namespace Zallavo.SemiFramework.WaferCalibration.View
 {

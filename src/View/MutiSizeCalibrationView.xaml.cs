@@ -1,10 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
-using Zallavo.SemiFramework.WaferCalibration.ViewModel;
 using MwFramework.Controls.PatternTemplate.ViewModel;
-using System.Windows.Threading;
 using Zallavo.SemiFramework.DefaultConfig.Config;
-using Zallavo.SemiFramework.WaferCalibration;
 
 namespace Zallavo.SemiFramework.WaferCalibration.View
 {

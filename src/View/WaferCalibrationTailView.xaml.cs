@@ -1,9 +1,7 @@
 using ZallavoControl.Controls;
 using ZallavoFramework.Core.Attributes;
-using Zallavo.SemiFramework.WaferCalibration.View;
 using Zallavo.SemiFramework.DefaultConfig.Config;
 using MwFramework.Controls.UIControl.ViewModel;
-using System.Windows;
 using System.Windows.Controls;
 
 namespace Zallavo.SemiFramework.WaferCalibration.View

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Zallavo.SemiFramework.WaferCalibration.ViewModel;
 
 namespace Zallavo.SemiFramework.WaferCalibration.View
 {

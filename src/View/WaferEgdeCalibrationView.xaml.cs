@@ -1,6 +1,4 @@
-using System.Windows;
 using System.Windows.Controls;
-using Zallavo.SemiFramework.WaferCalibration.ViewModel;
 namespace Zallavo.SemiFramework.WaferCalibration.View
 {
     /// <summary>

@@ -1,7 +1,4 @@
-using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using Zallavo.SemiFramework.WaferCalibration.ViewModel;
 using Zallavo.SemiFramework.DefaultConfig.Config;
 
 namespace Zallavo.SemiFramework.WaferCalibration.View

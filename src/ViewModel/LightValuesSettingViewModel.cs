@@ -1,9 +1,7 @@
-using System.Windows;
 using Zallavo.SemiFramework.WaferCalibration.Parameter;
 using ZallavoFramework.Core.Common;
 using MwFramework.Controls.PatternTemplate;
 
-using System.Windows.Controls;
 using MwFramework.Controls.UIControl;
 
 namespace Zallavo.SemiFramework.WaferCalibration.ViewModel

@@ -19,7 +19,6 @@ using Zallavo.SemiFramework.DefaultConfig.Data;
 using Zallavo.SemiFramework.DefaultConfig.Extends;
 using Zallavo.SemiFramework.WaferCalibration.Parameter;
 using Zallavo.SemiFramework.WaferCalibration.Operation;
-using Zallavo.SemiFramework.WaferCalibration.CalibrationMotion;
 using Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy;
 using Zallavo.SemiFramework.DefaultConfig.Config;
 using Zallavo.SemiFramework.WaferCalibration.View;

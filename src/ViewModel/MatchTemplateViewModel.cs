@@ -1,7 +1,6 @@
 using ZallavoFramework.Core.Common.Command;
 using MwFramework.Controls.UIControl.ViewModel;
 using System.Collections.Generic;
-using System.Windows;
 
 namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 {

@@ -1,7 +1,6 @@
 using MwFramework.Controls.UIControl;
 using MwFramework.Controls.UIControl.ViewModel;
 using System;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

@@ -3,7 +3,6 @@ using Zallavo.SemiFramework.WaferCalibration.Event;
 using MwFramework.Controls.UIControl;
 using Stylet;
 using System.Windows.Threading;
-using System;
 using MwFramework.Controls.UIControl.ViewModel;
 
 namespace Zallavo.SemiFramework.WaferCalibration.ViewModel

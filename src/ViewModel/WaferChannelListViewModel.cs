@@ -1,6 +1,5 @@
 using Zallavo.SemiFramework.WaferCalibration.Parameter;
 using MwFramework.ManagerService;
-using Zallavo.SemiFramework.WaferCalibration;
 namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 {
     public class WaferChannelListViewModel : RecipeTabModelBase<WaferChannelListItem>

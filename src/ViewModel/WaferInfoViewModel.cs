@@ -1,4 +1,3 @@
-using System.Windows;
 using Zallavo.SemiFramework.DefaultConfig.Data;
 using Zallavo.SemiFramework.WaferCalibration.Parameter;
 using ZallavoFramework.Core.Common.Command;
@@ -10,15 +9,10 @@ using ZallavoFramework.Core;
 using Zallavo.SemiFramework.DefaultConfig;
 using Zallavo.SemiFramework.DefaultConfig.Vision;
 using Stylet;
-using Zallavo.SemiFramework.WaferCalibration.Event;
 using Zallavo.SemiFramework.DefaultConfig.Motion;
-using Zallavo.SemiFramework.WaferCalibration.Operation;
 using Path = System.IO.Path;
-using Zallavo.SemiFramework.WaferCalibration.Interfaces;
 using MwFramework.Controls.UIControl;
-using System.Windows.Controls;
 using Zallavo.SemiFramework.DefaultConfig.Config;
-using System.IO;
 using MwFramework.Device;
 namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 {

@@ -1,5 +1,4 @@
 using Stylet;
-using System;
 
 namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 {

@@ -4,11 +4,7 @@ using MwFramework.Device.Motion;
 using Zallavo.SemiFramework.DefaultConfig.Data;
 using Zallavo.SemiFramework.DefaultConfig.Motion;
 using Zallavo.SemiFramework.DefaultConfig.Vision;
-using Zallavo.SemiFramework.WaferCalibration.Operation;
-using Zallavo.SemiFramework.WaferCalibration.Parameter;
 using System;
-using System.Runtime.Remoting.Messaging;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Reflection;
 

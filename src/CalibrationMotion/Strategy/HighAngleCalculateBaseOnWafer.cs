@@ -3,7 +3,6 @@ using Zallavo.SemiFramework.DefaultConfig;
 using Zallavo.SemiFramework.DefaultConfig.Motion;
 using Zallavo.SemiFramework.DefaultConfig.Vision;
 using Zallavo.SemiFramework.WaferCalibration.Operation;
-using Zallavo.SemiFramework.WaferCalibration.Parameter;
 using System.Windows;
 
 namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy

@@ -3,7 +3,6 @@ using ZallavoControl.Controls;
 using Zallavo.SemiFramework.DefaultConfig;
 using Zallavo.SemiFramework.DefaultConfig.Data;
 using Zallavo.SemiFramework.DefaultConfig.Vision;
-using Zallavo.SemiFramework.WaferCalibration.Parameter;
 using MwFramework.Controls.UIControl;
 
 namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy

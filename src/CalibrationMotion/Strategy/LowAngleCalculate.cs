@@ -1,5 +1,4 @@
 using System;
-using System.Threading.Tasks;
 using System.Reflection;
 using Zallavo.SemiFramework.DefaultConfig.Vision;
 using Zallavo.SemiFramework.DefaultConfig.Config;

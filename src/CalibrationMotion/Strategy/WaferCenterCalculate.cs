@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using System.Runtime.Remoting;
-using System.Windows;
 using Zallavo.SemiFramework.DefaultConfig.Config;
 using MwFramework.ManagerService;
 using MwFramework.Controls.UIControl;

@@ -1,4 +1,3 @@
-using Zallavo.SemiFramework.WaferCalibration.MyPage.ViewModel;
 using ZallavoFramework.Core.Attributes;
 using System.Windows.Controls;
 

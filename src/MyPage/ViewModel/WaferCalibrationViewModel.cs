@@ -2,7 +2,6 @@ using Zallavo.SemiFramework.DefaultConfig.Motion;
 using Zallavo.SemiFramework.DefaultConfig.SemiTermDef;
 using Zallavo.SemiFramework.DefaultConfig.Vision;
 using Zallavo.SemiFramework.WaferCalibration.Event;
-using Zallavo.SemiFramework.WaferCalibration.Operation;
 using Zallavo.SemiFramework.WaferCalibration.ViewModel;
 using ZallaVoGeneralLog.Extension;
 using ZallavoControl.Controls;
