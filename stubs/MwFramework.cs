@@ -542,8 +542,9 @@ namespace MwFramework.ManagerService
         {
             string fileName = (string)GetType().GetProperty("FileName")?.GetValue(this) ?? typeof(T).Name + ".xml";
             string filePath = Path.Combine(recipeService.CurRecipePath, fileName);
+            bool saved = File.Exists(filePath);
             T parameter;
-            if (File.Exists(filePath))
+            if (saved)
             {
                 using (var stream = File.OpenRead(filePath))
                 {
@@ -557,7 +558,7 @@ namespace MwFramework.ManagerService
             RecipeParameter = new RecipeProcessParameter<T>(parameter, filePath);
             InjectProperties();
             recipeService.ParameterManager.SetRecipeParameter(RecipeParameter);
-            if (!File.Exists(filePath))
+            if (!saved)
             {
                 RecipeParameter.Write();
             }
