@@ -1,19 +1,23 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
 using MwFramework.Controls.UIControl;
 using MwFramework.Device.Motion;
 using MwFramework.ManagerService;
 using Stylet;
 using Zallavo.SemiFramework;
 using Zallavo.SemiFramework.DefaultConfig;
+using Zallavo.SemiFramework.DefaultConfig.AutoFocus;
 using Zallavo.SemiFramework.DefaultConfig.Data;
 using Zallavo.SemiFramework.DefaultConfig.Motion;
 using Zallavo.SemiFramework.DefaultConfig.Vision;
 using Zallavo.SemiFramework.WaferCalibration.Interfaces;
 using Zallavo.SemiFramework.WaferCalibration.MyPage.View;
 using Zallavo.SemiFramework.WaferCalibration.MyPage.ViewModel;
+using Zallavo.SemiFramework.WaferCalibration.View;
 using Zallavo.SemiFramework.WaferCalibration.ViewModel;
 using ZallavoFramework.Core.Common;
 using ZallavoFramework.Core.Interfaces;
@@ -21,66 +25,122 @@ using ZallavoFramework.Core.Interfaces;
 namespace WaferCalibrationHost
 {
     /// <summary>
-    /// The host's part: registers its services with IoC, sets up the cameras of
-    /// Config/Calibration.xml, loads the saved cutting data, opens the recipe Recipes/Demo and
-    /// shows the wafer calibration page.
+    /// The host's part, in the order Main sets it up: the application and its window, the host's
+    /// services in IoC, the cameras of Config/Calibration.xml grabbing a drawn wafer, the motion
+    /// settings, the recipe Recipes/Demo opened and the vision recipe path set, the cutting data,
+    /// then the recipe tabs and the wafer calibration page, between which the router switches.
     /// </summary>
     public static class Program
     {
+        private const double StageFocus = 5;
+
         [STAThread]
         public static void Main()
         {
+            // The main window must exist before the page: its teach screens make the main window
+            // the owner of their template editor.
+            var app = new Application();
+            var pages = new TabControl();
+            app.MainWindow = new Window { Title = "Wafer calibration", Content = pages, Width = 1400, Height = 900 };
+
             var parameters = new ParameterManager();
             parameters.Compose(typeof(WaferCalibrationViewModel).Assembly);
             IoC.Register<IEventAggregator>(new EventAggregator());
             IoC.Register<IParameterManager>(parameters);
-            IoC.Register<IRouter>(new Router());
+            IoC.Register<IRouter>(new Router(pages));
             IoC.Register<ISwitchViewMonitor>(new SwitchViewMonitor());
 
             var devices = new CameraAxisDevices();
             var motion = new MotionInitialConfig();
             foreach (CameraCalibration camera in Algorithm.Instance.Calibration.Cameras)
             {
-                var cameraExtend = new MwCameraExtend(camera.Id, new MwCamera(camera.Width, camera.Height));
-                devices.HardwareDeviceList.Add(new HardwareDevice(cameraExtend, new MwLight("环光"), new MwLight("同轴光"), new MwLight("背光")));
-                motion.CameraStageFocus[camera.Id] = 5;
+                var mwCamera = new MwCamera(camera.Width, camera.Height);
+                DrawWafer(mwCamera.Frame);
+                mwCamera.StartGrabbing();
+                devices.HardwareDeviceList.Add(new HardwareDevice(new MwCameraExtend(camera.Id, mwCamera), new MwLight("环光"), new MwLight("同轴光"), new MwLight("背光")));
+
+                motion.CameraStageFocus[camera.Id] = StageFocus;
+                var autoFocus = new AutoFocusConfig();
+                autoFocus.InitialPos = StageFocus - autoFocus.FocusCount * autoFocus.AutoFocusStep / 1000 / 2;
+                motion.AutoFocusConfigs[camera.Id] = autoFocus;
             }
             devices.SelectedIndex = 0;
             GlobalDevice.CameraAxisDevices = devices;
             SafeMotorMotion.MotionInitial = motion;
+
+            var recipes = new RecipeService(parameters);
+            var waferInfo = new WaferInfoViewModel();
+            var waferAlign = new WaferAlignParameterViewModel();
+            var channelList = new WaferChannelListViewModel();
+            waferInfo.SetRecipeService(recipes);
+            string recipePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Recipes", "Demo");
+            recipes.Open(recipePath, waferAlign, waferInfo, channelList);
+            VisionProcess.Instance.CurrentRecipePath = recipePath;
+
             if (File.Exists(CuttingDataManager.FilePath))
             {
                 CuttingDataManager.Load();
             }
+            else
+            {
+                CuttingDataManager.CuttingData.Initial(waferInfo.RecipeParameter.Parameter.ChannelNum);
+            }
 
-            var recipes = new RecipeService(parameters);
-            var waferInfo = new WaferInfoViewModel();
-            waferInfo.SetRecipeService(recipes);
-            recipes.Open(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Recipes", "Demo"),
-                new WaferAlignParameterViewModel(), waferInfo, new WaferChannelListViewModel());
+            pages.Items.Add(new TabItem { Header = "WaferInfo", Content = new WaferInfoView { DataContext = waferInfo.RecipeParameter.Parameter } });
+            pages.Items.Add(new TabItem { Header = "WaferAlign", Content = new WaferAlignParameterView { DataContext = waferAlign.RecipeParameter.Parameter } });
+            pages.Items.Add(new TabItem { Header = "WaferChannelList", Content = new WaferChannelListView { DataContext = channelList.RecipeParameter.Parameter } });
+            pages.Items.Add(new TabItem { Header = "WaferCalibration", Content = new WaferCalibrationView { DataContext = new WaferCalibrationViewModel() } });
+            app.Run(app.MainWindow);
+        }
 
-            var view = new WaferCalibrationView { DataContext = new WaferCalibrationViewModel() };
-            new Application().Run(new Window { Title = "Wafer calibration", Content = view, Width = 1400, Height = 900 });
+        /// <summary>
+        /// Draws what the cameras see: the wafer, a bright disc whose edge crosses the lower part
+        /// of the view, and a small bright mark near the centre.
+        /// </summary>
+        private static void DrawWafer(CameraData frame)
+        {
+            double centerX = frame.Width / 2.0, centerY = frame.Height * 2.0, radius = frame.Height * 1.3;
+            for (int y = 0; y < frame.Height; y++)
+            {
+                for (int x = 0; x < frame.Width; x++)
+                {
+                    bool wafer = (x - centerX) * (x - centerX) + (y - centerY) * (y - centerY) <= radius * radius;
+                    bool mark = Math.Abs(x - frame.Width / 2) < 10 && Math.Abs(y - frame.Height / 2) < 10;
+                    frame.Buffer[y * frame.Width + x] = (byte)(wafer || mark ? 255 : 0);
+                }
+            }
         }
     }
 
     /// <summary>
-    /// The host's page router: keeps the pages that were pushed.
+    /// The host's page router: brings forward the tab of the page it is asked for, and goes back
+    /// to the pages shown before.
     /// </summary>
     public class Router : IRouter
     {
-        private readonly Stack<string> _pages = new Stack<string>();
+        private readonly TabControl _pages;
+        private readonly Stack<object> _shownBefore = new Stack<object>();
+
+        public Router(TabControl pages)
+        {
+            _pages = pages;
+        }
 
         public void Push(string pageName)
         {
-            _pages.Push(pageName);
+            TabItem page = _pages.Items.OfType<TabItem>().FirstOrDefault(w => (string)w.Header == pageName);
+            if (page != null && page != _pages.SelectedItem)
+            {
+                _shownBefore.Push(_pages.SelectedItem);
+                _pages.SelectedItem = page;
+            }
         }
 
         public void GoBack()
         {
-            if (_pages.Count > 0)
+            if (_shownBefore.Count > 0)
             {
-                _pages.Pop();
+                _pages.SelectedItem = _shownBefore.Pop();
             }
         }
     }
