@@ -1,5 +1,7 @@
-// Stand-in for the maker's ZallavoControl (WPF control library): its MessageBox calls WPF's,
-// StepFrameItem is a TabItem, and ParameterHelper signals that edited values were accepted.
+// Stand-in for the maker's ZallavoControl (WPF control library): its MessageBox calls WPF's, the
+// step wizard StepFrame is a TabControl of StepFrameItem tabs whose complete command walks the
+// steps and raises CompleteChanged (with FunctionEventArgs) after the last, and ParameterHelper is
+// told that edited values were accepted.
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -32,7 +34,8 @@ namespace ZallavoControl.Controls
 
     /// <summary>
     /// The step wizard: its steps are StepFrameItem tabs. CompleteCommand completes the selected
-    /// step and raises the bubbling CompleteChanged event with that step.
+    /// step and moves on to the next; at the last step it raises the bubbling CompleteChanged
+    /// event instead.
     /// </summary>
     public class StepFrame : TabControl
     {
@@ -43,8 +46,17 @@ namespace ZallavoControl.Controls
 
         public StepFrame()
         {
-            CommandBindings.Add(new System.Windows.Input.CommandBinding(CompleteCommand, (sender, e) => RaiseEvent(
-                new ZallavoControl.Data.FunctionEventArgs<object>(SelectedItem) { RoutedEvent = CompleteChangedEvent, Source = this })));
+            CommandBindings.Add(new System.Windows.Input.CommandBinding(CompleteCommand, (sender, e) => Complete()));
+        }
+
+        private void Complete()
+        {
+            if (SelectedIndex < Items.Count - 1)
+            {
+                SelectedIndex++;
+                return;
+            }
+            RaiseEvent(new ZallavoControl.Data.FunctionEventArgs<object> { RoutedEvent = CompleteChangedEvent, Source = this });
         }
 
         public event EventHandler<ZallavoControl.Data.FunctionEventArgs<object>> CompleteChanged
@@ -57,27 +69,16 @@ namespace ZallavoControl.Controls
         {
             ((UIElement)element).AddHandler(CompleteChangedEvent, handler);
         }
-
-        public static void RemoveCompleteChangedHandler(DependencyObject element, EventHandler<ZallavoControl.Data.FunctionEventArgs<object>> handler)
-        {
-            ((UIElement)element).RemoveHandler(CompleteChangedEvent, handler);
-        }
     }
 }
 
 namespace ZallavoControl.Data
 {
     /// <summary>
-    /// Event arguments that carry a value.
+    /// Arguments of the step wizard's CompleteChanged event.
     /// </summary>
     public class FunctionEventArgs<T> : RoutedEventArgs
     {
-        public FunctionEventArgs(T info)
-        {
-            Info = info;
-        }
-
-        public T Info { get; set; }
     }
 }
 
