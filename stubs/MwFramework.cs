@@ -141,10 +141,6 @@ namespace MwFramework.Controls.UIControl
     /// </summary>
     public class MwLight
     {
-        public MwLight()
-        {
-        }
-
         public MwLight(string name)
         {
             Name = name;
@@ -270,15 +266,6 @@ namespace MwFramework.Device.Motion
     {
         private double _position;
 
-        public Axis(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
-
-        public double Velocity { get; private set; }
-
         public double GetCmdPosition()
         {
             return _position;
@@ -305,9 +292,11 @@ namespace MwFramework.Device.Motion
             _position += distance;
         }
 
+        /// <summary>
+        /// The plain axis reaches every position at once, so it keeps no motion profile.
+        /// </summary>
         public void SetMotion(double velocity, double acceleration, double deceleration, double jerk)
         {
-            Velocity = velocity;
         }
     }
 
@@ -315,25 +304,27 @@ namespace MwFramework.Device.Motion
     /// The camera axis group: X, Y, Z and turn axes, the camera devices, the selected one and the
     /// shapes drawn over its image.
     /// </summary>
-    public class CameraAxisDevices
+    public class CameraAxisDevices : INotifyPropertyChanged
     {
         private int _selectedIndex = -1;
 
-        public IAxis AxisX { get; set; } = new Axis("X");
+        public event PropertyChangedEventHandler PropertyChanged;
 
-        public IAxis AxisY { get; set; } = new Axis("Y");
+        public IAxis AxisX { get; set; } = new Axis();
 
-        public IAxis AxisZ { get; set; } = new Axis("Z");
+        public IAxis AxisY { get; set; } = new Axis();
 
-        public IAxis AxisTurn { get; set; } = new Axis("Turn");
+        public IAxis AxisZ { get; set; } = new Axis();
+
+        public IAxis AxisTurn { get; set; } = new Axis();
 
         public List<HardwareDevice> HardwareDeviceList { get; } = new List<HardwareDevice>();
 
         public HardwareDevice SelectedHardwareDevice { get; private set; }
 
         /// <summary>
-        /// Selects the device at this index of HardwareDeviceList; a change of camera is published
-        /// as a CameraSelectedChangedEvent.
+        /// Selects the device at this index of HardwareDeviceList and notifies the change; a change
+        /// of camera is also published as a CameraSelectedChangedEvent.
         /// </summary>
         public int SelectedIndex
         {
@@ -343,6 +334,7 @@ namespace MwFramework.Device.Motion
                 string oldCameraId = SelectedHardwareDevice?.Camera?.Id;
                 _selectedIndex = value;
                 SelectedHardwareDevice = value >= 0 && value < HardwareDeviceList.Count ? HardwareDeviceList[value] : null;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SelectedIndex)));
                 string newCameraId = SelectedHardwareDevice?.Camera?.Id;
                 if (newCameraId != null && newCameraId != oldCameraId)
                 {
@@ -386,7 +378,6 @@ namespace MwFramework.ManagerService
     /// </summary>
     public interface IRecipeParameter
     {
-        IRecipeParameter Clone();
     }
 
     /// <summary>
@@ -527,8 +518,6 @@ namespace MwFramework.ManagerService
     {
         public RecipeProcessParameter<T> RecipeParameter { get; private set; }
 
-        public T Parameter => RecipeParameter?.Parameter;
-
         public virtual T GetInstance()
         {
             return (T)Activator.CreateInstance(typeof(T));
@@ -580,8 +569,6 @@ namespace MwFramework.ManagerService
     {
         private volatile bool _isCancelled;
 
-        public bool IsRunning { get; private set; }
-
         public virtual bool Check(object state)
         {
             return true;
@@ -602,7 +589,6 @@ namespace MwFramework.ManagerService
             {
                 return;
             }
-            IsRunning = true;
             try
             {
                 Do(state);
@@ -612,7 +598,6 @@ namespace MwFramework.ManagerService
             }
             finally
             {
-                IsRunning = false;
                 Finish();
             }
         }

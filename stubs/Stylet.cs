@@ -114,10 +114,6 @@ namespace Stylet
     /// </summary>
     public class ActionExtension : MarkupExtension
     {
-        public ActionExtension()
-        {
-        }
-
         public ActionExtension(string method)
         {
             Method = method;

@@ -13,7 +13,7 @@ namespace ZallaVoGeneralLog.Extension
     {
         private static readonly object _lock = new object();
 
-        public static string LogDirectory { get; set; } = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log");
+        public static string LogDirectory { get; } = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log");
 
         public static void LogInfoWrite(this string message, string logName = "Info")
         {

@@ -1,8 +1,9 @@
 // Stand-in for the maker's Zallavo.SemiFramework host (IoC, TaskManager, HardwareDevice) and its
 // Zallavo.SemiFramework.DefaultConfig library (devices, step settings, cutting data, motion,
 // calibration maths and vision), with only the members that the wafer calibration page calls.
-// Devices are plain: axes keep their commanded position, cameras hand out the frame they hold and
-// lights keep their intensity. Vision results are computed from the frame's bright pixels.
+// Devices are plain: axes keep their commanded position, cameras hand out the frame they hold
+// (sharp at the focus height the host sets) and lights keep their intensity. Vision results are
+// computed from the frame's bright pixels.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -83,17 +84,10 @@ namespace Zallavo.SemiFramework
     }
 
     /// <summary>
-    /// A camera with its lights, exposure and gain.
+    /// A camera with its lights; its exposure and gain are the camera's.
     /// </summary>
     public class HardwareDevice
     {
-        private double _exposure;
-        private double _gain;
-
-        public HardwareDevice()
-        {
-        }
-
         public HardwareDevice(MwCameraExtend camera, params MwLight[] lights)
         {
             Camera = camera;
@@ -106,14 +100,14 @@ namespace Zallavo.SemiFramework
 
         public double Exposure
         {
-            get { return _exposure; }
-            set { _exposure = value; Camera?.Camera.SetExposureTime(value); }
+            get { double exposure = 0; Camera.Camera.GetExposureTime(ref exposure); return exposure; }
+            set { Camera.Camera.SetExposureTime(value); }
         }
 
         public double Gain
         {
-            get { return _gain; }
-            set { _gain = value; Camera?.Camera.SetGain(value); }
+            get { double gain = 0; Camera.Camera.GetGain(ref gain); return gain; }
+            set { Camera.Camera.SetGain(value); }
         }
 
         /// <summary>
@@ -185,6 +179,7 @@ namespace Zallavo.SemiFramework.DefaultConfig
 
     /// <summary>
     /// Plain camera: it hands out the frame it holds (blank by default) and keeps its settings.
+    /// The frame is sharp with the Z axis at FocusHeight, and loses contrast away from it.
     /// </summary>
     public class MwCamera
     {
@@ -205,6 +200,11 @@ namespace Zallavo.SemiFramework.DefaultConfig
 
         public bool IsGrabbing { get; private set; }
 
+        /// <summary>
+        /// The Z height at which the frame is in focus.
+        /// </summary>
+        public double FocusHeight { get; set; }
+
         public double MinExposureTime { get; set; } = 10;
 
         public double MaxExposureTime { get; set; } = 100000;
@@ -215,7 +215,23 @@ namespace Zallavo.SemiFramework.DefaultConfig
 
         public CameraData SnapImage(int timeout)
         {
-            return Frame.Clone();
+            return Grab();
+        }
+
+        /// <summary>
+        /// The frame as seen from the current Z: its contrast about mid grey halves 0.1 mm from
+        /// FocusHeight, and no pixel crosses mid grey.
+        /// </summary>
+        private CameraData Grab()
+        {
+            double distance = (GlobalDevice.CameraAxisDevices.AxisZ.GetCmdPosition() - FocusHeight) / 0.1;
+            double contrast = 1 / (1 + distance * distance);
+            CameraData frame = Frame.Clone();
+            for (int i = 0; i < frame.Buffer.Length; i++)
+            {
+                frame.Buffer[i] = (byte)(128 + (frame.Buffer[i] - 128) * contrast);
+            }
+            return frame;
         }
 
         public void StartGrabbing()
@@ -235,7 +251,7 @@ namespace Zallavo.SemiFramework.DefaultConfig
         {
             if (IsGrabbing)
             {
-                CameraBufferReceived?.Invoke(this, new CameraBufferReceivedEventArgs(Frame.Clone()));
+                CameraBufferReceived?.Invoke(this, new CameraBufferReceivedEventArgs(Grab()));
             }
         }
 
@@ -259,13 +275,13 @@ namespace Zallavo.SemiFramework.DefaultConfig
             _gain = Math.Max(MinGain, Math.Min(MaxGain, gain));
         }
 
-        public void GetSupportExposureTime(ref double min, ref double max)
+        public void GetSupportExposureTime(ref double max, ref double min)
         {
             min = MinExposureTime;
             max = MaxExposureTime;
         }
 
-        public void GetSupportGain(ref double min, ref double max)
+        public void GetSupportGain(ref double max, ref double min)
         {
             min = MinGain;
             max = MaxGain;
@@ -400,7 +416,7 @@ namespace Zallavo.SemiFramework.DefaultConfig.Config
     {
         public static StepConfigManager Instance { get; } = new StepConfigManager();
 
-        public static string DefaultPath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config", "StepConfig.xml");
+        private static string DefaultPath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config", "StepConfig.xml");
 
         private StepConfigManager()
         {
@@ -412,7 +428,7 @@ namespace Zallavo.SemiFramework.DefaultConfig.Config
 
         public StepConfigItem StepConfigItem { get; set; } = new StepConfigItem();
 
-        public void Load(string path)
+        private void Load(string path)
         {
             using (var stream = File.OpenRead(path))
             {
@@ -496,7 +512,7 @@ namespace Zallavo.SemiFramework.DefaultConfig.Data
 
         public static bool CameraChangedMove { get; set; }
 
-        public static string CurrentSelectedCameraId { get; set; }
+        public static string CurrentSelectedCameraId { get; set; } = "";
 
         public static void Load()
         {
@@ -577,10 +593,7 @@ namespace Zallavo.SemiFramework.DefaultConfig.Extends
     {
         public CameraPorpertyExtend(MwCamera camera)
         {
-            Camera = camera;
         }
-
-        public MwCamera Camera { get; }
     }
 
     /// <summary>
@@ -588,14 +601,6 @@ namespace Zallavo.SemiFramework.DefaultConfig.Extends
     /// </summary>
     public class ObservableCollectionExtension<T> : ObservableCollection<T>
     {
-        public ObservableCollectionExtension()
-        {
-        }
-
-        public ObservableCollectionExtension(IEnumerable<T> collection) : base(collection)
-        {
-        }
-
         /// <summary>
         /// The first item that matches, or default.
         /// </summary>
@@ -622,8 +627,6 @@ namespace Zallavo.SemiFramework.DefaultConfig.Motion
 
         public bool IsNeedSaveAutoFocusImage { get; set; }
 
-        public Point WaferEdgePatternPoint { get; set; }
-
         public WaferEdgeInspectPosition WaferEdgeInspectPos { get; } = new WaferEdgeInspectPosition();
 
         public double GetCameraStageFocus(string cameraId)
@@ -637,10 +640,13 @@ namespace Zallavo.SemiFramework.DefaultConfig.Motion
             return IsNeedSaveAutoFocusImage;
         }
 
+        /// <summary>
+        /// The wafer edge point: the taught edge inspect position.
+        /// </summary>
         public void GetWaferEdgePatternPoint(out double x, out double y)
         {
-            x = WaferEdgePatternPoint.X;
-            y = WaferEdgePatternPoint.Y;
+            x = WaferEdgeInspectPos.WaferEdgeInspectPosX;
+            y = WaferEdgeInspectPos.WaferEdgeInspectPosY;
         }
 
         public void RefreshAutoFocusData(ref string portName, ref AutoFocusConfig config, string cameraId, EAutoFocusMode mode, bool isTrigger)
@@ -764,29 +770,22 @@ namespace Zallavo.SemiFramework.DefaultConfig.Motion
             axis.SetMotion(velocity, acceleration, deceleration, jerk);
         }
 
-        /// <summary>
-        /// Velocity of the common motion profile that the SetMotionCommon_ methods restore.
-        /// </summary>
-        public static double CommonVelocity { get; set; } = 50;
-
+        // The SetMotionCommon_ methods restore an axis's common motion profile, which the plain
+        // axes do not keep.
         public static void SetMotionCommon_X()
         {
-            SetMotionCommon(Devices.AxisX, CommonVelocity, CommonVelocity * 10, CommonVelocity * 10, CommonVelocity * 100);
         }
 
         public static void SetMotionCommon_Y()
         {
-            SetMotionCommon(Devices.AxisY, CommonVelocity, CommonVelocity * 10, CommonVelocity * 10, CommonVelocity * 100);
         }
 
         public static void SetMotionCommon_Z()
         {
-            SetMotionCommon(Devices.AxisZ, CommonVelocity, CommonVelocity * 10, CommonVelocity * 10, CommonVelocity * 100);
         }
 
         public static void SetMotionCommon_Turn()
         {
-            SetMotionCommon(Devices.AxisTurn, CommonVelocity, CommonVelocity * 10, CommonVelocity * 10, CommonVelocity * 100);
         }
     }
 }
@@ -900,7 +899,7 @@ namespace Zallavo.SemiFramework.DefaultConfig.Vision
     {
         public static Algorithm Instance { get; } = new Algorithm();
 
-        public static string DefaultPath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config", "Calibration.xml");
+        private static string DefaultPath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config", "Calibration.xml");
 
         private Algorithm()
         {
@@ -912,7 +911,7 @@ namespace Zallavo.SemiFramework.DefaultConfig.Vision
 
         public CalibrationData Calibration { get; set; } = new CalibrationData();
 
-        public void Load(string path)
+        private void Load(string path)
         {
             using (var stream = File.OpenRead(path))
             {
@@ -920,7 +919,7 @@ namespace Zallavo.SemiFramework.DefaultConfig.Vision
             }
         }
 
-        public CameraCalibration GetCamera(string cameraId)
+        private CameraCalibration GetCamera(string cameraId)
         {
             CameraCalibration camera = Calibration.Cameras.Find(w => w.Id == cameraId);
             if (camera == null)
@@ -998,11 +997,12 @@ namespace Zallavo.SemiFramework.DefaultConfig.Vision
         }
 
         /// <summary>
-        /// Angle in degrees of the line from point1 to point2.
+        /// Angle in degrees of the line from point1 to point2, as the turn that levels it: a turn
+        /// by this angle (GetPointAfterRotation_Real) brings the line to angle 0.
         /// </summary>
         public double GetTwoPointLineAngle_Real(Point point1, Point point2)
         {
-            return Math.Atan2(point2.Y - point1.Y, point2.X - point1.X) * 180 / Math.PI;
+            return -Math.Atan2(point2.Y - point1.Y, point2.X - point1.X) * 180 / Math.PI;
         }
 
         public double GetTwoPointLineAngle_Ruler(Point point1, Point point2)
@@ -1106,7 +1106,7 @@ namespace Zallavo.SemiFramework.DefaultConfig.Vision
     {
         public static VisionProcess Instance { get; } = new VisionProcess();
 
-        public byte Threshold { get; set; } = 128;
+        private const byte Threshold = 128;
 
         public string CurrentRecipePath { get; set; } = "";
 
@@ -1127,13 +1127,13 @@ namespace Zallavo.SemiFramework.DefaultConfig.Vision
         }
 
         /// <summary>
-        /// Bright pixels with a dark or missing neighbour.
+        /// Bright pixels beside a dark pixel of the frame; the frame's border is no edge.
         /// </summary>
         private List<Point> EdgePixels(CameraData image)
         {
-            Func<int, int, bool> bright = (x, y) => x >= 0 && y >= 0 && x < image.Width && y < image.Height && image[x, y] >= Threshold;
-            return BrightPixels(image).Where(p => !bright((int)p.X - 1, (int)p.Y) || !bright((int)p.X + 1, (int)p.Y)
-                || !bright((int)p.X, (int)p.Y - 1) || !bright((int)p.X, (int)p.Y + 1)).ToList();
+            Func<int, int, bool> dark = (x, y) => x >= 0 && y >= 0 && x < image.Width && y < image.Height && image[x, y] < Threshold;
+            return BrightPixels(image).Where(p => dark((int)p.X - 1, (int)p.Y) || dark((int)p.X + 1, (int)p.Y)
+                || dark((int)p.X, (int)p.Y - 1) || dark((int)p.X, (int)p.Y + 1)).ToList();
         }
 
         private Point ToRuler(string cameraId, Point position, Point pixel)
@@ -1143,14 +1143,15 @@ namespace Zallavo.SemiFramework.DefaultConfig.Vision
 
         public void GetCameraResolution(string cameraId, out double resolutionX, out double resolutionY)
         {
-            CameraCalibration camera = Algorithm.Instance.GetCamera(cameraId);
+            CameraCalibration camera = Algorithm.Instance.Calibration.Cameras.Single(w => w.Id == cameraId);
             resolutionX = camera.ResolutionX;
             resolutionY = camera.ResolutionY;
         }
 
         /// <summary>
-        /// Finds the pattern: its centroid, its orientation from the second moments, its bounding
-        /// box and its mean brightness as score. position is the axis position of the image.
+        /// Finds the pattern: its centroid, its orientation from the second moments in ruler
+        /// coordinates (as GetTwoPointLineAngle_Ruler gives a line's), its bounding box and its
+        /// mean brightness as score. position is the axis position of the image.
         /// </summary>
         public bool PatternModel(CameraData image, string cameraId, string modelName, Point position, ref ImageIdentificationResult result)
         {
@@ -1162,12 +1163,14 @@ namespace Zallavo.SemiFramework.DefaultConfig.Vision
                 return false;
             }
             double cx = points.Average(p => p.X), cy = points.Average(p => p.Y);
-            double mxx = points.Average(p => (p.X - cx) * (p.X - cx));
-            double myy = points.Average(p => (p.Y - cy) * (p.Y - cy));
-            double mxy = points.Average(p => (p.X - cx) * (p.Y - cy));
+            double resolutionX, resolutionY;
+            GetCameraResolution(cameraId, out resolutionX, out resolutionY);
+            double mxx = points.Average(p => (p.X - cx) * resolutionX * (p.X - cx) * resolutionX);
+            double myy = points.Average(p => (p.Y - cy) * resolutionY * (p.Y - cy) * resolutionY);
+            double mxy = points.Average(p => (p.X - cx) * resolutionX * (p.Y - cy) * resolutionY);
             result.Cross = new Point(cx, cy);
             result.RulerCenter = ToRuler(cameraId, position, result.Cross);
-            result.Angle = 0.5 * Math.Atan2(2 * mxy, mxx - myy) * 180 / Math.PI;
+            result.Angle = -0.5 * Math.Atan2(2 * mxy, mxx - myy) * 180 / Math.PI;
             result.Score = points.Average(p => (double)image[(int)p.X, (int)p.Y]) / 255;
             result.Rectangle = new ImageRectangle
             {

@@ -1,7 +1,7 @@
 // Stand-in for the maker's ZallavoControl (WPF control library): its MessageBox calls WPF's, the
 // step wizard StepFrame is a TabControl of StepFrameItem tabs whose complete command walks the
-// steps and raises CompleteChanged (with FunctionEventArgs) after the last, and ParameterHelper is
-// told that edited values were accepted.
+// steps and raises CompleteChanged (with FunctionEventArgs) after the last, and ParameterHelper,
+// which would tell the host's editor that edited values were accepted, tells nobody.
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -89,11 +89,11 @@ namespace ZallavoControl.Tools
     /// </summary>
     public class ParameterHelper
     {
-        public event EventHandler ValueAccepted;
-
+        /// <summary>
+        /// The host's editor is not part of the page, so there is nobody to tell here.
+        /// </summary>
         public void RaiseValueAccept()
         {
-            ValueAccepted?.Invoke(this, EventArgs.Empty);
         }
     }
 }

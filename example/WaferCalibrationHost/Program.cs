@@ -34,6 +34,11 @@ namespace WaferCalibrationHost
     {
         private const double StageFocus = 5;
 
+        /// <summary>
+        /// The drawn wafer's surface lies this far (mm) above the stage focus.
+        /// </summary>
+        private const double WaferThickness = 0.05;
+
         [STAThread]
         public static void Main()
         {
@@ -54,7 +59,7 @@ namespace WaferCalibrationHost
             var motion = new MotionInitialConfig();
             foreach (CameraCalibration camera in Algorithm.Instance.Calibration.Cameras)
             {
-                var mwCamera = new MwCamera(camera.Width, camera.Height);
+                var mwCamera = new MwCamera(camera.Width, camera.Height) { FocusHeight = StageFocus + WaferThickness };
                 DrawWafer(mwCamera.Frame);
                 mwCamera.StartGrabbing();
                 devices.HardwareDeviceList.Add(new HardwareDevice(new MwCameraExtend(camera.Id, mwCamera), new MwLight("环光"), new MwLight("同轴光"), new MwLight("背光")));
