@@ -793,26 +793,12 @@ namespace Zallavo.SemiFramework.DefaultConfig.Motion
 namespace Zallavo.SemiFramework.DefaultConfig.SemiTermDef
 {
     /// <summary>
-    /// The wafer's channels (cutting directions). Each name is one of the two channels.
+    /// The wafer's channels (cutting directions): the first and the second.
     /// </summary>
     public enum EChannelType
     {
         CH1 = 0,
         CH2 = 1,
-        Main = CH1,
-        Sub = CH2,
-        Normal = CH1,
-        General = CH1,
-        Channel_1 = CH1,
-        CHANNEL_0 = CH1,
-        ChannelA = CH1,
-        通道1 = CH1,
-        Left = CH1,
-        TOP = CH1,
-        LowChannel = CH1,
-        DowmLight = CH1,
-        CENTRAL_PATH = CH1,
-        SURROUNDING_PATH = CH2,
     }
 
     public enum EFlatPosition

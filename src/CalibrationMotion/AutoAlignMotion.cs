@@ -283,13 +283,13 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                                 ZallavoControl.Controls.MessageBox.Show("粗调三次没达到误差范围,请重新调整");
                             }
 
-                            // For any street type other than Normal, the turn axis is rotated to
+                            // For any street type other than CH1, the turn axis is rotated to
                             // that street's stored angle after the coarse correction. This uses
                             // the street currently selected in WaferChannelCalibrationParameter.
                             // Find returns null if the cutting data has no entry of that type, and
                             // reading ChannelAngle then throws; the catch at the end of Do ends
                             // the run with no message.
-                            if(WaferChannelCalibrationParameter.Instance.SelectedChannelCalibrationParameter.ChannelType != Zallavo.SemiFramework.DefaultConfig.SemiTermDef.EChannelType.Normal)
+                            if(WaferChannelCalibrationParameter.Instance.SelectedChannelCalibrationParameter.ChannelType != Zallavo.SemiFramework.DefaultConfig.SemiTermDef.EChannelType.CH1)
                             {
                                 Zallavo.SemiFramework.DefaultConfig.SemiTermDef.EChannelType ChannelType = WaferChannelCalibrationParameter.Instance.SelectedChannelCalibrationParameter.ChannelType;
                                 var ChannelAngle = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == ChannelType).ChannelAngle;
@@ -541,7 +541,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
         }
 
         /// <summary>
-        /// Standalone edge recognition. It moves to the taught edge point and the Normal street
+        /// Standalone edge recognition. It moves to the taught edge point and the CH1 street
         /// angle, sets lights, exposure and gain, waits for all moves, then runs the centre
         /// calculation. CheckCancel between stages lets a cancel stop it before the camera is used.
         /// </summary>
@@ -582,9 +582,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                 //调整角度
                 IParamList rParameterManagerOther = (IParamList)IoC.Get<IParameterManager>();
                 WaferChannelListItem UnitLocateBaseItem = (WaferChannelListItem)rParameterManagerOther.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
-                // Throws when the open recipe has no Normal street entry. The catch logs the
+                // Throws when the open recipe has no CH1 street entry. The catch logs the
                 // exception and shows its message.
-                var unitFindItem = UnitLocateBaseItem.WaferChannelList.Find(w => w.ChannelType == Zallavo.SemiFramework.DefaultConfig.SemiTermDef.EChannelType.Normal);
+                var unitFindItem = UnitLocateBaseItem.WaferChannelList.Find(w => w.ChannelType == Zallavo.SemiFramework.DefaultConfig.SemiTermDef.EChannelType.CH1);
                 double turnAngle = unitFindItem.Angle;
                 SafeMotorMotion.SafeAbsoluteMove_Turn(turnAngle, false, false);
 
@@ -610,7 +610,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
 
                 CheckCancel();
 
-                // The turn angle passed here must be the Normal street angle moved to above, since
+                // The turn angle passed here must be the CH1 street angle moved to above, since
                 // the centre calculation uses it.
                 if (!WaferCenterCalculate.Instance.CenterCalculate(this, turnAngle, selectedCamera, rWaferCenterCali))
                 {

@@ -208,9 +208,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                 var _paramList = (IParamList)IoC.Get<IParameterManager>();
                 var channelListOpenedParameter = _paramList.GetRecipeOpenParameter<WaferChannelListItem>();
                 var waferChannelListItem = channelListOpenedParameter?.Parameter as WaferChannelListItem;
-                // The turn angle always comes from the LowChannel entry of the opened recipe's
+                // The turn angle always comes from the CH1 entry of the opened recipe's
                 // channel list, whatever channel is selected elsewhere.
-                var waferChannelItem = waferChannelListItem.WaferChannelList.Find(w => w.ChannelType == SemiTermDef.EChannelType.LowChannel);
+                var waferChannelItem = waferChannelListItem.WaferChannelList.Find(w => w.ChannelType == SemiTermDef.EChannelType.CH1);
                 var turnAngle = waferChannelItem.Angle;
                 SafeMotorMotion.SafeAbsoluteMove_Turn(turnAngle, false);
                 base.CheckCancel();

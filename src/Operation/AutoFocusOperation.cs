@@ -444,20 +444,20 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
                         MessageBox.Show("未发送自动对焦数据");
                         return false;
                     }
-                    if (_receivedCameraDataList != null && _receivedCameraDataList.Count > 0)
-                    {
-                        foreach (CameraData data in _receivedCameraDataList)
-                        {
-                            data.Dispose();
-                        }
-                    }
-                    _receivedCameraDataList.Clear();
                     _useCamera.CameraBufferReceived -= Camera_ImageCameraDataReceivedHandler;
                     _useCamera.CameraBufferReceived += Camera_ImageCameraDataReceivedHandler;
                     // Keeps re-sweeping until the peak lands away from both edges. There is no
                     // limit on the number of repeats.
                     while (true)
                     {
+                        if (_receivedCameraDataList != null && _receivedCameraDataList.Count > 0)
+                        {
+                            foreach (CameraData data in _receivedCameraDataList)
+                            {
+                                data.Dispose();
+                            }
+                        }
+                        _receivedCameraDataList.Clear();
                         if (_controllor.Run())
                         {
                             if (_receivedCameraDataList.Count < _autoFocusSetting.FocusCount)

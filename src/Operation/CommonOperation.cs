@@ -127,11 +127,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
             {
                 waferChannelListItem = gIParamList.GetRecipeParameter<WaferChannelListItem>();
             }
-            // A Main channel must exist in the list, or waferChannelItem is null and reading its
+            // A CH1 channel must exist in the list, or waferChannelItem is null and reading its
             // Angle throws.
-            WaferChannelItem waferChannelItem = waferChannelListItem.WaferChannelList.Find(w => w.ChannelType == EChannelType.Main);
+            WaferChannelItem waferChannelItem = waferChannelListItem.WaferChannelList.Find(w => w.ChannelType == EChannelType.CH1);
 
-            // The stored wafer centre was taken at the Main channel angle. It is turned about the
+            // The stored wafer centre was taken at the CH1 channel angle. It is turned about the
             // rotation centre by the difference to the requested angle. For example, a channel at
             // 90 and desAngle 0 turn it by -90.
             double upDownAngle = desAngle - waferChannelItem.Angle;
@@ -166,7 +166,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
             {
                 waferChannelListItem = gIParamList.GetRecipeParameter<WaferChannelListItem>();
             }
-            WaferChannelItem waferChannelItem = waferChannelListItem.WaferChannelList.Find(w => w.ChannelType == EChannelType.Main);
+            WaferChannelItem waferChannelItem = waferChannelListItem.WaferChannelList.Find(w => w.ChannelType == EChannelType.CH1);
 
             double upDownAngle = desAngle - waferChannelItem.Angle;
             // Same machine-coordinate rotation as GetWaferCenter_Real; only the final step
@@ -336,11 +336,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
                 waferInfoParameter = gIParamList.GetRecipeParameter<WaferInfoParameter>();
             }
             // The wafer counts as stepped when the CH2 angle is greater than the CH1 angle. This
-            // picks which of two mappings applies to the Sub channel.
+            // picks which of two mappings applies to the CH2 channel.
             bool isStep = waferInfoParameter.AngleCH2 > waferInfoParameter.AngleCH1;
             EFlatPosition eFlatPosition = waferInfoParameter.FlatPosition;
-            // Stepped Sub mapping: 0→180, 90→2NTend, 180→90, anything else→0.
-            if (channelType == EChannelType.Sub && isStep)
+            // Stepped CH2 mapping: 0→180, 90→2NTend, 180→90, anything else→0.
+            if (channelType == EChannelType.CH2 && isStep)
             {
                 if (eFlatPosition == EFlatPosition.DegreeZero)
                 {
@@ -359,7 +359,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
                     eFlatPosition = EFlatPosition.DegreeZero;
                 }
             }
-            else if (channelType == EChannelType.Sub && !isStep)
+            else if (channelType == EChannelType.CH2 && !isStep)
             {
                 if (eFlatPosition == EFlatPosition.DegreeZero)
                 {

@@ -17,7 +17,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
     /// </summary>
     public class HighAngleCalibrationParameter : ViewModelBase, IRecipeParameter, ICimHelper
     {
-        private EChannelType _channelType = EChannelType.ChannelA;
+        private EChannelType _channelType = EChannelType.CH1;
 
         private double _point_x = 0.0;
 

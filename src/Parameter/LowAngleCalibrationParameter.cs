@@ -18,7 +18,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
     /// <summary>
     /// Recipe parameters for the low-magnification angle step. Exposure and gain limits come from
     /// the step's camera at construction; offset limits follow the die block height or the
-    /// TOP-channel step event.
+    /// CH1-channel step event.
     /// </summary>
     public class LowAngleCalibrationParameter : ViewModelBase, IRecipeParameter, IHandle<WaferStepAdjustEvent>, ICimHelper
     {
@@ -441,9 +441,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
         }
         public void Handle(WaferStepAdjustEvent message)
         {
-            // Only the TOP channel sets the offset range, symmetric around zero from the event's
+            // Only the CH1 channel sets the offset range, symmetric around zero from the event's
             // Step value.
-            if (message.CurrentWaferChannel == DefaultConfig.SemiTermDef.EChannelType.TOP)
+            if (message.CurrentWaferChannel == DefaultConfig.SemiTermDef.EChannelType.CH1)
             {
                 OffsetMin = -1 * message.Step;
                 OffsetMax = 1 * message.Step;

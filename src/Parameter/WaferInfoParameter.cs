@@ -219,9 +219,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
             try
             {
                 var router = IoC.Get<IRouter>();
-                // Unlike StepCali1, this path does not lock view switching.
                 router.Push("WaferCalibration");
-
+                IoC.Get<ISwitchViewMonitor>().LockSwicthViewWithoutManualControl();
 
 
                 StepItem stepItem = StepConfigManager.Instance.GetStepItem("步进初步标定");//预定义步骤名称
@@ -691,6 +690,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
                 }
             }
         }
+        [XmlIgnore]
         [CimIgnore]
         public bool IsCityWallCut
         {

@@ -235,9 +235,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                             Point cameraCurPos = new Point(CameraAxisDevices.AxisX.GetCmdPosition(),
                                CameraAxisDevices.AxisY.GetCmdPosition());
 
-                            // The point is built with YPixelPos as its X and XPixelPos as its Y,
-                            // and MoveToPixelPoint receives it in that order.
-                            Point sourcePoint = new Point(YPixelPos, XPixelPos);
+                            Point sourcePoint = new Point(XPixelPos, YPixelPos);
 
                             Point targetPoint = Algorithm.Instance.MoveToPixelPoint(CameraAxisDevices.SelectedHardwareDevice.Camera.Id, cameraCurPos, sourcePoint);
 

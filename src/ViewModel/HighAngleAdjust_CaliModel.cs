@@ -107,6 +107,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             _currentDispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
             MoveToWaferCenterCommand = new DelegateCommand(MoveToWaferCenter);
             InspectPointAndMoveCommand = new DelegateCommand(InspectPointAndMove);
+            InspectRangePointCommand = new DelegateCommand(obj => InspectRangePoint());
             MoveToPointCommand = new DelegateCommand(MoveToPoint);
             GetCurrentVisionParaCommand = new DelegateCommand(GetCurrentVisionPara);
             MakeModelCommand = new DelegateCommand(MakeModel);
@@ -552,7 +553,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                         // channel takes the previous channel's stored angle plus the difference of
                         // their nominal recipe angles. For example, with nominal angles 0 and 90
                         // and a turn position of 0.3, the angles become 0.3 and 90.3.
-                        if(WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.ChannelType == SemiTermDef.EChannelType.CENTRAL_PATH)
+                        if(WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.ChannelType == SemiTermDef.EChannelType.CH1)
                         {
                             // This depends on the recipe channel list order: index 0 is the
                             // anchor, and each entry is offset from the one before it.
@@ -587,10 +588,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                         // anything.
                         if (wafetInfoParam.IsNormalCut)
                         {
-                            if (WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.ChannelType == SemiTermDef.EChannelType.SURROUNDING_PATH)
+                            if (WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.ChannelType == SemiTermDef.EChannelType.CH2)
                             {
-                                var central = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == SemiTermDef.EChannelType.CENTRAL_PATH);
-                                var surrounding = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == SemiTermDef.EChannelType.SURROUNDING_PATH);
+                                var central = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == SemiTermDef.EChannelType.CH1);
+                                var surrounding = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == SemiTermDef.EChannelType.CH2);
                                 wafetInfoParam.AngleDifference = Math.Abs(surrounding.ChannelAngle - central.ChannelAngle);
                                 _paramList.GetRecipeOpenParameter<WaferInfoParameter>().Write();
                             }
@@ -599,7 +600,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 }
                 else
                 {
-                    if (WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.ChannelType == SemiTermDef.EChannelType.CENTRAL_PATH)
+                    if (WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.ChannelType == SemiTermDef.EChannelType.CH1)
                     {
                         for (int i = 0; i < channelData2.WaferChannelList.Count; i++)
                         {
@@ -628,10 +629,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 
                     if (wafetInfoParam.IsNormalCut)
                     {
-                        if (WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.ChannelType == SemiTermDef.EChannelType.SURROUNDING_PATH)
+                        if (WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.ChannelType == SemiTermDef.EChannelType.CH2)
                         {
-                            var central = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == SemiTermDef.EChannelType.CENTRAL_PATH);
-                            var surrounding = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == SemiTermDef.EChannelType.SURROUNDING_PATH);
+                            var central = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == SemiTermDef.EChannelType.CH1);
+                            var surrounding = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == SemiTermDef.EChannelType.CH2);
                             wafetInfoParam.AngleDifference = Math.Abs(surrounding.ChannelAngle - central.ChannelAngle);
                             _paramList.GetRecipeOpenParameter<WaferInfoParameter>().Write();
                         }

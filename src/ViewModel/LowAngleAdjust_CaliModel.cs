@@ -166,11 +166,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             waferChannelItem = new WaferChannelItem();
             if (waferList != null)
             {
-                // The last channel of type DowmLight wins; with none, waferChannelItem stays a new
+                // The last channel of type CH1 wins; with none, waferChannelItem stays a new
                 // empty item and its die block sizes are the ones used by SetCenterOffset.
                 for (int i = 0; i < waferList.WaferChannelList.Count; i++)
                 {
-                    if (waferList.WaferChannelList[i].ChannelType == SemiTermDef.EChannelType.DowmLight)
+                    if (waferList.WaferChannelList[i].ChannelType == SemiTermDef.EChannelType.CH1)
                     {
                         waferChannelItem = waferList.WaferChannelList[i];
                     }
@@ -648,7 +648,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                             {
                                 for (int i = 0; i < waferList.WaferChannelList.Count; i++)
                                 {
-                                    if (waferList.WaferChannelList[i].ChannelType == SemiTermDef.EChannelType.DowmLight)
+                                    if (waferList.WaferChannelList[i].ChannelType == SemiTermDef.EChannelType.CH1)
                                     {
                                         waferChannelItem = waferList.WaferChannelList[i];
                                     }

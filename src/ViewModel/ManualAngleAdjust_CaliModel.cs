@@ -486,7 +486,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                     Point rulerPoint1 = Algorithm.Instance.GetRulerInCamera(GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Camera.Id, point_1_rotate);
                     Point rulerPoint2 = Algorithm.Instance.GetRulerInCamera(GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Camera.Id, point_2_rotate);
                     //这里的旋转到了下一个工位，需要转换到下一个工位坐标定义
-                    double angle = GlobalDevice.CameraAxisDevices.AxisTurn.GetCmdPosition();
+                    double angle = GlobalDevice.CameraAxisDevices.AxisTurn.GetCmdPosition() + AdjustAngle;
                     _point_in_wafer_1 = CommonOperation.Instance.GetPointFromRulerToWafer(GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Camera.Id, angle, rulerPoint1, _isInRecipe);
                     _point_in_wafer_2 = CommonOperation.Instance.GetPointFromRulerToWafer(GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Camera.Id, angle, rulerPoint2, _isInRecipe);
 

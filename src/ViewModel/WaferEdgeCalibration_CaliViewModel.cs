@@ -321,8 +321,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                             WaferChannelListItem waferChannelListItem = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter as WaferChannelListItem;
 
                             // The rotation axis is turned to the angle of the first channel of
-                            // type General in the open recipe's channel list.
-                            WaferChannelItem wi = waferChannelListItem.WaferChannelList.Find(w => w.ChannelType == Zallavo.SemiFramework.DefaultConfig.SemiTermDef.EChannelType.General);
+                            // type CH1 in the open recipe's channel list.
+                            WaferChannelItem wi = waferChannelListItem.WaferChannelList.Find(w => w.ChannelType == Zallavo.SemiFramework.DefaultConfig.SemiTermDef.EChannelType.CH1);
                             double targetAngle = wi.Angle;
                             SafeMotorMotion.SafeAbsoluteMove_Turn(targetAngle);
                         }
@@ -336,7 +336,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 
                             IParamList paramList = IoC.Get<IParameterManager>() as IParamList;
                             WaferChannelListItem assistWaferChannelListItem = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter as WaferChannelListItem;
-                            WaferChannelItem assistWi = assistWaferChannelListItem.WaferChannelList.Find(w => w.ChannelType == Zallavo.SemiFramework.DefaultConfig.SemiTermDef.EChannelType.General);
+                            WaferChannelItem assistWi = assistWaferChannelListItem.WaferChannelList.Find(w => w.ChannelType == Zallavo.SemiFramework.DefaultConfig.SemiTermDef.EChannelType.CH1);
                             double targetAngle = assistWi.Angle;
                             SafeMotorMotion.SafeAbsoluteMove_Turn(targetAngle);
                         }

@@ -158,7 +158,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 if(channelListParameter.WaferChannelList!=null)
                 {
                     var channel = channelListParameter.WaferChannelList
-                                                .Find(w => w.ChannelType == SemiTermDef.EChannelType.通道1);
+                                                .Find(w => w.ChannelType == SemiTermDef.EChannelType.CH1);
                     _initialAngle = channel.Angle;
                 }
             }
@@ -213,7 +213,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                             IParamList paramList = IoC.Get<IParameterManager>() as IParamList;
                             var channelListParameter = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter as WaferChannelListItem;
                             var channel = channelListParameter.WaferChannelList
-                                                .Find(w => w.ChannelType == SemiTermDef.EChannelType.通道1);
+                                                .Find(w => w.ChannelType == SemiTermDef.EChannelType.CH1);
                             var initialAngle = channel.Angle;
                             // The wafer is turned back to the channel-1 angle so later relative
                             // angles start from a known orientation.
@@ -233,7 +233,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                             IParamList paramList = IoC.Get<IParameterManager>() as IParamList;
                             var channelListParameter = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter as WaferChannelListItem;
                             var channel = channelListParameter.WaferChannelList
-                                                .Find(w => w.ChannelType == SemiTermDef.EChannelType.通道1);
+                                                .Find(w => w.ChannelType == SemiTermDef.EChannelType.CH1);
                             var initialAngle = channel.Angle;
                             SafeMotorMotion.SafeAbsoluteMove_Turn(initialAngle, true, false);
                         }

@@ -44,7 +44,7 @@ namespace WaferCalibration.Tests
                 CuttingDataManager.CuttingData.WaferCenter_Real_X = 101;
                 CuttingDataManager.CuttingData.WaferCenter_Real_Y = 52;
 
-                // Measured at the Main channel's angle 0; at 90 the centre has turned about (100, 50).
+                // Measured at the CH1 channel's angle 0; at 90 the centre has turned about (100, 50).
                 AssertPoint(98, 51, CommonOperation.Instance.GetWaferCenter_Real(90, true));
                 AssertPoint(108, 46, CommonOperation.Instance.GetWaferCenter_Ruler(Machine.Camera, 90, true));
                 Point ruler = CommonOperation.Instance.GetPointFromWaferToRuler(Machine.Camera, 90, new Point(3, 4), true);
@@ -72,17 +72,17 @@ namespace WaferCalibration.Tests
                 info.WaferType = EWaferType.Round;
                 double maxX, maxY, minX, minY;
 
-                CommonOperation.Instance.GetWaferWorkRange(0, EChannelType.Main, out maxX, out maxY, out minX, out minY, true);
+                CommonOperation.Instance.GetWaferWorkRange(0, EChannelType.CH1, out maxX, out maxY, out minX, out minY, true);
                 Assert.Equal(new[] { 200.0, 150, 0, -50 }, new[] { maxX, maxY, minX, minY });
 
                 info.WaferType = EWaferType.Wafer;
                 info.FlatPosition = EFlatPosition.DegreeZero;
-                CommonOperation.Instance.GetWaferWorkRange(0, EChannelType.Main, out maxX, out maxY, out minX, out minY, true);
+                CommonOperation.Instance.GetWaferWorkRange(0, EChannelType.CH1, out maxX, out maxY, out minX, out minY, true);
                 Assert.Equal(new[] { 200.0, 130, 0, -50 }, new[] { maxX, maxY, minX, minY });
 
-                // On the Sub channel of a stepped wafer (CH2's angle above CH1's) the flat at 0
+                // On the CH2 channel of a stepped wafer (CH2's angle above CH1's) the flat at 0
                 // degrees lies on min X.
-                CommonOperation.Instance.GetWaferWorkRange(0, EChannelType.Sub, out maxX, out maxY, out minX, out minY, true);
+                CommonOperation.Instance.GetWaferWorkRange(0, EChannelType.CH2, out maxX, out maxY, out minX, out minY, true);
                 Assert.Equal(new[] { 200.0, 150, 20, -50 }, new[] { maxX, maxY, minX, minY });
             }
         }

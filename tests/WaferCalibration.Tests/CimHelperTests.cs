@@ -60,6 +60,24 @@ namespace WaferCalibration.Tests
         }
 
         [Fact]
+        public void ChannelList_GivesItsChannelsAndTakesAValueBack()
+        {
+            using (new TestHost())
+            {
+                var channels = new WaferChannelListItem();
+                channels.Initial(2);
+
+                CimPorperty porperty = channels.GetPorperties();
+                Assert.Equal(((int)EChannelType.CH2).ToString(), porperty.Dic["WaferChannelList[2]-ChannelType"]);
+                Assert.Equal("90", porperty.Dic["WaferChannelList[2]-Angle"]);
+
+                new CimHelper().PorpertiesValue(channels, true, new Dictionary<string, string> { { "WaferChannelList[2]-Angle", "45" } });
+                Assert.Equal(45, channels.WaferChannelList[1].Angle);
+                Assert.Equal(0, channels.WaferChannelList[0].Angle);
+            }
+        }
+
+        [Fact]
         public void GetEnumValue_ThrowsForAnUnknownName()
         {
             Assert.Equal((int)EWaferType.Frame, CimHelper.GetEnumValue(typeof(EWaferType), "Frame"));

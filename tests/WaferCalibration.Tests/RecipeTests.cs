@@ -31,6 +31,7 @@ namespace WaferCalibration.Tests
                 Assert.Equal("ProductA", info.Parameter.WaferName);
                 Assert.Equal(2, list.GetRecipeParameter<WaferChannelListItem>().WaferChannelList.Count);
                 info.Parameter.Diameter = 150;
+                info.Parameter.ChannelNum = 4;
                 info.Write();
                 list.GetRecipeParameter<WaferAlignParameter>().WaferEdgeCali.Exposure = 2345;
                 list.GetRecipeOpenParameter<WaferAlignParameter>().Write();
@@ -39,6 +40,7 @@ namespace WaferCalibration.Tests
                 var reloaded = (IParamList)IoC.Get<IParameterManager>();
                 Assert.NotSame(list, reloaded);
                 Assert.Equal(150, reloaded.GetRecipeParameter<WaferInfoParameter>().Diameter);
+                Assert.Equal(4, reloaded.GetRecipeParameter<WaferInfoParameter>().ChannelNum);
                 Assert.Equal(2345, reloaded.GetRecipeParameter<WaferAlignParameter>().WaferEdgeCali.Exposure);
             }
         }

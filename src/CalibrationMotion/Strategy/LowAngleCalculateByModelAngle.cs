@@ -83,9 +83,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
                         IParamList paramList = (IParamList)IoC.Get<IParameterManager>();
                         var ws = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter as WaferChannelListItem;
    
-                        // Both limits come from the Left channel's die block size. With a
+                        // Both limits come from the CH1 channel's die block size. With a
                         // DieBlockWidth of 5, a valueX of 6 or -6 is rejected.
-                        WaferChannelItem w0 = ws.WaferChannelList.Find(w => w.ChannelType == SemiTermDef.EChannelType.Left);
+                        WaferChannelItem w0 = ws.WaferChannelList.Find(w => w.ChannelType == SemiTermDef.EChannelType.CH1);
                         if (Math.Abs(valueX) > w0.DieBlockWidth)
                         {
                             MessageBox.Show("设置点离圆心的距离大于一个Step,请重新设定");
@@ -104,11 +104,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
                         lowAngleCalibrationSetting.LowCenterOffsetX = valueX;
                         lowAngleCalibrationSetting.LowCenterOffsetY = valueY;
 
-                        // Channel angles start from the commanded turn position as it is now. The
-                        // matched angle is not added to it.
-                        var torqueForce = GlobalDevice.CameraAxisDevices.AxisTurn.GetCmdPosition();
-                        ChannelData c0 = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == SemiTermDef.EChannelType.Left);
-                        // If no Left channel data exists, the cutting data is initialised with the
+                        // Channel angles start from the commanded turn position plus the matched
+                        // angle.
+                        var torqueForce = GlobalDevice.CameraAxisDevices.AxisTurn.GetCmdPosition() + angle;
+                        ChannelData c0 = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == SemiTermDef.EChannelType.CH1);
+                        // If no CH1 channel data exists, the cutting data is initialised with the
                         // recipe's channel count and then filled. When the wafer info parameter is
                         // absent, nothing is set or written.
                         if (c0 == null)
@@ -121,10 +121,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
                                 var channelListItem = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter as WaferChannelListItem;
                                     
                                 // The recipe list order defines the chain. The first entry gets
-                                // the turn position. Each later entry gets the previous channel's
-                                // angle plus the difference of their recipe angles. For example,
-                                // recipe angles 0 and 90 with a turn position of 1.5 give 1.5 and
-                                // 91.5.
+                                // the turn position plus the matched angle. Each later entry gets
+                                // the previous channel's angle plus the difference of their recipe
+                                // angles. For example, recipe angles 0 and 90 with a first angle of
+                                // 1.5 give 1.5 and 91.5.
                                 for (var i = 0; i < channelListItem.WaferChannelList.Count; i++)
                                 {
                                     if (i == 0)

@@ -75,7 +75,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
 
                         IParamList paraList = (IParamList)IoC.Get<IParameterManager>();
                         WaferChannelListItem waferChannelTable = (WaferChannelListItem)paraList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
-                        WaferChannelItem waferChannelItem = waferChannelTable.WaferChannelList.Find(w => w.ChannelType == EChannelType.CHANNEL_0);
+                        WaferChannelItem waferChannelItem = waferChannelTable.WaferChannelList.Find(w => w.ChannelType == EChannelType.CH1);
                         // The rotated point must lie within one die block of the theoretical
                         // centre on each axis, using the sizes of channel 0. Otherwise the
                         // operator has to set the point again and nothing is moved or saved.
@@ -123,7 +123,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
                         // commanded position is the corrected base angle that channel 0 takes and
                         // every other channel is offset from.
                         double worldAngleBase = GlobalDevice.CameraAxisDevices.AxisTurn.GetCmdPosition();
-                        ChannelData channelData = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == EChannelType.CHANNEL_0);
+                        ChannelData channelData = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == EChannelType.CH1);
                         // With no stored channel 0 entry, the channel list is created from the
                         // recipe channel count before angles are filled in. If the wafer info
                         // parameter is missing, no angles are written at all.

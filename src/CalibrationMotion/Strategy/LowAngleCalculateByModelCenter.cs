@@ -72,7 +72,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
                         // angle that now lines the wafer up with the camera.
                         double camReadAngle = GlobalDevice.CameraAxisDevices.AxisTurn.GetCmdPosition();
                         ChannelData channelData_0 = CuttingDataManager.CuttingData.ChannelDataList.Find(
-                             w => w.ChannelType == SemiTermDef.EChannelType.Channel_1);
+                             w => w.ChannelType == SemiTermDef.EChannelType.CH1);
                         // No channel 1 entry means the cutting data has not been built for this
                         // recipe yet, so it is initialised from the open recipe's channel count
                         // first. If the wafer info parameter is missing, nothing is rebuilt or
@@ -130,7 +130,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
                         {
                             // Same chaining as the initialisation branch, but on the existing
                             // cutting data; the first listed channel is looked up by its own type,
-                            // not assumed to be Channel_1.
+                            // not assumed to be CH1.
                             WaferChannelListItem channellist =
                                 (WaferChannelListItem)paramGet.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
                             for (int i = 0; i < channellist.WaferChannelList.Count; i++)
