@@ -11,7 +11,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
-using System.Xml.Serialization;
 using MwFramework.ATFComponent.Interface;
 using MwFramework.Controls.UIControl;
 using MwFramework.Controls.VisionFileView.ViewModel;
@@ -411,11 +410,7 @@ namespace MwFramework.ManagerService
 
         public void Write()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-            using (var stream = File.Create(FilePath))
-            {
-                new XmlSerializer(typeof(T)).Serialize(stream, Parameter);
-            }
+            XmlFile.Write(FilePath, Parameter);
         }
     }
 
@@ -532,18 +527,7 @@ namespace MwFramework.ManagerService
             string fileName = (string)GetType().GetProperty("FileName")?.GetValue(this) ?? typeof(T).Name + ".xml";
             string filePath = Path.Combine(recipeService.CurRecipePath, fileName);
             bool saved = File.Exists(filePath);
-            T parameter;
-            if (saved)
-            {
-                using (var stream = File.OpenRead(filePath))
-                {
-                    parameter = (T)new XmlSerializer(typeof(T)).Deserialize(stream);
-                }
-            }
-            else
-            {
-                parameter = GetInstance();
-            }
+            T parameter = saved ? XmlFile.Read<T>(filePath) : GetInstance();
             RecipeParameter = new RecipeProcessParameter<T>(parameter, filePath);
             InjectProperties();
             recipeService.ParameterManager.SetRecipeParameter(RecipeParameter);

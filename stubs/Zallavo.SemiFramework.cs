@@ -24,6 +24,29 @@ using ZallavoFramework.Core.Interfaces;
 namespace Zallavo.SemiFramework
 {
     /// <summary>
+    /// Reads and writes the stand-ins' settings and data files as XML.
+    /// </summary>
+    internal static class XmlFile
+    {
+        public static T Read<T>(string path)
+        {
+            using (var stream = File.OpenRead(path))
+            {
+                return (T)new XmlSerializer(typeof(T)).Deserialize(stream);
+            }
+        }
+
+        public static void Write<T>(string path, T value)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (var stream = File.Create(path))
+            {
+                new XmlSerializer(typeof(T)).Serialize(stream, value);
+            }
+        }
+    }
+
+    /// <summary>
     /// Service locator that the host fills with its services.
     /// </summary>
     public static class IoC
@@ -422,19 +445,11 @@ namespace Zallavo.SemiFramework.DefaultConfig.Config
         {
             if (File.Exists(DefaultPath))
             {
-                Load(DefaultPath);
+                StepConfigItem = XmlFile.Read<StepConfigItem>(DefaultPath);
             }
         }
 
         public StepConfigItem StepConfigItem { get; set; } = new StepConfigItem();
-
-        private void Load(string path)
-        {
-            using (var stream = File.OpenRead(path))
-            {
-                StepConfigItem = (StepConfigItem)new XmlSerializer(typeof(StepConfigItem)).Deserialize(stream);
-            }
-        }
 
         /// <summary>
         /// The step of this name, or null.
@@ -516,19 +531,12 @@ namespace Zallavo.SemiFramework.DefaultConfig.Data
 
         public static void Load()
         {
-            using (var stream = File.OpenRead(FilePath))
-            {
-                CuttingData = (CuttingData)new XmlSerializer(typeof(CuttingData)).Deserialize(stream);
-            }
+            CuttingData = XmlFile.Read<CuttingData>(FilePath);
         }
 
         public static void Write()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-            using (var stream = File.Create(FilePath))
-            {
-                new XmlSerializer(typeof(CuttingData)).Serialize(stream, CuttingData);
-            }
+            XmlFile.Write(FilePath, CuttingData);
         }
     }
 }
@@ -891,19 +899,11 @@ namespace Zallavo.SemiFramework.DefaultConfig.Vision
         {
             if (File.Exists(DefaultPath))
             {
-                Load(DefaultPath);
+                Calibration = XmlFile.Read<CalibrationData>(DefaultPath);
             }
         }
 
         public CalibrationData Calibration { get; set; } = new CalibrationData();
-
-        private void Load(string path)
-        {
-            using (var stream = File.OpenRead(path))
-            {
-                Calibration = (CalibrationData)new XmlSerializer(typeof(CalibrationData)).Deserialize(stream);
-            }
-        }
 
         private CameraCalibration GetCamera(string cameraId)
         {
