@@ -42,11 +42,12 @@ namespace WaferCalibrationHost
         [STAThread]
         public static void Main()
         {
-            // The main window must exist before the page: its teach screens make the main window
-            // the owner of their template editor.
+            // The main window must be shown before the page is built: its teach screens make the
+            // main window the owner of their template editor, and WPF refuses an owner never shown.
             var app = new Application();
             var pages = new TabControl();
             app.MainWindow = new Window { Title = "Wafer calibration", Content = pages, Width = 1400, Height = 900 };
+            app.MainWindow.Show();
 
             var parameters = new ParameterManager();
             parameters.Compose(typeof(WaferCalibrationViewModel).Assembly);
