@@ -801,12 +801,14 @@ namespace Zallavo.SemiFramework.DefaultConfig.Motion
 namespace Zallavo.SemiFramework.DefaultConfig.SemiTermDef
 {
     /// <summary>
-    /// The wafer's channels (cutting directions): the first and the second.
+    /// The wafer's channels (cutting directions), one for each channel of a recipe.
     /// </summary>
     public enum EChannelType
     {
         CH1 = 0,
         CH2 = 1,
+        CH3 = 2,
+        CH4 = 3,
     }
 
     public enum EFlatPosition

@@ -1,3 +1,4 @@
+using System.Linq;
 using MwFramework.ManagerService;
 using Xunit;
 using Zallavo.SemiFramework;
@@ -35,6 +36,8 @@ namespace WaferCalibration.Tests
                 info.Write();
                 list.GetRecipeParameter<WaferAlignParameter>().WaferEdgeCali.Exposure = 2345;
                 list.GetRecipeOpenParameter<WaferAlignParameter>().Write();
+                list.GetRecipeParameter<WaferChannelListItem>().Initial(4);
+                list.GetRecipeOpenParameter<WaferChannelListItem>().Write();
 
                 OpenRecipe(host.RecipeFolder);
                 var reloaded = (IParamList)IoC.Get<IParameterManager>();
@@ -42,6 +45,7 @@ namespace WaferCalibration.Tests
                 Assert.Equal(150, reloaded.GetRecipeParameter<WaferInfoParameter>().Diameter);
                 Assert.Equal(4, reloaded.GetRecipeParameter<WaferInfoParameter>().ChannelNum);
                 Assert.Equal(2345, reloaded.GetRecipeParameter<WaferAlignParameter>().WaferEdgeCali.Exposure);
+                Assert.Equal(new double[] { 0, 90, 180, 270 }, reloaded.GetRecipeParameter<WaferChannelListItem>().WaferChannelList.Select(w => w.Angle));
             }
         }
     }
