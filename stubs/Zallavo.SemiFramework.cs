@@ -2,8 +2,9 @@
 // Zallavo.SemiFramework.DefaultConfig library (devices, step settings, cutting data, motion,
 // calibration maths and vision), with only the members that the wafer calibration page calls.
 // Devices are plain: axes keep their commanded position, cameras hand out the frame they hold
-// (sharp at the focus height the host sets) and lights keep their intensity. Vision results are
-// computed from the frame's bright pixels.
+// (sharp at the focus height the host sets, one grey level less contrast for every 10 µm away
+// from it) and lights keep their intensity. Vision results are computed from the frame's bright
+// pixels.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -202,7 +203,8 @@ namespace Zallavo.SemiFramework.DefaultConfig
 
     /// <summary>
     /// Plain camera: it hands out the frame it holds (blank by default) and keeps its settings.
-    /// The frame is sharp with the Z axis at FocusHeight, and loses contrast away from it.
+    /// The frame is sharp with the Z axis at FocusHeight, and loses contrast with every 10 µm away
+    /// from it, over 2.54 mm on either side.
     /// </summary>
     public class MwCamera
     {
@@ -242,17 +244,18 @@ namespace Zallavo.SemiFramework.DefaultConfig
         }
 
         /// <summary>
-        /// The frame as seen from the current Z: its contrast about mid grey halves 0.1 mm from
-        /// FocusHeight, and no pixel crosses mid grey.
+        /// The frame as seen from the current Z: its contrast falls by one grey level for every
+        /// 10 µm from FocusHeight, bright pixels toward 128 and dark ones toward 127 in turn, down
+        /// to a single level 2.54 mm away. No pixel crosses mid grey.
         /// </summary>
         private CameraData Grab()
         {
-            double distance = (GlobalDevice.CameraAxisDevices.AxisZ.GetCmdPosition() - FocusHeight) / 0.1;
-            double contrast = 1 / (1 + distance * distance);
+            int lost = (int)Math.Min(254, Math.Round(Math.Abs(GlobalDevice.CameraAxisDevices.AxisZ.GetCmdPosition() - FocusHeight) / 0.01));
             CameraData frame = Frame.Clone();
             for (int i = 0; i < frame.Buffer.Length; i++)
             {
-                frame.Buffer[i] = (byte)(128 + (frame.Buffer[i] - 128) * contrast);
+                byte value = frame.Buffer[i];
+                frame.Buffer[i] = (byte)(value >= 128 ? Math.Max(128, value - (lost + 1) / 2) : Math.Min(127, value + lost / 2));
             }
             return frame;
         }
