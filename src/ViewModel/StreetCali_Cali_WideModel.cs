@@ -278,7 +278,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 ImageIdentificationResult patternResult = null;
                 // The pattern match runs up to twice; after the first match the axes move to the
                 // match centre, so the second pass re-matches from the new position and refines
-                // the result. A failed match breaks out at once.
+                // the result. A failed match ends the step at once, left undone.
                 int times = 2;
                 while (times > 0)
                 {
@@ -339,12 +339,12 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                         {
                             MessageBox.Show("识别失败", "", "报警", MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.None);
                         }
-                        break;
+                        return;
                     }
                     times--;
                 }
-                // Set even when the loop ended through a failed match, because that path breaks
-                // rather than returns; only the early returns above leave this flag false.
+                // Set only when both passes matched; every failure above returns first and leaves
+                // this flag false.
                 AlreadyInspectPointAndMove = true;
             }
             catch (Exception e)
