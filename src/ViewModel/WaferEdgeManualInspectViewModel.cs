@@ -226,9 +226,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                             Point current_ruler = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm.Instance.GetRulerInCamera(GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Camera.Id, currentCam_ruler);
                             SafeMotorMotion.SafeAbsoluteMove_X(current_ruler.X, true, false);
                             SafeMotorMotion.SafeAbsoluteMove_Y(current_ruler.Y, true, false);
-                            // Focus always uses the camera in use, not the selected one, in both
-                            // branches.
-                            SafeMotorMotion.SafeMoveToCameraFocus(_useCamera.Id, true, false);
+                            // Focus uses the selected camera, which now looks at the point.
+                            SafeMotorMotion.SafeMoveToCameraFocus(GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Camera.Id, true, false);
 
                             IParamList paramList = IoC.Get<IParameterManager>() as IParamList;
                             var channelListParameter = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter as WaferChannelListItem;
@@ -266,7 +265,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                     {
                         MotionStatus.IsInStillness = false;
                         // Each press turns the wafer by exactly one RotateInterval. AddCurrentPos
-                        // relies on this to derive angles from the point count.
+                        // reads the turn it reaches.
                         SafeMotorMotion.SafeRelativeMove_Turn(WaferCenterInspectParameter.RotateInterval, true, true);
                     }
                     catch (Exception ex)
@@ -310,11 +309,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 // Command positions are recorded, not measured ones.
                 double currentX = GlobalDevice.CameraAxisDevices.AxisX.GetCmdPosition();
                 double currentY = GlobalDevice.CameraAxisDevices.AxisY.GetCmdPosition();
-                // The angle is taken before the increment, so the first point gets 0 and point n
-                // gets RotateInterval × (n−1). With an interval of 30, the third point gets 60.
-                // This assumes the wafer was turned exactly once by RotateAngle between two
-                // captures.
-                double currentAngle = WaferCenterInspectParameter.RotateInterval * _pointIndex;
+                // The angle is the table's actual turn from the channel-1 angle, so a point taken
+                // after MoveToCurrentPos gets 0 and one taken after two 30° turns gets 60, however
+                // many points were captured or deleted before.
+                double currentAngle = GlobalDevice.CameraAxisDevices.AxisTurn.GetCmdPosition() - _initialAngle;
                 WaferRegionPointsList.Add(new WaferRegionManualPosInfo() { Index = ++_pointIndex, X = currentX, Y = currentY, RelativeAngle = currentAngle });
             }
             catch (Exception ex)
@@ -337,8 +335,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                     WaferRegionPointsList[i].Index = i + 1;
                 }
                 // The remaining points keep their stored RelativeAngle and are only renumbered.
-                // Resetting the counter to Count means the next capture gets RotateInterval ×
-                // Count, whatever angles were deleted.
+                // Resetting the counter to Count numbers the next capture Count + 1.
                 _pointIndex = WaferRegionPointsList.Count;
             }
             catch (Exception ex)
@@ -352,8 +349,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
         {
             try
             {
-                // This calls the out-parameter overload. All three tolerance checks below must
-                // pass before anything is stored.
+                // This calls the out-parameter overload, which throws with fewer than two points.
+                // All three tolerance checks below must pass before anything is stored.
                 CalculateWaferCenter(out double center_x, out double center_y, out double radius);
 
                 Point waferCenter = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm.Instance.GetRotateCenter_Real();
@@ -431,13 +428,12 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             center_x = 0;
             center_y = 0;
             radius = 0;
-            // With fewer than two points the outputs stay 0, and the caller goes on to check and
-            // store them.
+            // With fewer than two points nothing can be fitted; the caller reports the exception
+            // and stores nothing.
             if (WaferRegionPointsList.Count < 2)
             {
                 //没有足够的点来拟合圆曲线
-                ZallavoControl.Controls.MessageBox.Show("没有足够的点计算圆心");
-                return;
+                throw new Exception("没有足够的点计算圆心");
             }
             else if (WaferRegionPointsList.Count == 2)
             {
@@ -450,7 +446,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                     //获取实际坐标系下的晶圆中心点
                     Point cent_current = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm.Instance.GetRotateCenter_Real();
                     // Each point is turned back by its own RelativeAngle about the rotation
-                    // center. This places all points in the frame of the first capture, so they
+                    // center. This places all points in the frame of the channel-1 angle, so they
                     // can be fitted as one circle.
                     Point customCurrent = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm.Instance.GetPointAfterRotation_Real(currentCam, cent_current, -item.RelativeAngle);
                     x_list.Add(customCurrent.X);
@@ -501,7 +497,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 //获取实际坐标系下的晶圆中心点
                 Point cent_current = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm.Instance.GetRotateCenter_Real();
                 // Same back-rotation as in the two-point case, so FitCircle receives every point
-                // in the frame of the first capture.
+                // in the frame of the channel-1 angle.
                 Point customCurrent = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm.Instance.GetPointAfterRotation_Real(currentCam, cent_current, -item.RelativeAngle);
                 point_x.Add(customCurrent.X);
                 point_y.Add(customCurrent.Y);
@@ -560,7 +556,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
     }
     /// <summary>
     /// One captured edge point: its 1-based list position, the command X/Y of the camera axes, and
-    /// the wafer rotation in degrees relative to the first capture.
+    /// the wafer rotation in degrees from the channel-1 angle.
     /// </summary>
     public class WaferRegionManualPosInfo : PropertyChangedBase
     {
