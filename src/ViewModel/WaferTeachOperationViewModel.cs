@@ -378,7 +378,13 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 {
                     if (us.IsVisible)
                     {
-                        _waferAlignSetting = (WaferAlignParameter)_paramList.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;        
+                        // Without an open alignment parameter the current settings, the
+                        // constructor's fallback included, are kept.
+                        WaferAlignParameter alignSetting = (WaferAlignParameter)_paramList.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
+                        if (alignSetting != null)
+                        {
+                            WaferAlignSetting = alignSetting;
+                        }
                     }
                 }
             }
