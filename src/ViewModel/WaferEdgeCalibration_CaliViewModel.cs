@@ -332,7 +332,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                             Point rulerPoint = Algorithm.Instance.GetRulerInCamera(GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Camera.Id, realCheckPoint);
                             SafeMotorMotion.SafeAbsoluteMove_X(rulerPoint.X);
                             SafeMotorMotion.SafeAbsoluteMove_Y(rulerPoint.Y);
-                            SafeMotorMotion.SafeMoveToCameraFocus(_useCamera.Id);
+                            SafeMotorMotion.SafeMoveToCameraFocus(GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Camera.Id);
 
                             IParamList paramList = IoC.Get<IParameterManager>() as IParamList;
                             WaferChannelListItem assistWaferChannelListItem = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter as WaferChannelListItem;
@@ -361,7 +361,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
         }
 
         /// <summary>
-        /// Checks run in order: the selected camera, the camera connection, continuous grab, a
+        /// Checks run in order: the camera connection, the selected camera, continuous grab, a
         /// non-zero exposure, then gain and each light level. Exposure 0 aborts the test. Gain 0 or
         /// a light at 0 asks the user, and the default answer stops the test.
         /// </summary>
@@ -373,15 +373,15 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 {
                     string filePath = _waferCenterInspectParameter.ModelFileName;
 
-                    if (GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Camera != _useCamera)
-                    {
-                        MessageBox.Show($"请先选中{_useCamera.Name}", null, "提示", MessageBoxButton.OK, MessageBoxImage.Asterisk);
-                        return;
-                    }
-
                     if (_useCamera == null || _useCamera.Camera == null)
                     {
                         MessageBox.Show("使用相机连接异常", "", "提示", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                        return;
+                    }
+
+                    if (GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Camera != _useCamera)
+                    {
+                        MessageBox.Show($"请先选中{_useCamera.Name}", null, "提示", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                         return;
                     }
 
