@@ -505,6 +505,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 AlreadySetLine2CenterPos = false;
                 SetLineCenterEnable = true;
                 AlreadySetLineCenter = false;
+                AlreadyMoveInterval = false;
                 MoveIntervalEnable = false;
 
             }

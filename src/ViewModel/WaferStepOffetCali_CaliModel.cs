@@ -813,6 +813,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                             SaveCommandEnable = false;
                             SetLineCenterEnable = false;
                             AlreadySetLineCenter = false;
+                            AlreadyMoveInterval = false;
                             MoveIntervalEnable = false;
                         }
 
