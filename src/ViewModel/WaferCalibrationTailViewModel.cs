@@ -302,14 +302,13 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 // channel selection and channel 2 finishes.
                 if (index< waferInfoParameter.ChannelNum - 1)
                 {
-                    // Unlike in the CurrentStepIndex setter, selectItem is not checked for null
-                    // here, so a missing "CH选择" config item throws when ShowName is read.
+                    // A missing "CH选择" config item matches no step, so the wizard finishes below.
                     var selectItem = StepConfigManager.Instance.GetStepItem("CH选择");
                     int ChIndex = 0;
                     StepFrameItem selectStepFrameItem = null;
                     for (int i = 0; i < StepList.Count; i++)
                     {
-                        if (StepList[i].Header.ToString() == selectItem.ShowName)
+                        if (StepList[i].Header.ToString() == selectItem?.ShowName)
                         {
                             ChIndex = i;
                             selectStepFrameItem = StepList[i];
