@@ -733,22 +733,22 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                         {
                             MessageBox.Show("识别失败", "", "报警", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand,
                              System.Windows.MessageBoxResult.None);
-                            break;
+                            return;
                         }
                         if (result.ErrString == "未制作模板"|| result.ErrString == "图像宽高设置有误")
                         {
                             MessageBox.Show(result.ErrString, "", "报警", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand,
                              System.Windows.MessageBoxResult.None);
-                            break;
+                            return;
                         }
 
                         MessageBox.Show("识别失败", "", "报警", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand,
                          System.Windows.MessageBoxResult.None);
-                        break;
+                        return;
                     }
                 }
-                // This flag is set whenever the method gets here, including after a failed
-                // recognition that broke out of the loop; only the early returns leave it unset.
+                // Set only when every pass matched; a failed recognition returns first and leaves
+                // this flag unset.
                 AlreadyInspectPointAndMove = true;
             }
             catch (Exception ex)
