@@ -390,6 +390,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
             catch (Exception ex)
             {
                 MessageBox.Show(ex.ToString());
+                return false;
             }
             finally
             {
@@ -446,8 +447,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
                     }
                     _useCamera.CameraBufferReceived -= Camera_ImageCameraDataReceivedHandler;
                     _useCamera.CameraBufferReceived += Camera_ImageCameraDataReceivedHandler;
-                    // Keeps re-sweeping until the peak lands away from both edges. There is no
-                    // limit on the number of repeats.
+                    // Keeps re-sweeping until the peak lands away from both edges, for at most
+                    // ten sweeps, as the other searches of the page allow ten tries.
+                    int highFocusTimes = 10;
                     while (true)
                     {
                         if (_receivedCameraDataList != null && _receivedCameraDataList.Count > 0)
@@ -511,6 +513,14 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
                                 }
                                 break;
                             }
+                            // Reached only when the window was shifted. A peak still at an edge
+                            // after the last sweep means no focus was found.
+                            highFocusTimes--;
+                            if (highFocusTimes == 0)
+                            {
+                                MessageBox.Show(string.Format("自动对焦运行结束,未找到焦点"));
+                                return false;
+                            }
                         }
                         else
                         {
@@ -524,6 +534,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
             catch (Exception ex)
             {
                 MessageBox.Show(ex.ToString());
+                return false;
             }
             finally
             {
