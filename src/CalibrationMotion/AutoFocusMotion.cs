@@ -5,6 +5,7 @@ using MwFramework.ManagerService;
 using ZallavoControl.Controls;
 using Zallavo.SemiFramework.WaferCalibration.Event;
 using MwFramework.Device.Motion;
+using ZallaVoGeneralLog.Extension;
 
 namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
 {
@@ -205,8 +206,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
         }
 
         /// <summary>
-        /// A failed focus call returns silently with no completion message. Exceptions are
-        /// swallowed, so Finish is the only signal that the step ended.
+        /// A failed focus call returns silently with no completion message, since the focus
+        /// operation has shown its own. Any exception is logged and shown.
         /// </summary>
         public override void Do(object state)
         {
@@ -232,7 +233,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                 }
                 catch (Exception ex)
                 {
-
+                    LogManagerExtension.LogInfoWrite(ex.ToString(), "SemiFramework");
+                    MessageBox.Show(ex.Message.ToString(), "", "报警", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand, System.Windows.MessageBoxResult.None);
                 }
         }
 

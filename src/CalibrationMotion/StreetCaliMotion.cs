@@ -17,6 +17,7 @@ using Vision = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm;
 using MessageBox = ZallavoControl.Controls.MessageBox;
 using System.Windows;
 using SemiTermDef = Zallavo.SemiFramework.DefaultConfig.SemiTermDef;
+using ZallaVoGeneralLog.Extension;
 
 namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
 {
@@ -276,10 +277,15 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
             catch(Exception ex)
             {
                 // An exception reaches the caller only when IsStopScan is set. Otherwise the run
-                // ends without the completion message.
+                // ends without the completion message, and any fault but a cancel is reported.
                 if(this._isStopScan)
                 {
                     throw ex;
+                }
+                else if (!(ex is OperationCanceledException))
+                {
+                    LogManagerExtension.LogInfoWrite(ex.ToString(), "SemiFramework");
+                    MessageBox.Show(ex.Message.ToString(), "", "报警", MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.None);
                 }
             }         
         }

@@ -19,6 +19,7 @@ using Vision = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm;
 using MessageBox = ZallavoControl.Controls.MessageBox;
 using System;
 using SemiTermDef = Zallavo.SemiFramework.DefaultConfig.SemiTermDef;
+using ZallaVoGeneralLog.Extension;
 
 namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
 {
@@ -248,11 +249,16 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
             }
             catch (Exception ex)
             {
-                // An exception is passed on only when IsStop is set. Otherwise the run ends with
-                // neither the success nor the failure message.
+                // An exception is passed on only when IsStop is set. Otherwise any fault but a
+                // cancel is reported in place of the success or failure message.
                 if (this._isStop)
                 {
                     throw ex;
+                }
+                else if (!(ex is OperationCanceledException))
+                {
+                    LogManagerExtension.LogInfoWrite(ex.ToString(), "SemiFramework");
+                    MessageBox.Show(ex.Message.ToString(), "", "报警", MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.None);
                 }
             }
         }
