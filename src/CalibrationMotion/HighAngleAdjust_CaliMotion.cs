@@ -6,6 +6,7 @@ using MwFramework.ManagerService;
 using MessageBox = ZallavoControl.Controls.MessageBox;
 using Zallavo.SemiFramework.WaferCalibration.Event;
 using Zallavo.SemiFramework.WaferCalibration.Operation;
+using ZallaVoGeneralLog.Extension;
 
 namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
 {
@@ -264,6 +265,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                     double fTurn = DefaultConfig.GlobalDevice.CameraAxisDevices.AxisTurn.GetCmdPosition();
                     point_base = CalibrationMotion.Strategy.HighAngleCalculate.Instance.GetPointFromBaseToRuler(_selectedCamera, fTurn, point_ruler);
                     InspectPoint(point_base, out Point point_ruler_new);
+                    // A search that failed has raised Cancel and left the point at (0,0); the run
+                    // ends here before that point is stored.
+                    this.CheckCancel();
                     Point point_base_new = CalibrationMotion.Strategy.HighAngleCalculate.Instance.GetPointFromRulerToBase(_selectedCamera, fTurn, point_ruler_new);
                     // Overwrites the setting in place, so the next run starts from the refined
                     // point.
@@ -276,7 +280,13 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                 }
                 catch (Exception ex)
                 {
-
+                    // A cancel, whether requested or raised after a failure already shown, ends
+                    // the run silently. Any other fault is reported.
+                    if (!(ex is OperationCanceledException))
+                    {
+                        LogManagerExtension.LogInfoWrite(ex.ToString(), "SemiFramework");
+                        MessageBox.Show(ex.Message.ToString(), "", "报警", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand, System.Windows.MessageBoxResult.None);
+                    }
                 }
         }
 
