@@ -14,6 +14,7 @@ using Stylet;
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using ZallaVoGeneralLog.Extension;
 
 namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
 {
@@ -385,8 +386,13 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                 {
                     diffSum += diffList[i];
                 }
-                // With fewer than two measured points diffList is empty and this is 0/0, which
-                // gives NaN.
+                // With fewer than two measured points diffList is empty and no pitch can be
+                // computed, so the run ends without an offset.
+                if (diffList.Count == 0)
+                {
+                    ZallavoControl.Controls.MessageBox.Show(string.Format("有效测量点少于两个，无法计算步进偏差"), "", "报警", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
+                    return;
+                }
                 diffCount = diffSum / diffList.Count;
                 // Offset = mean measured pitch minus configured step; positive means the real
                 // pitch is larger.
@@ -401,11 +407,17 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
             }
             catch (Exception ex)
             {
+                // A stop request passes the exception on, and the operator's Cancel ends the run
+                // silently. Any other fault is reported.
                 if (_isStopScan)
                 {
                     throw ex;
                 }
-
+                else if (!(ex is OperationCanceledException))
+                {
+                    LogManagerExtension.LogInfoWrite(ex.ToString(), "SemiFramework");
+                    ZallavoControl.Controls.MessageBox.Show(ex.Message.ToString(), "", "报警", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand, System.Windows.MessageBoxResult.None);
+                }
             }
         }
         /// <summary>
