@@ -167,8 +167,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                 IParamList rParameterManager = IoC.Get<IParameterManager>() as IParamList;
 
                 // Either parameter is null when the open recipe lacks it. The edge and coarse
-                // steps dereference WaferAlignParameter, so the catch below ends the run without a
-                // message.
+                // steps dereference WaferAlignParameter, so the catch below ends the run and
+                // reports the fault.
                 WaferAlignParameter rWaferAlignParameter_ = (WaferAlignParameter)rParameterManager.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
                 
                 WaferInfoParameter rWaferInfoParameter_ = (WaferInfoParameter)rParameterManager.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
@@ -275,10 +275,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                                 lowAngleCaliTimes--;
                             }
 
-                            // The counter reaches zero whenever all three tries were used,
-                            // including when the third try brought the angle within the limit. So
-                            // the prompt can appear after a final successful correction.
-                            if (lowAngleCaliTimes==0)
+                            // The prompt appears only when all three tries were used and the last
+                            // reading is still outside the limit.
+                            if (lowAngleCaliTimes==0 && Math.Abs(degree) > lowAngleCalibrationSetting.AngleLimit)
                             {
                                 ZallavoControl.Controls.MessageBox.Show("粗调三次没达到误差范围,请重新调整");
                             }
@@ -288,7 +287,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                             // the street currently selected in WaferChannelCalibrationParameter.
                             // Find returns null if the cutting data has no entry of that type, and
                             // reading ChannelAngle then throws; the catch at the end of Do ends
-                            // the run with no message.
+                            // the run and reports the fault.
                             if(WaferChannelCalibrationParameter.Instance.SelectedChannelCalibrationParameter.ChannelType != Zallavo.SemiFramework.DefaultConfig.SemiTermDef.EChannelType.CH1)
                             {
                                 Zallavo.SemiFramework.DefaultConfig.SemiTermDef.EChannelType ChannelType = WaferChannelCalibrationParameter.Instance.SelectedChannelCalibrationParameter.ChannelType;
@@ -355,12 +354,19 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                                         {
                                             selectedCamera = camera.Camera;
                                         }
+                                        if (selectedCamera == null)
+                                        {
+                                            ZallavoControl.Controls.MessageBox.Show("切割道标定相机为空");
+                                            return;
+                                        }
+                                    }
+                                    else
+                                    {
+                                        // A street step that is not done is skipped, as the other
+                                        // steps are; it is the last step of the pass.
+                                        continue;
                                     }
 
-                                    // Unlike the other steps, this block runs even when the step's
-                                    // IsDo is false or no camera matches step.CameraName.
-                                    // selectedCamera can then be null or left over from an earlier
-                                    // step, and the calls below use it.
                                     HighAngleCalibrationParameter highAngleCalibrationSetting = WaferChannelCalibrationParameter.Instance.SelectedChannelCalibrationParameter.HighAngleCalibrationParameter;
                                     double turnAngle = GlobalDevice.CameraAxisDevices.AxisTurn.GetCmdPosition();
                                     // The taught Point_X/Point_Y is converted into ruler
@@ -472,6 +478,17 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                                 {
                                     selectedCamera = camera.Camera;
                                 }
+                                if (selectedCamera == null)
+                                {
+                                    ZallavoControl.Controls.MessageBox.Show("切割道标定相机为空");
+                                    return;
+                                }
+                            }
+                            else
+                            {
+                                // A street step that is not done is skipped, as the other steps
+                                // are; it is the last step of the run.
+                                return;
                             }
 
                             HighAngleCalibrationParameter highAngleCalibrationSetting = WaferChannelCalibrationParameter.Instance.SelectedChannelCalibrationParameter.HighAngleCalibrationParameter;
@@ -522,9 +539,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                 }
                 
             }
-            catch (Exception)
+            catch (Exception e)
             {
-
+                LogManagerExtension.LogInfoWrite(e.ToString(), "SemiFramework");
+                ZallavoControl.Controls.MessageBox.Show(e.Message.ToString(), "", "报警", MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
         }
