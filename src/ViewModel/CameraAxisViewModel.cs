@@ -227,30 +227,34 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 lock (_lock)
                 {
                     // The move runs on a worker task. Holding _lock only covers scheduling the
-                    // task, not the motion itself.
+                    // task; the motion itself holds _obj1, the stage lock that camera switches
+                    // and wafer-map moves take, so it never runs alongside them.
                     Task.Factory.StartNew(() =>
                     {
-                        try
+                        lock (_obj1)
                         {
-                            Point cameraCurPos = new Point(CameraAxisDevices.AxisX.GetCmdPosition(),
-                               CameraAxisDevices.AxisY.GetCmdPosition());
+                            try
+                            {
+                                Point cameraCurPos = new Point(CameraAxisDevices.AxisX.GetCmdPosition(),
+                                   CameraAxisDevices.AxisY.GetCmdPosition());
 
-                            Point sourcePoint = new Point(XPixelPos, YPixelPos);
+                                Point sourcePoint = new Point(XPixelPos, YPixelPos);
 
-                            Point targetPoint = Algorithm.Instance.MoveToPixelPoint(CameraAxisDevices.SelectedHardwareDevice.Camera.Id, cameraCurPos, sourcePoint);
+                                Point targetPoint = Algorithm.Instance.MoveToPixelPoint(CameraAxisDevices.SelectedHardwareDevice.Camera.Id, cameraCurPos, sourcePoint);
 
-                            // Both axes are commanded before either wait, so X and Y travel
-                            // together. The task finishes only when both report in position.
-                            SafeMotorMotion.SafeAbsoluteMove_X(targetPoint.X);
-                            SafeMotorMotion.SafeAbsoluteMove_Y(targetPoint.Y);
+                                // Both axes are commanded before either wait, so X and Y travel
+                                // together. The task finishes only when both report in position.
+                                SafeMotorMotion.SafeAbsoluteMove_X(targetPoint.X);
+                                SafeMotorMotion.SafeAbsoluteMove_Y(targetPoint.Y);
 
-                            CameraAxisDevices.AxisX.WaitPosition();
-                            CameraAxisDevices.AxisY.WaitPosition();
-                        }
-                        catch (Exception ex)
-                        {
-                            LogManagerExtension.LogInfoWrite(ex.ToString(), "SemiFramework");
-                            MessageBox.Show(ex.Message.ToString(), "", "提示", MessageBoxButton.OK, MessageBoxImage.Asterisk, MessageBoxResult.None);
+                                CameraAxisDevices.AxisX.WaitPosition();
+                                CameraAxisDevices.AxisY.WaitPosition();
+                            }
+                            catch (Exception ex)
+                            {
+                                LogManagerExtension.LogInfoWrite(ex.ToString(), "SemiFramework");
+                                MessageBox.Show(ex.Message.ToString(), "", "提示", MessageBoxButton.OK, MessageBoxImage.Asterisk, MessageBoxResult.None);
+                            }
                         }
                     });
                 }
@@ -471,10 +475,18 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
         /// </summary>
         void CameraChangedAction(CameraSelectedChangedEvent message)
         {
-            // _obj1 is also taken by the wafer-map move and autofocus tasks, so only one stage
-            // action runs at a time.
+            // _obj1 is also taken by click moves, the wafer-map move and autofocus tasks, so only
+            // one stage action runs at a time.
             lock (_obj1)
             {
+                // The switch holds IsEventTrigger only when no wafer-map or autofocus action
+                // holds it, and clears it below only then.
+                bool ownsEventTrigger = false;
+                _currentDispatcher.Invoke(new Action(() =>
+                {
+                    ownsEventTrigger = !IsEventTrigger;
+                    IsEventTrigger = true;
+                }));
                 try
                 {
                     if (CameraAxisDevices != null)
@@ -536,11 +548,16 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 finally
                 {
                     // The 100 ms pause runs before IsEventTrigger is cleared, so a new wafer-map
-                    // event cannot start right after a switch.
+                    // event cannot start right after a switch. The camera control is enabled
+                    // again here too, so a failed move does not leave it disabled.
                     Thread.Sleep(100);
                     _currentDispatcher.Invoke(new Action(() =>
                     {
-                        IsEventTrigger = false;
+                        if (ownsEventTrigger)
+                        {
+                            IsEventTrigger = false;
+                        }
+                        IsCameraEnable = true;
                     }));
                 }
             }
@@ -667,10 +684,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                         finally
                         {
                             // Clearing the flag in finally re-arms wafer-map events after a skip
-                            // or an exception.
+                            // or an exception, and the camera control is enabled again.
                             _currentDispatcher.Invoke(new Action(() =>
                             {
                                 IsEventTrigger = false;
+                                IsCameraEnable = true;
                             }));
                         }
                     }
