@@ -202,9 +202,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             }
 
             // Visibility follows the open recipe's multi-size flag. It is set here and again on
-            // every load, because the recipe can change while this view model lives.
+            // every load, because the recipe can change while this view model lives. With no
+            // recipe open the screen is hidden.
             var waferInfoParameter = (WaferInfoParameter)_paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
-            if (waferInfoParameter.IsMultiSizeCut)
+            if (waferInfoParameter != null && waferInfoParameter.IsMultiSizeCut)
             {
                 ThisVisibility = Visibility.Visible;
             }
@@ -224,7 +225,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             try
             {
                 var waferInfoParameter = (WaferInfoParameter)_paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
-                if (waferInfoParameter.IsMultiSizeCut)
+                if (waferInfoParameter != null && waferInfoParameter.IsMultiSizeCut)
                 {
                     ThisVisibility = Visibility.Visible;
                 }
@@ -484,11 +485,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 System.Windows.Point upRealPoint = DefaultConfig.Vision.Algorithm.Instance.GetRealByCamera(_useCamera.Id, _dieLeftUpPoint);
                 System.Windows.Point downRealPoint = DefaultConfig.Vision.Algorithm.Instance.GetRealByCamera(_useCamera.Id, _dieRightDownPoint);
 
-                // Math.Abs keeps width and height non-negative whatever direction the axes were
-                // jogged between the two corners. For example, X going from 50.0 to 48.2 gives
-                // width 1.8.
-                SelectedWaferChannelItem.SubStreetList.SelectedSubStreetItem.DieList.SelectedDieItem.Width = Math.Abs(_dieRightDownPoint.X - _dieLeftUpPoint.X);
-                SelectedWaferChannelItem.SubStreetList.SelectedSubStreetItem.DieList.SelectedDieItem.Height = Math.Abs(_dieRightDownPoint.Y - _dieLeftUpPoint.Y);
+                // Width and height are taken in real coordinates, like the offsets above. Math.Abs
+                // keeps them non-negative whatever direction the axes were jogged between the two
+                // corners. For example, real X going from 50.0 to 48.2 gives width 1.8.
+                SelectedWaferChannelItem.SubStreetList.SelectedSubStreetItem.DieList.SelectedDieItem.Width = Math.Abs(downRealPoint.X - upRealPoint.X);
+                SelectedWaferChannelItem.SubStreetList.SelectedSubStreetItem.DieList.SelectedDieItem.Height = Math.Abs(downRealPoint.Y - upRealPoint.Y);
 
                 SetBlockStartPointEnable = true;
                 MoveToBlockStartPointEnable = true;
