@@ -90,9 +90,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             ApplyCommand = new DelegateCommand(Apply);
 
             _paramList = IoC.Get<IParameterManager>() as IParamList;
-            // Null when no recipe is open; Handle(AutoFocus_ResultEvent) reads TotalThickness from
-            // this property, so a result arriving while it is still null throws inside the
-            // dispatcher call.
+            // Null when no recipe is open; Handle(AutoFocus_ResultEvent) then only shows the
+            // measured thickness, because there is no parameter to record it in.
             _waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter as WaferInfoParameter;
 
             _autoFocusMotion = TaskManager.Instance.GetIntance(typeof(AutoFocusMotion)) as AutoFocusMotion;
@@ -196,7 +195,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                   // limit. For example, stored 0.80, measured 0.86, limit 0.05 gives a difference
                   // of 0.06, so a message is shown and the stored value is kept. With the alarm
                   // off, any reading is accepted.
-                  if (Math.Abs(WaferInfoParameter.TotalThickness - thickness) > semiParameter.SemiConfigItem.ThicknessChangelimit && semiParameter.SemiConfigItem.IsThicknessChangeAlarm)
+                  if (WaferInfoParameter == null)
+                  {
+                      MessageBox.Show(string.Format("测量总厚度为{0}mm，未打开配方，厚度未保存", thickness), null, null, MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None);
+                  }
+                  else if (Math.Abs(WaferInfoParameter.TotalThickness - thickness) > semiParameter.SemiConfigItem.ThicknessChangelimit && semiParameter.SemiConfigItem.IsThicknessChangeAlarm)
                   {
                       MessageBox.Show(string.Format("测量总厚度为{0}mm，厚度误差大于{1}mm", thickness, semiParameter.SemiConfigItem.ThicknessChangelimit), null, null, MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None);
                   }
