@@ -451,6 +451,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             try
             {
                 CanSetCH1Angle = false;
+                // The button is disabled before the turn starts, so a second click cannot start a
+                // second relative turn; marking the points enables it again.
+                CanAngleAdjust = false;
                 // The work runs on a pool thread, so the button returns at once; the property
                 // setters and message boxes below are reached from that thread, and exceptions are
                 // caught inside the task because the outer catch never sees them.
@@ -629,6 +632,13 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                         CuttingDataManager.CuttingData.Write();
                         
                     }
+                    else
+                    {
+                        // Without channel data or a wafer parameter nothing can be saved, so the
+                        // flow is not reset and the angle can be saved again.
+                        Controls.MessageBox.Show("未找到晶圆信息参数，角度未保存", "", "报警", MessageBoxButton.OK, MessageBoxImage.Hand);
+                        return;
+                    }
                 }
                 else
                 {
@@ -700,10 +710,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                     InititialPoint();
 
                     //初始化各种参数
-                    _canAngleAjust = false;
-                    _canSetCH1Angle = false;
-                    _alreadySetP1Pos = false;
-                    _alreadySetP2Pos = false;
+                    CanAngleAdjust = false;
+                    CanSetCH1Angle = false;
+                    AlreadySetPoint1Pos = false;
+                    AlreadySetPoint2Pos = false;
                     if (GlobalDevice.CameraAxisDevices != null)
                     {
                         GlobalDevice.CameraAxisDevices.Shapes.Clear();//清除角度校准过程中产生的角度校准中心点和边沿点数据。
@@ -726,8 +736,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                         double currentAngle = GlobalDevice.CameraAxisDevices.AxisTurn.GetCmdPosition();//当前角度
                         // A turn angle within 45 degrees of the recipe's AngleCH1 means CH1;
                         // otherwise CH2. With AngleCH1 = 0, a current angle of 30 gives CH1 and 90
-                        // gives CH2.
-                        if (Math.Abs(currentAngle - waferInfoParameter.AngleCH1) < 45)
+                        // gives CH2. Without a wafer parameter it is CH1, as in recipe mode.
+                        if (waferInfoParameter == null || Math.Abs(currentAngle - waferInfoParameter.AngleCH1) < 45)
                         {
                             SetChannelAngleCommandContent = "设为CH1调整后角度";
                             _currentChannelType = SemiTermDef.EChannelType.CH1;
