@@ -306,6 +306,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             catch (Exception ex)
             {
                 LogManagerExtension.LogInfoWrite(ex.ToString(), "SemiFramework");
+                MessageBox.Show(ex.Message.ToString(), "", "报警", MessageBoxButton.OK, MessageBoxImage.Stop);
             }
         }
 
@@ -552,8 +553,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                         // The first channel takes the current turn-axis position. Each later
                         // channel takes the previous channel's stored angle plus the difference of
                         // their nominal recipe angles. For example, with nominal angles 0 and 90
-                        // and a turn position of 0.3, the angles become 0.3 and 90.3.
-                        if(WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.ChannelType == SemiTermDef.EChannelType.CH1)
+                        // and a turn position of 0.3, the angles become 0.3 and 90.3. Without a
+                        // recipe channel list only the selected channel's own angle is stored.
+                        if(WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.ChannelType == SemiTermDef.EChannelType.CH1 && channelData2 != null)
                         {
                             // This depends on the recipe channel list order: index 0 is the
                             // anchor, and each entry is offset from the one before it.
@@ -600,7 +602,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 }
                 else
                 {
-                    if (WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.ChannelType == SemiTermDef.EChannelType.CH1)
+                    if (WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.ChannelType == SemiTermDef.EChannelType.CH1 && channelData2 != null)
                     {
                         for (int i = 0; i < channelData2.WaferChannelList.Count; i++)
                         {
@@ -627,7 +629,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                     }
                     CuttingDataManager.CuttingData.Write();
 
-                    if (wafetInfoParam.IsNormalCut)
+                    if (wafetInfoParam != null && wafetInfoParam.IsNormalCut)
                     {
                         if (WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.ChannelType == SemiTermDef.EChannelType.CH2)
                         {
