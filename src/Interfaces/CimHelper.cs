@@ -2,6 +2,7 @@ using System;
 using System.Reflection;
 using System.Collections;
 using System.Collections.Generic;
+using System.ComponentModel;
 
 
 namespace Zallavo.SemiFramework.WaferCalibration.Interfaces
@@ -47,7 +48,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.Interfaces
                 }
                 else
                 {
-                    info.SetValue(obj, Convert.ChangeType(value, info.PropertyType), null);
+                    // The type's converter also reads nullable and struct values such as points.
+                    info.SetValue(obj, TypeDescriptor.GetConverter(info.PropertyType).ConvertFromString(value), null);
                 }
                 return true;
 
@@ -83,21 +85,23 @@ namespace Zallavo.SemiFramework.WaferCalibration.Interfaces
                     {
                         string Keyname = qianzui + item.Name;
                         // When writing, each value is set from the dictionary first, so the
-                        // exported entry reflects the updated value.
-                        if (isSet == true)
+                        // exported entry reflects the updated value. A read-only property is
+                        // only exported.
+                        if (isSet == true && item.CanWrite)
                         {
                             this.SetValue(Keyname, recipevalue, item, obj);
                         }
-                        // Enums are exported as their integer value, not their name.
+                        // Enums are exported as their integer value, not their name, so combined
+                        // flags, undefined values and aliases export too.
                         if (item.PropertyType.IsEnum)
                         {
-                            int dddd = GetEnumValue(item.PropertyType, item.GetValue(obj).ToString());
+                            int dddd = Convert.ToInt32(item.GetValue(obj));
                             dictionary.Add(Keyname, dddd.ToString());
                         }
                         else
                         {
-                            // A null string property throws here through ToString on null.
-                            dictionary.Add(Keyname, item.GetValue(obj).ToString());
+                            // A null string or nullable value is exported as an empty string.
+                            dictionary.Add(Keyname, Convert.ToString(item.GetValue(obj)));
                         }
 
                     }
@@ -111,10 +115,16 @@ namespace Zallavo.SemiFramework.WaferCalibration.Interfaces
 
                         // Collection elements are numbered from 1. For example, the second
                         // element's Name under Items with prefix P- becomes "P-Items[2]-Name".
+                        // A string, number or null element gives its own value, as "P-Items[2]".
                         int i = 0;
                         foreach (object cobj in coll)
                         {
                             i += 1;
+                            if (cobj == null || cobj is IConvertible)
+                            {
+                                dictionary.Add($"{qianzui}{item.Name}[{i}]", Convert.ToString(cobj));
+                                continue;
+                            }
                             Dictionary<string, string> dictionaries = PorpertiesValue(cobj, isSet, recipevalue, $"{qianzui}{item.Name}[{i}]-");
                             foreach (var dit in dictionaries)
                             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Xunit;
 using Zallavo.SemiFramework.DefaultConfig.SemiTermDef;
 using Zallavo.SemiFramework.WaferCalibration.Interfaces;
@@ -75,6 +76,33 @@ namespace WaferCalibration.Tests
                 Assert.Equal(45, channels.WaferChannelList[1].Angle);
                 Assert.Equal(0, channels.WaferChannelList[0].Angle);
             }
+        }
+
+        private class CimSample
+        {
+            public string Name { get; set; }
+            public double? Offset { get; set; } = 1.5;
+            public int Count => 3;
+            public FileShare Share { get; set; } = FileShare.Read | FileShare.Delete;
+            public List<string> Tags { get; set; } = new List<string> { "a", "b" };
+            public List<double> Heights { get; set; } = new List<double> { 0.5 };
+        }
+
+        [Fact]
+        public void PorpertiesValue_ExportsNullsFlagsAndSimpleLists_AndTakesItsExportBack()
+        {
+            var sample = new CimSample();
+            var cim = new CimHelper();
+            Dictionary<string, string> export = cim.PorpertiesValue(sample);
+            Assert.Equal("", export["Name"]);
+            Assert.Equal("5", export["Share"]);
+            Assert.Equal("b", export["Tags[2]"]);
+            Assert.Equal(0.5.ToString(), export["Heights[1]"]);
+
+            export["Offset"] = 2.5.ToString();
+            cim.PorpertiesValue(sample, true, export);
+            Assert.Equal(2.5, sample.Offset);
+            Assert.Equal(FileShare.Read | FileShare.Delete, sample.Share);
         }
 
         [Fact]
