@@ -469,9 +469,6 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
             highAngleCalibrationParameter.StepNum = this.StepNum;
             highAngleCalibrationParameter.XOffsetToStreetCenter = this.XOffsetToStreetCenter;
             highAngleCalibrationParameter.YOffsetToStreetCenter = this.YOffsetToStreetCenter;
-            // SelectedLightIndex is copied before LightValueList. At this point the copy's list is
-            // still empty, so only the index is stored and SelectedLightValue stays a default.
-            highAngleCalibrationParameter.SelectedLightIndex = this.SelectedLightIndex;
             highAngleCalibrationParameter.ModelPatternMinScore = this.ModelPatternMinScore;
             highAngleCalibrationParameter.IsHighAngleCalculateBaseOnWafer = this.IsHighAngleCalculateBaseOnWafer;
             highAngleCalibrationParameter.IsHighAngleCalculateBaseOnLow = this.IsHighAngleCalculateBaseOnLow;
@@ -484,6 +481,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
                 highAngleCalibrationParameter.LightValueList = new LightValueListParameter();
                 highAngleCalibrationParameter.LightValueList = this.LightValueList.Clone() as LightValueListParameter;
             }
+            // SelectedLightIndex is copied after LightValueList, so SelectedLightValue is the
+            // copy's own entry.
+            highAngleCalibrationParameter.SelectedLightIndex = this.SelectedLightIndex;
 
             return highAngleCalibrationParameter;
         }
@@ -503,9 +503,6 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
             this.StepNum = highAngleCalibrationParameter.StepNum;
             this.XOffsetToStreetCenter = highAngleCalibrationParameter.XOffsetToStreetCenter;
             this.YOffsetToStreetCenter = highAngleCalibrationParameter.YOffsetToStreetCenter;
-            // As in Clone, the index is applied before this instance's light list is replaced. It
-            // is resolved against the old list, if it is resolved at all.
-            this.SelectedLightIndex = highAngleCalibrationParameter.SelectedLightIndex;
             this.ModelPatternMinScore = highAngleCalibrationParameter.ModelPatternMinScore;
             this.IsHighAngleCalculateBaseOnWafer = highAngleCalibrationParameter.IsHighAngleCalculateBaseOnWafer;
             this.IsHighAngleCalculateBaseOnLow = highAngleCalibrationParameter.IsHighAngleCalculateBaseOnLow;
@@ -518,6 +515,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
                 this.LightValueList = new LightValueListParameter();
                 this.LightValueList = highAngleCalibrationParameter.LightValueList.Clone() as LightValueListParameter;
             }
+            // As in Clone, the index is applied after this instance's light list is replaced.
+            this.SelectedLightIndex = highAngleCalibrationParameter.SelectedLightIndex;
         }
 
 

@@ -334,8 +334,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
 
         /// <summary>
         /// Builds a new instance, which queries the camera and subscribes to the event aggregator
-        /// again. Copying SelectedLightIndex before the light list means the index is checked
-        /// against the new instance's default empty list, so SelectedLightValue is not remapped.
+        /// again. SelectedLightIndex is copied after the light list, so SelectedLightValue is the
+        /// clone's own entry.
         /// </summary>
         public IRecipeParameter Clone()
         {
@@ -351,7 +351,6 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
             newParameter.MaxExposure = this.MaxExposure;
             newParameter.MinGain = this.MinGain;
             newParameter.MaxGain = this.MaxGain;
-            newParameter.SelectedLightIndex = this.SelectedLightIndex;
             newParameter.IsLowAngleCalculateByModelAngle = this.IsLowAngleCalculateByModelAngle;
             newParameter.IsLowAngleCalculateByModelCenter = this.IsLowAngleCalculateByModelCenter;
 
@@ -367,6 +366,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
                 newParameter.LightValueList = new LightValueListParameter();
                 newParameter.LightValueList = this._lightValueList.Clone() as LightValueListParameter;
             }
+            newParameter.SelectedLightIndex = this.SelectedLightIndex;
             return newParameter;
         }
 
@@ -386,9 +386,6 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
             MaxExposure = newParameter.MaxExposure;
             MinGain = newParameter.MinGain;
             MaxGain = newParameter.MaxGain;
-            // The index is set before the new light list arrives, so it is applied to this
-            // object's current list.
-            SelectedLightIndex = newParameter.SelectedLightIndex;
             IsLowAngleCalculateByModelAngle = newParameter.IsLowAngleCalculateByModelAngle;
             IsLowAngleCalculateByModelCenter = newParameter.IsLowAngleCalculateByModelCenter;
             OffsetMax = newParameter.OffsetMax;
@@ -399,6 +396,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
                 LightValueList = new LightValueListParameter();
                 LightValueList = newParameter.LightValueList.Clone() as LightValueListParameter;
             }
+            // The index is set after the new light list arrives, so it selects an entry of it.
+            SelectedLightIndex = newParameter.SelectedLightIndex;
         }
 
         /// <summary>

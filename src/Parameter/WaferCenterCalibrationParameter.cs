@@ -414,9 +414,6 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
             calibration.Exposure = Exposure;
             calibration.Gain = Gain;
             calibration.ModelFileName = ModelFileName;
-            // The index is set before the light list is cloned, so here it picks from the new
-            // object's light list, not from the source's list.
-            calibration.SelectedLightIndex = SelectedLightIndex;
             calibration.MinExposure = MinExposure;
             calibration.MaxExposure = MaxExposure;
             calibration.MinGain = MinGain;
@@ -426,6 +423,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
                 calibration.LightValueList = new LightValueListParameter();
                 calibration.LightValueList = _lightValueList.Clone() as LightValueListParameter;
             }
+            // The index is set after the light list is cloned, so it picks from the clone's list.
+            calibration.SelectedLightIndex = SelectedLightIndex;
             return calibration;
         }
 
@@ -447,9 +446,6 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
             this.Exposure = other1.Exposure;
             this.Gain = other1.Gain;
             this.ModelFileName = other1.ModelFileName;
-            // The index is set before the light list is replaced, so SelectedLightValue may refer
-            // to an item of the old list.
-            this.SelectedLightIndex = other1.SelectedLightIndex;
             this.MinExposure = other1.MinExposure;
             this.MaxExposure = other1.MaxExposure;
             this.MinGain = other1.MinGain;
@@ -461,6 +457,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
                 this.LightValueList = new LightValueListParameter();
                 this.LightValueList = other1.LightValueList.Clone() as LightValueListParameter;
             }
+            // The index is set after the light list is replaced, so it picks from the new list.
+            this.SelectedLightIndex = other1.SelectedLightIndex;
         }
         #endregion
 

@@ -127,5 +127,39 @@ namespace WaferCalibration.Tests
                 Assert.Equal(2, clone.WaferEdgeCali.LightValueList.Count);
             }
         }
+
+        private static LightValueListParameter Lights()
+        {
+            return new LightValueListParameter { new LightValueParameter { Name = "Ring", Value = 10 }, new LightValueParameter { Name = "Back", Value = 255 } };
+        }
+
+        [Fact]
+        public void CloneAndCopy_SelectTheLightOfTheirOwnList()
+        {
+            using (new TestHost())
+            {
+                Machine.SetUp();
+                var low = new LowAngleCalibrationParameter { LightValueList = Lights() };
+                var high = new HighAngleCalibrationParameter { LightValueList = Lights() };
+                var center = new WaferCenterCalibrationParameter { LightValueList = Lights() };
+                low.SelectedLightIndex = high.SelectedLightIndex = center.SelectedLightIndex = 1;
+                var lowClone = (LowAngleCalibrationParameter)low.Clone();
+                var highClone = (HighAngleCalibrationParameter)high.Clone();
+                var centerClone = (WaferCenterCalibrationParameter)center.Clone();
+                Assert.Same(lowClone.LightValueList[1], lowClone.SelectedLightValue);
+                Assert.Same(highClone.LightValueList[1], highClone.SelectedLightValue);
+                Assert.Same(centerClone.LightValueList[1], centerClone.SelectedLightValue);
+
+                var lowCopy = new LowAngleCalibrationParameter();
+                var highCopy = new HighAngleCalibrationParameter();
+                var centerCopy = new WaferCenterCalibrationParameter();
+                lowCopy.Copy(low);
+                highCopy.Copy(high);
+                centerCopy.Copy(center);
+                Assert.Same(lowCopy.LightValueList[1], lowCopy.SelectedLightValue);
+                Assert.Same(highCopy.LightValueList[1], highCopy.SelectedLightValue);
+                Assert.Same(centerCopy.LightValueList[1], centerCopy.SelectedLightValue);
+            }
+        }
     }
 }
