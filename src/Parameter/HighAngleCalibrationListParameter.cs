@@ -112,9 +112,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
             TeachReferenceCommand = new DelegateCommand(TeachReference);
             var step = StepConfigManager.Instance.GetStepItem("高倍角度");
 
-            // When no camera axis device has the step's camera id, Find returns null, and all four
-            // limits keep their default of 0.
-            var cameraTemp = GlobalDevice.CameraAxisDevices.HardwareDeviceList.Find(w => w.Camera.Id == step.CameraName);
+            // When the step is not configured or no camera axis device has the step's camera id,
+            // Find returns null, and all four limits keep their default of 0.
+            var cameraTemp = GlobalDevice.CameraAxisDevices.HardwareDeviceList.Find(w => w.Camera.Id == step?.CameraName);
 
             MwCamera camera = null;
             if (cameraTemp != null)

@@ -418,9 +418,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
             TeachCommand = new DelegateCommand(Teach);
 
             StepItem stepItem = StepConfigManager.Instance.GetStepItem("低倍角度");
-            // Throws if no step item exists for this step, because stepItem is used without a null
-            // check.
-            var cameraItem= GlobalDevice.CameraAxisDevices.HardwareDeviceList.Find(w => w.Camera.Id == stepItem.CameraName);
+            // Without a step item for this step no camera matches, and the limits stay 0.
+            var cameraItem= GlobalDevice.CameraAxisDevices.HardwareDeviceList.Find(w => w.Camera.Id == stepItem?.CameraName);
             MwCamera camera=null;
             if (cameraItem != null)
             {

@@ -142,10 +142,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
 
             TeachCommand = new DelegateCommand(Teach);
 
-            // No null check is made on step, so when the "边缘识别" step is not configured, reading
-            // step.CameraName throws and the object cannot be built.
+            // When the "边缘识别" step is not configured, no camera matches and the limits stay 0.
             var step = StepConfigManager.Instance.GetStepItem("边缘识别");
-            var camInfo = GlobalDevice.CameraAxisDevices.HardwareDeviceList.Find(w => w.Camera.Id == step.CameraName);
+            var camInfo = GlobalDevice.CameraAxisDevices.HardwareDeviceList.Find(w => w.Camera.Id == step?.CameraName);
             MwCamera cam = null;
             if (camInfo != null)
             {

@@ -1,7 +1,9 @@
+using System.Collections.Generic;
 using System.Linq;
 using MwFramework.ManagerService;
 using Xunit;
 using Zallavo.SemiFramework;
+using Zallavo.SemiFramework.DefaultConfig.Config;
 using Zallavo.SemiFramework.WaferCalibration.Parameter;
 using Zallavo.SemiFramework.WaferCalibration.ViewModel;
 using ZallavoFramework.Core.Interfaces;
@@ -46,6 +48,20 @@ namespace WaferCalibration.Tests
                 Assert.Equal(4, reloaded.GetRecipeParameter<WaferInfoParameter>().ChannelNum);
                 Assert.Equal(2345, reloaded.GetRecipeParameter<WaferAlignParameter>().WaferEdgeCali.Exposure);
                 Assert.Equal(new double[] { 0, 90, 180, 270 }, reloaded.GetRecipeParameter<WaferChannelListItem>().WaferChannelList.Select(w => w.Angle));
+            }
+        }
+
+        [Fact]
+        public void AngleAndCentreParameters_AreBuiltWithoutTheirStepConfigured()
+        {
+            using (new TestHost())
+            {
+                Machine.SetUp();
+                StepConfigManager.Instance.StepConfigItem = new StepConfigItem { StepItemList = new List<StepItem>() };
+
+                Assert.Empty(((HighAngleCalibrationListParameter)new HighAngleCalibrationListParameter().Clone()).HighAngleCalibrationList);
+                Assert.Equal(0, ((WaferCenterCalibrationParameter)new WaferCenterCalibrationParameter().Clone()).MaxExposure);
+                Assert.Equal(0, ((LowAngleCalibrationParameter)new LowAngleCalibrationParameter().Clone()).MaxExposure);
             }
         }
     }
