@@ -400,12 +400,13 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
                 IParamList paramList = IoC.Get<IParameterManager>() as IParamList;
                 // The lower limit comes from the open recipe's channel list. It is the negated
                 // DieBlockHeight of the channel matching ChannelType; for example, a height of 0.5
-                // gives -0.5. Without a channel list, the stored field is used.
+                // gives -0.5. Without a channel list or a matching channel, the stored field is
+                // used.
                 var waferChannelListItem = (WaferChannelListItem)paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
                 if (waferChannelListItem != null && waferChannelListItem.WaferChannelList != null && waferChannelListItem.WaferChannelList.Count > 0)
                 {
                     var waferChannelListItemParam= waferChannelListItem.WaferChannelList.Find(w=>w.ChannelType== ChannelType);
-                    return -1*waferChannelListItemParam.DieBlockHeight;
+                    return waferChannelListItemParam != null ? -1 * waferChannelListItemParam.DieBlockHeight : _offsetMin;
                 }
                 else
                 {
@@ -435,7 +436,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
                 {
                     // The upper limit is the positive DieBlockHeight, so with a channel list the
                     // range is symmetric, for example [-0.5, 0.5].
-                    return waferChannelListItem.WaferChannelList.Find(w => w.ChannelType == ChannelType).DieBlockHeight;
+                    return waferChannelListItem.WaferChannelList.Find(w => w.ChannelType == ChannelType)?.DieBlockHeight ?? _offsetMax;
                 }
                 else
                 {

@@ -4,6 +4,7 @@ using MwFramework.ManagerService;
 using Xunit;
 using Zallavo.SemiFramework;
 using Zallavo.SemiFramework.DefaultConfig.Config;
+using Zallavo.SemiFramework.DefaultConfig.SemiTermDef;
 using Zallavo.SemiFramework.WaferCalibration.Parameter;
 using Zallavo.SemiFramework.WaferCalibration.ViewModel;
 using ZallavoFramework.Core.Interfaces;
@@ -62,6 +63,19 @@ namespace WaferCalibration.Tests
                 Assert.Empty(((HighAngleCalibrationListParameter)new HighAngleCalibrationListParameter().Clone()).HighAngleCalibrationList);
                 Assert.Equal(0, ((WaferCenterCalibrationParameter)new WaferCenterCalibrationParameter().Clone()).MaxExposure);
                 Assert.Equal(0, ((LowAngleCalibrationParameter)new LowAngleCalibrationParameter().Clone()).MaxExposure);
+            }
+        }
+
+        [Fact]
+        public void HighAngleOffsetLimits_KeepTheirOwnValuesWhenTheChannelListLacksTheirChannel()
+        {
+            using (var host = new TestHost())
+            {
+                OpenRecipe(host.RecipeFolder);
+                var high = new HighAngleCalibrationParameter { ChannelType = EChannelType.CH3, OffsetMin = -1, OffsetMax = 1 };
+                var clone = (HighAngleCalibrationParameter)high.Clone();
+                Assert.Equal(-1, clone.OffsetMin);
+                Assert.Equal(1, clone.OffsetMax);
             }
         }
     }
