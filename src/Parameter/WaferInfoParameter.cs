@@ -650,11 +650,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
 
                     IParamList paramList = IoC.Get<IParameterManager>() as IParamList;
                     WaferChannelListItem channelListItem = (WaferChannelListItem)paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
-                    if (channelListItem != null)
+                    if (channelListItem == null)
                     {
-                        // When the open recipe has a channel list, the assigned value replaces the
-                        // lookup result. When it has none, the field becomes null, and a later
-                        // getter call then falls back to that null.
+                        // Without an open recipe's channel list the assigned value is kept. With
+                        // one, the field holds that list, as the getter returns it.
                         channelListItem = value;
                     }
                     _channelList = channelListItem;
@@ -783,8 +782,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
 
         /// <summary>
         /// The copy runs through the public setters, in this order. So the WaferSize setter resets
-        /// Diameter before the copied Diameter is applied. In normal two-channel mode, the step and
-        /// angle setters also write into the open recipe's channel list.
+        /// Diameter before the copied Diameter is applied. The step and angle values go straight
+        /// into the fields, so cloning writes nothing into the open recipe's channel list.
         /// </summary>
         public IRecipeParameter Clone()
         {
@@ -794,15 +793,15 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
             id.WaferType = _waferType;
             id.FlatDistance = _flatDistance;
             id.WaferSize = _waferSize;
-            id.StepCH1 = _stepCH1;
-            id.StepCH2 = _stepCH2;
+            id._stepCH1 = _stepCH1;
+            id._stepCH2 = _stepCH2;
             id.WaferThickness = _waferThickness;
             id.IsNormalCut = _isNormalCut;
             id.ChannelNum = _channelNum;
             id.Diameter = _diameter;
             id.FilmThickness = _filmThickness;
-            id.AngleCH1 = _angleCH1;
-            id.AngleCH2 = _angleCH2;
+            id._angleCH1 = _angleCH1;
+            id._angleCH2 = _angleCH2;
             id.AngleDifference = _angleDifference;
             id.FlatPosition = _flatPosition;
             id.IsMultiSizeCut = _isMultiSizeCut;

@@ -78,5 +78,26 @@ namespace WaferCalibration.Tests
                 Assert.Equal(1, clone.OffsetMax);
             }
         }
+
+        [Fact]
+        public void WaferInfoClone_KeepsItsChannelList_AndLeavesTheOpenRecipesChannelsAsTheyAre()
+        {
+            using (var host = new TestHost())
+            {
+                var alone = (WaferInfoParameter)new WaferInfoParameter().Clone();
+                Assert.Equal(4.025, alone.StepCH1);
+
+                OpenRecipe(host.RecipeFolder);
+                var list = (IParamList)IoC.Get<IParameterManager>();
+                var info = list.GetRecipeParameter<WaferInfoParameter>();
+                info.StepCH1 = 7;
+                var channels = list.GetRecipeParameter<WaferChannelListItem>().WaferChannelList;
+                channels[0].DieBlockHeight = 5;
+                channels[1].DieBlockHeight = 6;
+                var clone = (WaferInfoParameter)info.Clone();
+                Assert.Equal(new double[] { 5, 6 }, channels.Select(w => w.DieBlockHeight));
+                Assert.Equal(6, clone.StepCH2);
+            }
+        }
     }
 }
