@@ -714,12 +714,12 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
         }
 
         /// <summary>
-        /// A shallow copy is enough because every field is a value type, but the copy also shares
-        /// the PropertyChanged subscribers of the original.
+        /// A new item with the same values, so it shares no PropertyChanged subscribers with the
+        /// original.
         /// </summary>
         public IRecipeParameter Clone()
         {
-            return this.MemberwiseClone() as IRecipeParameter;
+            return new DieItem { DieNo = _dieNo, Width = _width, Height = _height, Index_X = _index_x };
         }
 
         [CimIgnore]
