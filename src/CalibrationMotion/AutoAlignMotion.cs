@@ -169,9 +169,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                 // Either parameter is null when the open recipe lacks it. The edge and coarse
                 // steps dereference WaferAlignParameter, so the catch below ends the run and
                 // reports the fault.
-                WaferAlignParameter rWaferAlignParameter_ = (WaferAlignParameter)rParameterManager.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
+                WaferAlignParameter rWaferAlignParameter = (WaferAlignParameter)rParameterManager.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
                 
-                WaferInfoParameter rWaferInfoParameter_ = (WaferInfoParameter)rParameterManager.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
+                WaferInfoParameter rWaferInfoParameter = (WaferInfoParameter)rParameterManager.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
 
                 MwCameraExtend selectedCamera = null;
 
@@ -205,14 +205,12 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
 
                             // The sub-motion is obtained from TaskManager and configured through
                             // properties before Run, so it must be fully set before it is started.
-                            DelegateBase waferCenterInspectMotionBase = (DelegateBase)TaskManager.Instance.GetIntance(typeof(WaferRegionInspectMotion));
-                            WaferRegionInspectMotion waferCenterInspectMotion = (WaferRegionInspectMotion)waferCenterInspectMotionBase;
+                            WaferRegionInspectMotion waferCenterInspectMotion = (WaferRegionInspectMotion)TaskManager.Instance.GetIntance(typeof(WaferRegionInspectMotion));
                             waferCenterInspectMotion.SelectedCamera = selectedCamera;
-                            waferCenterInspectMotion.WaferCenterInspectParameter = rWaferAlignParameter_.WaferEdgeCali;
-                            waferCenterInspectMotion.WaferInfoParameter = rWaferInfoParameter_;
+                            waferCenterInspectMotion.WaferCenterInspectParameter = rWaferAlignParameter.WaferEdgeCali;
+                            waferCenterInspectMotion.WaferInfoParameter = rWaferInfoParameter;
 
-                            object waferCenterInspectMotionState = new object();
-                            waferCenterInspectMotion.Run(waferCenterInspectMotionState);
+                            waferCenterInspectMotion.Run(new object());
                         }
                     }
                 }
@@ -236,7 +234,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                                 return;
                             }
 
-                            LowAngleCalibrationParameter lowAngleCalibrationSetting = rWaferAlignParameter_.LowAngleCali;
+                            LowAngleCalibrationParameter lowAngleCalibrationSetting = rWaferAlignParameter.LowAngleCali;
 
                             // The low magnification centre offset is given in wafer coordinates.
                             // It is mapped to ruler XY using the current commanded turn angle.
@@ -290,9 +288,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                             // the run and reports the fault.
                             if(WaferChannelCalibrationParameter.Instance.SelectedChannelCalibrationParameter.ChannelType != Zallavo.SemiFramework.DefaultConfig.SemiTermDef.EChannelType.CH1)
                             {
-                                Zallavo.SemiFramework.DefaultConfig.SemiTermDef.EChannelType ChannelType = WaferChannelCalibrationParameter.Instance.SelectedChannelCalibrationParameter.ChannelType;
-                                var ChannelAngle = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == ChannelType).ChannelAngle;
-                                SafeMotorMotion.SafeAbsoluteMove_Turn(ChannelAngle);
+                                Zallavo.SemiFramework.DefaultConfig.SemiTermDef.EChannelType channelType = WaferChannelCalibrationParameter.Instance.SelectedChannelCalibrationParameter.ChannelType;
+                                var channelAngle = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == channelType).ChannelAngle;
+                                SafeMotorMotion.SafeAbsoluteMove_Turn(channelAngle);
                             }
                         }
                     }
@@ -329,14 +327,12 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                                             return;
                                         }
 
-                                        DelegateBase highAngleCaliMotionBase = (DelegateBase)TaskManager.Instance.GetIntance(typeof(HighAngleAdjust_CaliMotion));
-                                        HighAngleAdjust_CaliMotion highAngleCaliMotion = (HighAngleAdjust_CaliMotion)highAngleCaliMotionBase;
+                                        HighAngleAdjust_CaliMotion highAngleCaliMotion = (HighAngleAdjust_CaliMotion)TaskManager.Instance.GetIntance(typeof(HighAngleAdjust_CaliMotion));
                                         highAngleCaliMotion.SelectedCamera = selectedCamera;
                                         highAngleCaliMotion.HighAngleCalibrationSetting = WaferChannelCalibrationParameter.Instance.SelectedChannelCalibrationParameter.HighAngleCalibrationParameter;
                                         highAngleCaliMotion.WaferChannelItem = WaferChannelCalibrationParameter.Instance.SelectedChannelCalibrationParameter.WaferChannelItem;
 
-                                        object highAngleCaliMotionState = new object();
-                                        highAngleCaliMotion.Run(highAngleCaliMotionState);
+                                        highAngleCaliMotion.Run(new object());
                                     }
                                 }
                             }
@@ -453,14 +449,12 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                                     return;
                                 }
 
-                                DelegateBase highAngleCaliMotionBase = (DelegateBase)TaskManager.Instance.GetIntance(typeof(HighAngleAdjust_CaliMotion));
-                                HighAngleAdjust_CaliMotion highAngleCaliMotion = (HighAngleAdjust_CaliMotion)highAngleCaliMotionBase;
+                                HighAngleAdjust_CaliMotion highAngleCaliMotion = (HighAngleAdjust_CaliMotion)TaskManager.Instance.GetIntance(typeof(HighAngleAdjust_CaliMotion));
                                 highAngleCaliMotion.SelectedCamera = selectedCamera;
                                 highAngleCaliMotion.HighAngleCalibrationSetting = WaferChannelCalibrationParameter.Instance.SelectedChannelCalibrationParameter.HighAngleCalibrationParameter;
                                 highAngleCaliMotion.WaferChannelItem = WaferChannelCalibrationParameter.Instance.SelectedChannelCalibrationParameter.WaferChannelItem;
 
-                                object highAngleCaliMotionState = new object();
-                                highAngleCaliMotion.Run(highAngleCaliMotionState);
+                                highAngleCaliMotion.Run(new object());
                             }
                         }
                     }
@@ -569,9 +563,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
             {
                 IParamList rParameterManager = IoC.Get<IParameterManager>() as IParamList;
 
-                WaferAlignParameter rWaferAlignParameter_ = (WaferAlignParameter)rParameterManager.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
+                WaferAlignParameter rWaferAlignParameter = (WaferAlignParameter)rParameterManager.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
 
-                WaferCenterCalibrationParameter rWaferCenterCali = rWaferAlignParameter_.WaferEdgeCali;
+                WaferCenterCalibrationParameter rWaferCenterCali = rWaferAlignParameter.WaferEdgeCali;
 
                 MwCameraExtend selectedCamera = null;
 
@@ -599,26 +593,26 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
 
                 //调整角度
                 IParamList rParameterManagerOther = (IParamList)IoC.Get<IParameterManager>();
-                WaferChannelListItem UnitLocateBaseItem = (WaferChannelListItem)rParameterManagerOther.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
+                WaferChannelListItem waferChannelListItem = (WaferChannelListItem)rParameterManagerOther.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
                 // Throws when the open recipe has no CH1 street entry. The catch logs the
                 // exception and shows its message.
-                var unitFindItem = UnitLocateBaseItem.WaferChannelList.Find(w => w.ChannelType == Zallavo.SemiFramework.DefaultConfig.SemiTermDef.EChannelType.CH1);
-                double turnAngle = unitFindItem.Angle;
+                var ch1Channel = waferChannelListItem.WaferChannelList.Find(w => w.ChannelType == Zallavo.SemiFramework.DefaultConfig.SemiTermDef.EChannelType.CH1);
+                double turnAngle = ch1Channel.Angle;
                 SafeMotorMotion.SafeAbsoluteMove_Turn(turnAngle, false, false);
 
                 CheckCancel();
 
                 //根据当前选择光源控制器
-                LightValueListParameter LightValueList = rWaferCenterCali.LightValueList;
-                CommonOperation.Instance.TurnLightsOn(LightValueList, selectedCamera.Id);
+                LightValueListParameter lightValueList = rWaferCenterCali.LightValueList;
+                CommonOperation.Instance.TurnLightsOn(lightValueList, selectedCamera.Id);
 
                 CheckCancel();
 
                 // Exposure and gain are set on the device entry that owns the selected camera,
                 // before any image is taken.
-                var ChannelData = GlobalDevice.CameraAxisDevices.HardwareDeviceList.Find(w => w.Camera.Id == selectedCamera.Id);
-                ChannelData.Exposure = rWaferCenterCali.Exposure;
-                ChannelData.Gain = rWaferCenterCali.Gain;
+                var cameraDevice = GlobalDevice.CameraAxisDevices.HardwareDeviceList.Find(w => w.Camera.Id == selectedCamera.Id);
+                cameraDevice.Exposure = rWaferCenterCali.Exposure;
+                cameraDevice.Gain = rWaferCenterCali.Gain;
 
                 CheckCancel();
 
