@@ -243,21 +243,21 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
 
                     index = 1;
                     // Baseline span is DistanceRate percent of the diameter. For example, a radius
-                    // of 100 at 80% gives a span of 160; with a 5 block width, num =
+                    // of 100 at 80% gives a span of 160; with a 5 block width, blockCount =
                     // (int)(160/5/2) = 16, so the points lie ±80 from centre.
                     double fRange = fWafer_Big_Radius * 2.0 * _highAngleCalibrationSetting.DistanceRate / 100.0;
-                    int num = (int)(fRange / _waferChannelItem.DieBlockWidth / 2.0);
+                    int blockCount = (int)(fRange / _waferChannelItem.DieBlockWidth / 2.0);
                     // Ensures a nonzero baseline when the wafer is small or the blocks are wide.
-                    if (num == 0)
+                    if (blockCount == 0)
                     {
-                        num = 1;
+                        blockCount = 1;
                     }
 
                     // Recomputed because the Turn axis moved during pass 0.
                     point_base = CalibrationMotion.Strategy.HighAngleCalculate.Instance.GetPointFromBaseToRuler(_selectedCamera, DefaultConfig.GlobalDevice.CameraAxisDevices.AxisTurn.GetCmdPosition(), point_ruler);
                     point_real_center = new Point(point_base.X, point_base.Y);
-                    point_real_1 = new Point(point_real_center.X - num * _waferChannelItem.DieBlockWidth, point_real_center.Y);
-                    Point point_real_2 = new Point(point_real_center.X + num * _waferChannelItem.DieBlockWidth, point_real_center.Y);
+                    point_real_1 = new Point(point_real_center.X - blockCount * _waferChannelItem.DieBlockWidth, point_real_center.Y);
+                    Point point_real_2 = new Point(point_real_center.X + blockCount * _waferChannelItem.DieBlockWidth, point_real_center.Y);
                     AngleAdjustInHigh(index, point_real_1, point_real_2);
 
                     // The final Turn position is read once and used for both conversions, so the
@@ -312,16 +312,15 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
             double fTurn = DefaultConfig.GlobalDevice.CameraAxisDevices.AxisTurn.GetCmdPosition();
 
             // 运动到位置
-            Point pointpoint1 = point_in_real;
-            DefaultConfig.Motion.SafeMotorMotion.SafeAbsoluteMove_X(pointpoint1.X, false, false);
-            DefaultConfig.Motion.SafeMotorMotion.SafeAbsoluteMove_Y(pointpoint1.Y, false, false);
+            DefaultConfig.Motion.SafeMotorMotion.SafeAbsoluteMove_X(point_in_real.X, false, false);
+            DefaultConfig.Motion.SafeMotorMotion.SafeAbsoluteMove_Y(point_in_real.Y, false, false);
             DefaultConfig.Motion.SafeMotorMotion.WaitPosition_X(Int32.MaxValue);
             DefaultConfig.Motion.SafeMotorMotion.WaitPosition_Y(Int32.MaxValue);
 
-            int nCount = 3;
-            int num = 10;
+            int retriesLeft = 3;
+            int attemptsLeft = 10;
             DefaultConfig.Vision.ImageIdentificationResult imageIdentificationResult = null;
-            while (num > 0)
+            while (attemptsLeft > 0)
             {
                 this.CheckCancel();
                 // Settling delay before each snapshot.
@@ -330,7 +329,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                 Point stage_pos = new Point(DefaultConfig.GlobalDevice.CameraAxisDevices.AxisX.GetCmdPosition(), DefaultConfig.GlobalDevice.CameraAxisDevices.AxisY.GetCmdPosition());
                 if (DefaultConfig.Vision.VisionProcess.Instance.PatternModel(_selectedCamera.SnapImage(), _selectedCamera.Id, strModelFolder, stage_pos, ref imageIdentificationResult))
                 {
-                    nCount = 3;
+                    retriesLeft = 3;
                     point_center = imageIdentificationResult.RulerCenter;
                     var aggregator = IoC.Get<Stylet.IEventAggregator>();
                     aggregator?.Publish(new PatternResultEvent(imageIdentificationResult));
@@ -352,14 +351,14 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                         break;
                     }
 
-                    num--;
+                    attemptsLeft--;
                 }
                 else
                 {
-                    if (nCount > 0)
+                    if (retriesLeft > 0)
                     {
-                        num--;
-                        nCount--;
+                        attemptsLeft--;
+                        retriesLeft--;
                     }
                     else
                     {
@@ -390,7 +389,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
             }
             // Reached when all 10 attempts are used without convergence, whether through moves or
             // failures.
-            if (num <= 0)
+            if (attemptsLeft <= 0)
             {
                 MessageBox.Show("寻找第一个点位置超过十次，请检查模板", "", "报警", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand, System.Windows.MessageBoxResult.None);
                 this.Cancel();
@@ -403,26 +402,24 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
         /// </summary>
         private void AngleAdjustInHigh(int index, Point point_real_1, Point point_real_2)
         {
-            int num = 10;
-            while (num > 0)
+            int attemptsLeft = 10;
+            while (attemptsLeft > 0)
             {
-                Point point_real_c;
-                point_real_c = new Point();
-                Point point_real_d;
-                point_real_d = new Point();
+                Point point_found_1 = new Point();
+                Point point_found_2 = new Point();
 
                 // The first point is searched before the second; in pass 0 its result becomes the
                 // rotation pivot.
-                InspectPoint(point_real_1, out point_real_c);
+                InspectPoint(point_real_1, out point_found_1);
                 if (index == 0)
                 {
-                    _angleAlignPoint_Ruler.X = point_real_c.X;
-                    _angleAlignPoint_Ruler.Y = point_real_c.Y;
+                    _angleAlignPoint_Ruler.X = point_found_1.X;
+                    _angleAlignPoint_Ruler.Y = point_found_1.Y;
                 }
 
-                InspectPoint(point_real_2, out point_real_d);
+                InspectPoint(point_real_2, out point_found_2);
                 this.CheckCancel();
-                double angle = DefaultConfig.Vision.Algorithm.Instance.GetTwoPointLineAngle_Ruler(point_real_c, point_real_d);
+                double angle = DefaultConfig.Vision.Algorithm.Instance.GetTwoPointLineAngle_Ruler(point_found_1, point_found_2);
                 {
                     var aggregator = IoC.Get<Stylet.IEventAggregator>();
                     aggregator?.Publish(new HighAngleAdjust_AngleAdjustEvent(angle));
@@ -434,8 +431,6 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                 Point point_wafer_new = CommonOperation.Instance.GetPointFromRulerToWafer(_selectedCamera.Id, DefaultConfig.GlobalDevice.CameraAxisDevices.AxisTurn.GetCmdPosition(), point_real_new, true);
                 if (index > 0)
                 {
-                    double distance = Math.Abs(point_real_d.Y - point_real_c.Y);
-
                     if (Math.Abs(angle) < _highAngleCalibrationSetting.AngleLimit)
                     {
                         break;
@@ -446,10 +441,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                     break;
                 }
 
-                num--;
+                attemptsLeft--;
             }
 
-            if (num <= 0)
+            if (attemptsLeft <= 0)
             {
                 MessageBox.Show($"第{index}次精调超过十次，没有达到第一次精调标准，请检查模板", "",
                     "报警", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand,
