@@ -82,9 +82,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
         /// </summary>
         public override bool Check(object state)
         {
-            var isAllAxisesAutoFoucs = (bool)state;
+            var isFocusAllCameras = (bool)state;
 
-            if (isAllAxisesAutoFoucs)
+            if (isFocusAllCameras)
             {
                 // Find returns null when no camera id contains "Low"; CheckVision then
                 // dereferences it without a guard.
@@ -103,10 +103,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
 
                 // Looks up the selected camera by id in the device list rather than using
                 // SelectedHardwareDevice directly.
-                HardwareDevice ittem =
+                HardwareDevice selectedDevice =
                     DefaultConfig.GlobalDevice.CameraAxisDevices.HardwareDeviceList.Find(w =>
                         w.Camera.Id == DefaultConfig.GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Camera.Id);
-                if (CheckVision(ittem) == false)
+                if (CheckVision(selectedDevice) == false)
                     return false;
             }
 
@@ -213,8 +213,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
         {
                 try
                 {
-                    var isAllAxisesAutoFoucs = (bool)state;
-                    if (isAllAxisesAutoFoucs)
+                    var isFocusAllCameras = (bool)state;
+                    if (isFocusAllCameras)
                     {
                         if (Operation.AutoFocusOperation.Instance.AutoFocusAllRange() == false)
                         {
