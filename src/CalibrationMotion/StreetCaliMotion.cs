@@ -303,39 +303,39 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
 
         /// <summary>
         /// Returns street Y positions spaced one die-block height apart through lineCenter_Y,
-        /// limited to the open range (maxStreetY, channelBottomY), sorted ascending. For example,
-        /// centre 10, step 2, max 3 and bottom 15 give 4, 6, 8, 10, 12, 14.
+        /// limited to the open range (minRealY, maxRealY), sorted ascending. For example,
+        /// centre 10, step 2, minRealY 3 and maxRealY 15 give 4, 6, 8, 10, 12, 14.
         /// </summary>
         List<double> GetStreetRealYPositionList(double lineCenter_Y)
         {
             List<double> streetPositionList = new List<double>();
 
-            double channelTopY = 0;
-            double channelBottomY = 0;
+            double maxRealX = 0;
+            double maxRealY = 0;
 
-            double minStreetY = 0;
-            double maxStreetY = 0;
+            double minRealX = 0;
+            double minRealY = 0;
 
             double waferRadius = _waferInfoSetting.Diameter / 2.0;
-            var gapExtend = _waferChannelItem.DieBlockHeight;
+            var streetPitch = _waferChannelItem.DieBlockHeight;
 
             var channelData = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == _channelType);
-            CommonOperation.Instance.GetWaferWorkRange(channelData.ChannelAngle, _channelType, out channelTopY, out channelBottomY, out minStreetY, out maxStreetY, true);
+            CommonOperation.Instance.GetWaferWorkRange(channelData.ChannelAngle, _channelType, out maxRealX, out maxRealY, out minRealX, out minRealY, true);
 
             // Walks downward from the centre, and the centre itself is included. A centre at or
-            // beyond channelBottomY is dropped by the inner test.
-            for (double y = lineCenter_Y; y > maxStreetY; y -= gapExtend)
+            // beyond maxRealY is dropped by the inner test.
+            for (double y = lineCenter_Y; y > minRealY; y -= streetPitch)
             {
-                if (y < channelBottomY)
+                if (y < maxRealY)
                 {
                     streetPositionList.Add(y);
                 }
             }
 
             // Walks upward starting one step past the centre, so the centre is not added twice.
-            for (double y = lineCenter_Y + gapExtend; y < channelBottomY; y += gapExtend)
+            for (double y = lineCenter_Y + streetPitch; y < maxRealY; y += streetPitch)
             {
-                if (y > maxStreetY)
+                if (y > minRealY)
                 {
                     streetPositionList.Add(y);
                 }
