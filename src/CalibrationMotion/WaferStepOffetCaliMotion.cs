@@ -274,11 +274,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
 
 
                 //5.高倍轨迹计算
-                var lineCenter_Ruler = Algorithm.Instance.GetRealByCamera(_selectedCamera.Id, new System.Windows.Point(_lineCenterPosition_Ruler_X_1, _lineCenterPosition_Ruler_Y_1));
+                var lineCenter_Real = Algorithm.Instance.GetRealByCamera(_selectedCamera.Id, new System.Windows.Point(_lineCenterPosition_Ruler_X_1, _lineCenterPosition_Ruler_Y_1));
                 // Street Y positions are in real coordinates around the ruler line center and come
                 // back sorted ascending, so index i follows the wafer from low to high Y.
-                var posList = GetStreetRealYPositionList(lineCenter_Ruler.Y);
-                List<double> posList2 = new List<double>();
+                var posList = GetStreetRealYPositionList(lineCenter_Real.Y);
+                List<double> matchedYList = new List<double>();
                 List<int> indexList = new List<int>();
                 for (int i = 0; i < posList.Count; i++)
                 {
@@ -290,7 +290,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                     //检测终止条件
                     CheckCancel();
 
-                    var drivePos = Algorithm.Instance.GetRulerInCamera(_selectedCamera.Id,new System.Windows.Point(lineCenter_Ruler.X, posList[i]));
+                    var drivePos = Algorithm.Instance.GetRulerInCamera(_selectedCamera.Id,new System.Windows.Point(lineCenter_Real.X, posList[i]));
                     SafeMotorMotion.SafeAbsoluteMove_X(drivePos.X, false, false);
                     SafeMotorMotion.SafeAbsoluteMove_Y(drivePos.Y, false, false);
                     SafeMotorMotion.WaitPosition_X();
@@ -308,12 +308,12 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                         CheckCancel();
                         // The command position at snap time is passed to the matcher together with
                         // the image.
-                        var drvePosT = new System.Windows.Point(GlobalDevice.CameraAxisDevices.AxisX.GetCmdPosition(), GlobalDevice.CameraAxisDevices.AxisY.GetCmdPosition());
+                        var snapPosition = new System.Windows.Point(GlobalDevice.CameraAxisDevices.AxisX.GetCmdPosition(), GlobalDevice.CameraAxisDevices.AxisY.GetCmdPosition());
                         var snapVal = _selectedCamera.SnapImage();
                         if (snapVal == null)
                             throw new Exception("图像获取失败，检查相机采集状态");
 
-                        if (VisionProcess.Instance.PatternModel(snapVal, _selectedCamera.Id, modelName, drvePosT, ref identificationResult))
+                        if (VisionProcess.Instance.PatternModel(snapVal, _selectedCamera.Id, modelName, snapPosition, ref identificationResult))
                         {
                             var resultCenter = identificationResult.RulerCenter;
 
@@ -346,7 +346,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                                 var resultCenter_real = Algorithm.Instance.GetRealByCamera(_selectedCamera.Id, resultCenter);
                                 // The matched Y and its street index are stored in pairs, so
                                 // skipped streets keep the pitch computation consistent.
-                                posList2.Add(resultCenter_real.Y);
+                                matchedYList.Add(resultCenter_real.Y);
                                 indexList.Add(i);
                                 break;
                             }
@@ -373,14 +373,14 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
 
                 //6.获取计算步进值
                 List<double> diffList = new List<double>();
-                for (int i = 1; i < posList2.Count; i++)
+                for (int i = 1; i < matchedYList.Count; i++)
                 {
                     // Divides by the index gap so that skipped points do not inflate the pitch.
                     // Example: Y 10.0 at index 0 and 30.6 at index 8 give (30.6-10.0)/8 = 2.575
                     // per street.
-                    diffList.Add((posList2[i] - posList2[i - 1]) / (indexList[i] - indexList[i - 1]));
+                    diffList.Add((matchedYList[i] - matchedYList[i - 1]) / (indexList[i] - indexList[i - 1]));
                 }
-                double diffCount = 0;
+                double diffAverage = 0;
                 double diffSum = 0;
                 for (int i = 0; i < diffList.Count; i++)
                 {
@@ -393,15 +393,15 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                     ZallavoControl.Controls.MessageBox.Show(string.Format("有效测量点少于两个，无法计算步进偏差"), "", "报警", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
                     return;
                 }
-                diffCount = diffSum / diffList.Count;
+                diffAverage = diffSum / diffList.Count;
                 // Offset = mean measured pitch minus configured step; positive means the real
                 // pitch is larger.
-                var result1 = diffCount-_waferChannelItem.DieBlockHeight;
+                var stepOffset = diffAverage-_waferChannelItem.DieBlockHeight;
 
                 var eventAggregator1 = IoC.Get<IEventAggregator>();
                 if (eventAggregator1 == null)
                 { }
-                else eventAggregator1.Publish(new WaferStepOffetCali_StepOffsetEvent(result1));
+                else eventAggregator1.Publish(new WaferStepOffetCali_StepOffsetEvent(stepOffset));
                 ZallavoControl.Controls.MessageBox.Show(string.Format("标定完成"), null, null, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.None);
 
             }
@@ -439,40 +439,40 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
         {
             List<double> posList = new List<double>();
 
-            double leftLinePos = 0;
-            double rightLinePos = 0;
-            double topLinePos = 0;
-            double downLinePos = 0;
+            double maxRealX = 0;
+            double maxRealY = 0;
+            double minRealX = 0;
+            double minRealY = 0;
 
             // Diameter/2 is computed here but not used by the street search below.
             var _waferRadius = _waferInfoSetting.Diameter / 2.0;
             //步进值
-            var _streetID = _waferChannelItem.DieBlockHeight;
+            var streetPitch = _waferChannelItem.DieBlockHeight;
 
             // Find returns null when no channel of this type exists, and the next line would then
             // throw.
             ChannelData channelSetting = CuttingDataManager.CuttingData.ChannelDataList.Find(w => (w.ChannelType == _waferChannelItem.ChannelType));
-            CommonOperation.Instance.GetWaferWorkRange(channelSetting.ChannelAngle, _waferChannelItem.ChannelType, out leftLinePos, out rightLinePos, out topLinePos, out downLinePos,true);
+            CommonOperation.Instance.GetWaferWorkRange(channelSetting.ChannelAngle, _waferChannelItem.ChannelType, out maxRealX, out maxRealY, out minRealX, out minRealY,true);
             // Walks from the line center toward smaller Y, then from center+step toward larger Y,
             // so the center itself is added only once.
             var posTmp = lineCenter_Y;
             //扫直线坐标从下往上（大->小计算）
-            while (posTmp > downLinePos)
+            while (posTmp > minRealY)
             {
-                if (posTmp < rightLinePos)
+                if (posTmp < maxRealY)
                 {
                     posList.Add(posTmp);
                 }
-                posTmp -= _streetID;
+                posTmp -= streetPitch;
             }
-            posTmp = lineCenter_Y + _streetID;
-            while (posTmp < rightLinePos)
+            posTmp = lineCenter_Y + streetPitch;
+            while (posTmp < maxRealY)
             {
-                if (posTmp > downLinePos)
+                if (posTmp > minRealY)
                 {
                     posList.Add(posTmp);
                 }
-                posTmp += _streetID;
+                posTmp += streetPitch;
             }
             // The two walks add positions in descending and then ascending order; sorting gives
             // one ascending list.
