@@ -17,7 +17,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
     public class HighAngleCalculate
     {
         private static volatile HighAngleCalculate instance;
-        private static readonly object obj = new object();
+        private static readonly object syncRoot = new object();
         public HighAngleCalculate()
         {
             // A configured class name is resolved as <assembly>.CalibrationMotion.Strategy.<name>
@@ -25,9 +25,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
             var stepItem = StepConfigManager.Instance.GetStepItem("高倍角度");
             if (stepItem != null && stepItem.CaliClass != "")
             {
-                var className = Assembly.GetExecutingAssembly().GetName().Name;
-                var classNameFromSw = string.Format("{0}.CalibrationMotion.Strategy.{1}", className, stepItem.CaliClass);
-                _highAngleCalculate = CreateInstance(className, classNameFromSw);
+                var assemblyName = Assembly.GetExecutingAssembly().GetName().Name;
+                var typeName = string.Format("{0}.CalibrationMotion.Strategy.{1}", assemblyName, stepItem.CaliClass);
+                _highAngleCalculate = CreateInstance(assemblyName, typeName);
             }
             else
             {
@@ -45,7 +45,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
                 // strategy lookup, is ever created.
                 if (instance == null)
                 {
-                    lock (obj)
+                    lock (syncRoot)
                     {
                         if (instance == null)
                         {
@@ -80,13 +80,12 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
             return _highAngleCalculate.GetPointFromBaseToRuler(useCamera, desAngle, point_in_base);
         }
 
-        private IHighAngleCalculate CreateInstance(string assemblyName, string parameterName)
+        private IHighAngleCalculate CreateInstance(string assemblyName, string typeName)
         {
-            System.Runtime.Remoting.ObjectHandle obj = Activator.CreateInstance(assemblyName, parameterName);
+            System.Runtime.Remoting.ObjectHandle handle = Activator.CreateInstance(assemblyName, typeName);
             // The as cast gives null when the configured type does not implement
             // IHighAngleCalculate, and later calls would then throw.
-            IHighAngleCalculate instance = obj.Unwrap() as IHighAngleCalculate;
-            return instance;
+            return handle.Unwrap() as IHighAngleCalculate;
         }
 
     }

@@ -14,7 +14,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
     public class LowAngleCalculate
     {
         private static volatile LowAngleCalculate instance;
-        private static readonly object obj = new object();
+        private static readonly object syncRoot = new object();
 
         public static LowAngleCalculate Instance
         {
@@ -22,7 +22,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
             {
                 if (instance == null)
                 {
-                    lock (obj)
+                    lock (syncRoot)
                     {
                         if (instance == null)
                         {
@@ -42,9 +42,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
             var stepItem = StepConfigManager.Instance.GetStepItem("低倍角度");
             if (stepItem != null && stepItem.CaliClass != "")
             {
-                var className = Assembly.GetExecutingAssembly().GetName().Name;
-                var classNameFromSw = string.Format("{0}.CalibrationMotion.Strategy.{1}", className, stepItem.CaliClass);
-                _lowAngleCalculate = CreateInstance(className, classNameFromSw);
+                var assemblyName = Assembly.GetExecutingAssembly().GetName().Name;
+                var typeName = string.Format("{0}.CalibrationMotion.Strategy.{1}", assemblyName, stepItem.CaliClass);
+                _lowAngleCalculate = CreateInstance(assemblyName, typeName);
             }
             else
             {
@@ -58,13 +58,12 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
         {
             return _lowAngleCalculate.GetLowAngle(useCamera, lowAngleCalibrationSetting, isNeedAdjust, out angle, out result);
         }
-        private ILowAngleCalculate CreateInstance(string assemblyName, string parameterName)
+        private ILowAngleCalculate CreateInstance(string assemblyName, string typeName)
         {
-            System.Runtime.Remoting.ObjectHandle obj = Activator.CreateInstance(assemblyName, parameterName);
+            System.Runtime.Remoting.ObjectHandle handle = Activator.CreateInstance(assemblyName, typeName);
             // The as cast gives null for a type that does not implement ILowAngleCalculate, and
             // AngleCalculate would then throw.
-            ILowAngleCalculate instance = obj.Unwrap() as ILowAngleCalculate;
-            return instance;
+            return handle.Unwrap() as ILowAngleCalculate;
         }
     }
 }

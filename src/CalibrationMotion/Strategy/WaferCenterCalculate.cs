@@ -19,14 +19,14 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
         /// constructed instance.
         /// </summary>
         private static volatile WaferCenterCalculate instance;
-        private static readonly object obj = new object();
+        private static readonly object syncRoot = new object();
         public static WaferCenterCalculate Instance
         {
             get
             {
                 if (instance == null)
                 {
-                    lock (obj)
+                    lock (syncRoot)
                     {
                         if (instance == null) { instance = new WaferCenterCalculate(); }
                     }
@@ -65,10 +65,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
         }
 
 
-        private IWaferCenterCalculate CreateInstance(string assemblyName,string parameterName)
+        private IWaferCenterCalculate CreateInstance(string assemblyName,string typeName)
         {
-            ObjectHandle oh = Activator.CreateInstance(assemblyName,parameterName);
-            return oh.Unwrap() as IWaferCenterCalculate;
+            ObjectHandle handle = Activator.CreateInstance(assemblyName,typeName);
+            return handle.Unwrap() as IWaferCenterCalculate;
         }
 
     }
