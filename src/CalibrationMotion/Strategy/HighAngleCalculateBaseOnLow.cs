@@ -36,8 +36,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
             Point point_real_in_base = Algorithm.Instance.GetRealByCamera(useCamera.Id, point_ruler);
             // Base coordinates are real coordinates minus the low center; GetPointFromBaseToRuler
             // adds the center back, so the two are inverses for the same Turn position.
-            Point result = new Point(point_real_in_base.X - center_real.X, point_real_in_base.Y - center_real.Y);
-            return result;
+            return new Point(point_real_in_base.X - center_real.X, point_real_in_base.Y - center_real.Y);
         }
         /// <summary>
         /// 转塔用空间坐标系到角度模板坐标系
@@ -46,8 +45,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
         {
             Point center_real = CommonOperation.Instance.GetLowCenter_Real(GlobalDevice.CameraAxisDevices.AxisTurn.GetCmdPosition());
             Point point_real = new Point(point_in_base.X + center_real.X, point_in_base.Y + center_real.Y);
-            Point result = Algorithm.Instance.GetRulerInCamera(useCamera.Id, point_real);
-            return result;
+            return Algorithm.Instance.GetRulerInCamera(useCamera.Id, point_real);
         }
     }
 }

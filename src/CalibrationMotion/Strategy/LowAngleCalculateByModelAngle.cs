@@ -27,11 +27,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
             try
             {
                 string modelFileName = lowAngleCalibrationSetting.ModelFileName;
-                Point cameraPostion = new Point(GlobalDevice.CameraAxisDevices.AxisX.GetCmdPosition(),
+                Point cameraPosition = new Point(GlobalDevice.CameraAxisDevices.AxisX.GetCmdPosition(),
                     GlobalDevice.CameraAxisDevices.AxisY.GetCmdPosition());
                 // The match uses the camera axes' commanded position. On failure, result may still
                 // be set through ref, so the else branch checks it for a specific error text.
-                if (VisionProcess.Instance.PatternModel(useCamera.SnapImage(), useCamera.Id, modelFileName, cameraPostion, ref result))
+                if (VisionProcess.Instance.PatternModel(useCamera.SnapImage(), useCamera.Id, modelFileName, cameraPosition, ref result))
                 {
                     if (result == null)
                     {
@@ -81,18 +81,18 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
         
 
                         IParamList paramList = (IParamList)IoC.Get<IParameterManager>();
-                        var ws = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter as WaferChannelListItem;
+                        var channelList = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter as WaferChannelListItem;
    
                         // Both limits come from the CH1 channel's die block size. With a
                         // DieBlockWidth of 5, a valueX of 6 or -6 is rejected.
-                        WaferChannelItem w0 = ws.WaferChannelList.Find(w => w.ChannelType == SemiTermDef.EChannelType.CH1);
-                        if (Math.Abs(valueX) > w0.DieBlockWidth)
+                        WaferChannelItem ch1Channel = channelList.WaferChannelList.Find(w => w.ChannelType == SemiTermDef.EChannelType.CH1);
+                        if (Math.Abs(valueX) > ch1Channel.DieBlockWidth)
                         {
                             MessageBox.Show("设置点离圆心的距离大于一个Step,请重新设定");
                             return false;
                         }
 
-                        if (Math.Abs(valueY) > w0.DieBlockHeight)
+                        if (Math.Abs(valueY) > ch1Channel.DieBlockHeight)
                         {
                             MessageBox.Show("设置点离圆心的距离大于一个Step,请重新设定");
                             return false;

@@ -34,8 +34,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
                 string fileName = lowAngleCalibrationSetting.ModelFileName;
                 // The current commanded camera axis positions are passed along with the image so
                 // the match can be related to machine coordinates.
-                Point cameraMechanicalDots = new Point(GlobalDevice.CameraAxisDevices.AxisX.GetCmdPosition(), GlobalDevice.CameraAxisDevices.AxisY.GetCmdPosition());
-                if (VisionProcess.Instance.PatternModel(useCamera.SnapImage(), useCamera.Id, fileName, cameraMechanicalDots, ref result))
+                Point cameraPosition = new Point(GlobalDevice.CameraAxisDevices.AxisX.GetCmdPosition(), GlobalDevice.CameraAxisDevices.AxisY.GetCmdPosition());
+                if (VisionProcess.Instance.PatternModel(useCamera.SnapImage(), useCamera.Id, fileName, cameraPosition, ref result))
                 {
                     if (result == null)
                     {
@@ -70,7 +70,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
                         // The offsets are how far the rotated identification point lies from the
                         // theoretical wafer centre. The rotated point becomes the stored low
                         // centre below.
-                        double offsetX = worldImageIdentificationPointAfterRotation.X - worldWaferCenter.X; ;
+                        double offsetX = worldImageIdentificationPointAfterRotation.X - worldWaferCenter.X;
                         double offsetY = worldImageIdentificationPointAfterRotation.Y - worldWaferCenter.Y;
 
                         IParamList paraList = (IParamList)IoC.Get<IParameterManager>();

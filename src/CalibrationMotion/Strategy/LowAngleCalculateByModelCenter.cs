@@ -51,9 +51,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
                     double camAngle = GlobalDevice.CameraAxisDevices.AxisTurn.GetCmdPosition();
                     // The wafer centre depends on the current turn-axis angle, so it must be read
                     // after camAngle and before any rotation below.
-                    Point wferCenter = CommonOperation.Instance.GetWaferCenter_Real(camAngle, true);
+                    Point waferCenter = CommonOperation.Instance.GetWaferCenter_Real(camAngle, true);
                     Point cross = Algorithm.Instance.GetRealByCameraPixelPoint(useCamera.Id, result.Cross);
-                    angle = Algorithm.Instance.GetTwoPointLineAngle_Real(wferCenter, cross);
+                    angle = Algorithm.Instance.GetTwoPointLineAngle_Real(waferCenter, cross);
                     // Subtracting AngleBase makes the result the correction still needed: for
                     // example a line angle of 3.2 with AngleBase 3.0 gives 0.2 to rotate.
                     angle -= lowAngleCalibrationSetting.AngleBase;

@@ -86,9 +86,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
         }
 
 
-        private bool InspectPoint(int index, MwCameraExtend useCamera, WaferCenterCalibrationParameter lowAngleCalibrationSetting)
+        private bool InspectPoint(int index, MwCameraExtend useCamera, WaferCenterCalibrationParameter waferCenterInspectParameter)
         {
-            string modelFileName = lowAngleCalibrationSetting.ModelFileName;
+            string modelFileName = waferCenterInspectParameter.ModelFileName;
             Point ptMove = new Point(GlobalDevice.CameraAxisDevices.AxisX.GetCmdPosition(), GlobalDevice.CameraAxisDevices.AxisY.GetCmdPosition());
             Point[] ptsInCamera = new Point[1];
             Point[] ptsInMachine;
@@ -103,20 +103,18 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
 
             for (int i = 0; i < ptsInCamera.Length; i++)
             {
-                Point ptRealCam = new Point();
                 // Undoing the table rotation maps every sample back into the frame of angleCH1, so
                 // points from all four angles can be fitted to one circle.
-                double angle = lowAngleCalibrationSetting.RotateInterval * index;
+                double angle = waferCenterInspectParameter.RotateInterval * index;
 
                 //修正后的识别边缘点坐标
-                ptRealCam = Algorithm.Instance.GetRealByCamera(useCamera.Id, ptsInCamera[i]);// 实际坐标
+                Point ptRealCam = Algorithm.Instance.GetRealByCamera(useCamera.Id, ptsInCamera[i]);// 实际坐标
                 Point center = Algorithm.Instance.GetRotateCenter_Real();
                 Point ptAfterRotation = Algorithm.Instance.GetPointAfterRotation_Real(ptRealCam, center, -angle);//旋转之后的位置
                 machinePoints.Add(ptAfterRotation);
 
                 //低倍率相机坐标
-                Point ptLowCam = new Point();
-                ptLowCam = Algorithm.Instance.GetRulerInCamera(useCamera.Id, ptAfterRotation);//机械坐标转低倍率
+                Point ptLowCam = Algorithm.Instance.GetRulerInCamera(useCamera.Id, ptAfterRotation);//机械坐标转低倍率
                 cameraPoints.Add(ptLowCam);
 
             }
