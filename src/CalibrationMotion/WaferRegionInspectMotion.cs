@@ -206,8 +206,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                 // any image is used.
                 SafeMotorMotion.SafeMoveToWaferEdgePoint(axisWait: false);
 
-                var _paramList = (IParamList)IoC.Get<IParameterManager>();
-                var channelListOpenedParameter = _paramList.GetRecipeOpenParameter<WaferChannelListItem>();
+                var paramList = (IParamList)IoC.Get<IParameterManager>();
+                var channelListOpenedParameter = paramList.GetRecipeOpenParameter<WaferChannelListItem>();
                 var waferChannelListItem = channelListOpenedParameter?.Parameter as WaferChannelListItem;
                 // The turn angle always comes from the CH1 entry of the opened recipe's
                 // channel list, whatever channel is selected elsewhere.
@@ -237,8 +237,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
 
                 // The same turn angle is passed along so the calculation works in the rotated
                 // frame the wafer was moved to.
-                var st = WaferCenterCalculate.Instance.CenterCalculate(this, turnAngle, _selectedCamera, _waferCenterInspectParameter);
-                if (!st)
+                var isCalculated = WaferCenterCalculate.Instance.CenterCalculate(this, turnAngle, _selectedCamera, _waferCenterInspectParameter);
+                if (!isCalculated)
                 {
                     MessageBox.Show("标定失败", "", "报警", MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.None);
                 }
