@@ -19,7 +19,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
     public class AutoFocusOperation
     {
         #region 字段
-        static object obj = new object();
+        static object syncRoot = new object();
         public delegate void CameraDelegate(string cameraId);
         public event CameraDelegate CameraEvent;
 
@@ -50,7 +50,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
             {
                 if (instance == null)
                 {
-                    lock (obj)
+                    lock (syncRoot)
                     {
                         if (instance == null)
                         {

@@ -22,7 +22,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
         /// Lock object for the lazy singleton below; it is never exposed, so only this class can
         /// contend on it.
         /// </summary>
-        private static readonly Object obj = new Object();
+        private static readonly Object syncRoot = new Object();
         /// <summary>
         /// Volatile so a thread that sees a non-null instance also sees it fully constructed under
         /// double-checked locking.
@@ -37,7 +37,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
                 // lock stops two racing threads from each creating one.
                 if (instance == null)
                 {
-                    lock (obj)
+                    lock (syncRoot)
                     {
                         if (instance == null)
                         {
@@ -72,12 +72,12 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
         {
             // Find returns null when no hardware device has a camera with this id, and the Lights
             // access then throws.
-            var tempLightList = GlobalDevice.CameraAxisDevices.HardwareDeviceList.Find(w => w.Camera.Id == cameraName).Lights;
+            var cameraLights = GlobalDevice.CameraAxisDevices.HardwareDeviceList.Find(w => w.Camera.Id == cameraName).Lights;
 
             // Each light on the camera takes the value of every recipe entry with the same name,
             // so with duplicate names the last entry wins. Lights with no matching entry keep
             // their current intensity.
-            foreach (var item in tempLightList)
+            foreach (var item in cameraLights)
             {
                 foreach (var subItem in lightValueList)
                 {
@@ -112,8 +112,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
             // desAngle and isInRecipe are ignored.
             if (!DefaultConfig.Config.StepConfigManager.Instance.StepConfigItem.IsUseEdgePattern)
             {
-                Point rotateCenter = Vision.Algorithm.Instance.GetRotateCenter_Real();
-                return rotateCenter;
+                return Vision.Algorithm.Instance.GetRotateCenter_Real();
             }
             IParamList gIParamList = (IParamList)IoC.Get<IParameterManager>();
             WaferChannelListItem waferChannelListItem = null;
@@ -153,8 +152,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
             // Without edge pattern the rotation centre is returned directly in camera coordinates.
             if (!DefaultConfig.Config.StepConfigManager.Instance.StepConfigItem.IsUseEdgePattern)
             {
-                Point rotateCenter = Vision.Algorithm.Instance.GetRotateCenter_Ruler(cameraName);
-                return rotateCenter;
+                return Vision.Algorithm.Instance.GetRotateCenter_Ruler(cameraName);
             }
             IParamList gIParamList = (IParamList)IoC.Get<IParameterManager>();
             WaferChannelListItem waferChannelListItem = null;
