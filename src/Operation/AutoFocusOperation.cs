@@ -30,7 +30,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
         /// that is only partly built.
         /// </summary>
         private static volatile AutoFocusOperation instance;
-        private ATFController _controllor;
+        private ATFController _controller;
         private AutoFocusOpt _autofocusOpt;
         private AutoFocusConfig _autoFocusSetting;
         private MwCamera _useCamera;
@@ -111,21 +111,21 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
             _autofocusOpt.Camera = camera;
             // The previous controller is cleared and disconnected before a new one is created on
             // the same port. Without this, two drivers would hold the port at once.
-            if (_controllor != null)
+            if (_controller != null)
             {
-                _controllor.Clear();
-                _controllor.DisconnectDriver();
+                _controller.Clear();
+                _controller.DisconnectDriver();
             }
-            _controllor = new ATFController(_autofocusOpt, 800, setting.ChannelIndex);
-            _controllor.FocusCnt = setting.FocusCount;
-            _controllor.FocusStep = setting.AutoFocusStep;
-            _controllor.InitPos = setting.InitialPos;
-            _controllor.InitSpeed = setting.InitialSpeed;
-            _controllor.MoveSpeed = setting.SamplingSpeed;
-            _controllor.RetSpeed = setting.RetSpeed;
-            if (_controllor != null)
+            _controller = new ATFController(_autofocusOpt, 800, setting.ChannelIndex);
+            _controller.FocusCnt = setting.FocusCount;
+            _controller.FocusStep = setting.AutoFocusStep;
+            _controller.InitPos = setting.InitialPos;
+            _controller.InitSpeed = setting.InitialSpeed;
+            _controller.MoveSpeed = setting.SamplingSpeed;
+            _controller.RetSpeed = setting.RetSpeed;
+            if (_controller != null)
             {
-                return _controllor.SendTriggerPos();
+                return _controller.SendTriggerPos();
             }
             else
             {
@@ -135,10 +135,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
 
         public void ClearTriggerPos()
         {
-            if (_controllor != null)
+            if (_controller != null)
             {
-                _controllor.Clear();
-                _controllor.DisconnectDriver();
+                _controller.Clear();
+                _controller.DisconnectDriver();
             }
         }
 
@@ -165,7 +165,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
                     MessageBox.Show("未发送自动对焦数据,数据为空");
                     return false;
                 }
-                if (_controllor == null)
+                if (_controller == null)
                 {
                     MessageBox.Show("未发送自动对焦数据");
                     return false;
@@ -185,7 +185,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
                 // earlier run left it attached.
                 _useCamera.CameraBufferReceived -= Camera_ImageCameraDataReceivedHandler;
                 _useCamera.CameraBufferReceived += Camera_ImageCameraDataReceivedHandler;
-                if (_controllor.Run())
+                if (_controller.Run())
                 {
                     // The sweep must deliver at least FocusCount frames, one per trigger position.
                     // Fewer frames would shift every height the image processing assigns.
@@ -210,11 +210,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
                         // since the true focus may be outside the range. Example: step 10 gives a
                         // threshold of 0.02. With InitPos 5.0 and FocusCnt 50, the last position
                         // is 5.0 + 49 × 0.01 = 5.49.
-                        if (Math.Abs(z - _controllor.InitPos) < _controllor.FocusStep / 1000F * 2F)
+                        if (Math.Abs(z - _controller.InitPos) < _controller.FocusStep / 1000F * 2F)
                         {
                             MessageBox.Show(string.Format("焦点在起始位附近"));
                         }
-                        else if (Math.Abs(z - (_controllor.InitPos + (_controllor.FocusCnt - 1) * (_controllor.FocusStep / 1000F))) < _controllor.FocusStep / 1000F * 2F)
+                        else if (Math.Abs(z - (_controller.InitPos + (_controller.FocusCnt - 1) * (_controller.FocusStep / 1000F))) < _controller.FocusStep / 1000F * 2F)
                         {
                             MessageBox.Show(string.Format("焦点在结束位附近"));
                         }
@@ -321,7 +321,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
                             MessageBox.Show("未发送自动对焦数据,数据为空");
                             return false;
                         }
-                        if (_controllor == null)
+                        if (_controller == null)
                         {
                             MessageBox.Show("未发送自动对焦数据");
                             return false;
@@ -336,7 +336,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
                         _receivedCameraDataList.Clear();
                         _useCamera.CameraBufferReceived -= Camera_ImageCameraDataReceivedHandler;
                         _useCamera.CameraBufferReceived += Camera_ImageCameraDataReceivedHandler;
-                        if (_controllor.Run())
+                        if (_controller.Run())
                         {
                             if (_receivedCameraDataList.Count < _autoFocusSetting.FocusCount)
                             {
@@ -359,11 +359,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
                             // A peak near the window start, or inside the window, ends the scan
                             // with that height. Only a peak near the window end moves on to the
                             // next, higher window.
-                            if (Math.Abs(bufZ - _controllor.InitPos) < _controllor.FocusStep / 1000F * 2F)
+                            if (Math.Abs(bufZ - _controller.InitPos) < _controller.FocusStep / 1000F * 2F)
                             {
                                 break;
                             }
-                            else if (Math.Abs(bufZ - (_controllor.InitPos + (_controllor.FocusCnt - 1) * (_controllor.FocusStep / 1000F))) < _controllor.FocusStep / 1000F * 2F)
+                            else if (Math.Abs(bufZ - (_controller.InitPos + (_controller.FocusCnt - 1) * (_controller.FocusStep / 1000F))) < _controller.FocusStep / 1000F * 2F)
                             {
                                 //循环调用自动对焦时，不提示，以防提示窗口弹出过多
                             }
@@ -440,7 +440,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
                         MessageBox.Show("未发送自动对焦数据,数据为空");
                         return false;
                     }
-                    if (_controllor == null)
+                    if (_controller == null)
                     {
                         MessageBox.Show("未发送自动对焦数据");
                         return false;
@@ -460,7 +460,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
                             }
                         }
                         _receivedCameraDataList.Clear();
-                        if (_controllor.Run())
+                        if (_controller.Run())
                         {
                             if (_receivedCameraDataList.Count < _autoFocusSetting.FocusCount)
                             {
@@ -476,22 +476,22 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
                             }
                             // The edge threshold here is one step, tighter than the two steps used
                             // in the single pass.
-                            if (Math.Abs(bufZ - _controllor.InitPos) < _controllor.FocusStep / 1000F)
+                            if (Math.Abs(bufZ - _controller.InitPos) < _controller.FocusStep / 1000F)
                             {
                                 // Shifts the window down by half its length. FocusCnt / 2 is
                                 // integer division, so 25 positions shift by 12 steps.
-                                setting.InitialPos = _controllor.InitPos - _controllor.FocusCnt / 2 * (_controllor.FocusStep / 1000F);
+                                setting.InitialPos = _controller.InitPos - _controller.FocusCnt / 2 * (_controller.FocusStep / 1000F);
                                 if (!SendTriggerPos(portName_high, camera, setting))
                                 {
                                     MessageBox.Show("发送触发位置失败,请检查驱动器连接");
                                     return false;
                                 }
                             }
-                            else if (Math.Abs(bufZ - (_controllor.InitPos + (_controllor.FocusCnt - 1) * (_controllor.FocusStep / 1000F))) < _controllor.FocusStep / 1000F)
+                            else if (Math.Abs(bufZ - (_controller.InitPos + (_controller.FocusCnt - 1) * (_controller.FocusStep / 1000F))) < _controller.FocusStep / 1000F)
                             {
                                 // Shifts the window up by half its length when the peak sits at
                                 // the upper edge.
-                                setting.InitialPos = _controllor.InitPos + _controllor.FocusCnt / 2 * (_controllor.FocusStep / 1000F);
+                                setting.InitialPos = _controller.InitPos + _controller.FocusCnt / 2 * (_controller.FocusStep / 1000F);
                                 if (!SendTriggerPos(portName_high, camera, setting))
                                 {
                                     MessageBox.Show("发送触发位置失败,请检查驱动器连接");
