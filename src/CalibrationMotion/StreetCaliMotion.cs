@@ -200,11 +200,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
             if (!base.Check(state))
                 return false;
 
-            var _eventAggregator = IoC.Get<IEventAggregator>();
+            var eventAggregator = IoC.Get<IEventAggregator>();
             // Without an event aggregator the run still proceeds; only the status notification is
             // skipped.
-            if (_eventAggregator == null) return true;
-            _eventAggregator.Publish(new MotionStatusEvent(true, false));
+            if (eventAggregator == null) return true;
+            eventAggregator.Publish(new MotionStatusEvent(true, false));
 
             return true;
         }
@@ -296,9 +296,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
         public override void Finish()
         {
             base.Finish();
-            var _eventAggregator = IoC.Get<IEventAggregator>();
-            if (_eventAggregator == null) return;
-            _eventAggregator.Publish(new MotionStatusEvent(false, true));
+            var eventAggregator = IoC.Get<IEventAggregator>();
+            if (eventAggregator == null) return;
+            eventAggregator.Publish(new MotionStatusEvent(false, true));
         }
 
         /// <summary>

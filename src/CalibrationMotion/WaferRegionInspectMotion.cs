@@ -186,9 +186,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
             if (!base.Check(state))
                 return false;
 
-            var _eventAggregator = IoC.Get<IEventAggregator>();
-            if (_eventAggregator == null) return true;
-            _eventAggregator.Publish(new MotionStatusEvent(true, false));
+            var eventAggregator = IoC.Get<IEventAggregator>();
+            if (eventAggregator == null) return true;
+            eventAggregator.Publish(new MotionStatusEvent(true, false));
 
             return true;
         }
@@ -269,9 +269,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
         public override void Finish()
         {
             base.Finish();
-            var _eventAggregator = IoC.Get<IEventAggregator>();
-            if (_eventAggregator == null) return;
-            _eventAggregator.Publish(new MotionStatusEvent(false, true));
+            var eventAggregator = IoC.Get<IEventAggregator>();
+            if (eventAggregator == null) return;
+            eventAggregator.Publish(new MotionStatusEvent(false, true));
         }
     }
 }

@@ -445,7 +445,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
             double minRealY = 0;
 
             // Diameter/2 is computed here but not used by the street search below.
-            var _waferRadius = _waferInfoSetting.Diameter / 2.0;
+            var waferRadius = _waferInfoSetting.Diameter / 2.0;
             //步进值
             var streetPitch = _waferChannelItem.DieBlockHeight;
 

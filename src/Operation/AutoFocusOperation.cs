@@ -467,9 +467,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
                                 MessageBox.Show(string.Format("自动对焦图片数量有误，图片数量为：{0}", _receivedCameraDataList.Count));
                                 return false;
                             }
-                            List<double> _SpliceFocusList = null;
-                            List<double> _SpliceEntropyList = null;
-                            if (!VisionProcess.Instance.AutoFocusImagesProcess(_receivedCameraDataList.ToArray(), _autoFocusSetting.InitialPos, _autoFocusSetting.AutoFocusStep / 1000F, _autoFocusSetting.Sigma, ref bufZ, ref _SpliceFocusList, ref _SpliceEntropyList, SafeMotorMotion.MotionInitial.GetIsNeedSaveAutoFocusIamge()))
+                            List<double> highSpliceFocusList = null;
+                            List<double> highSpliceEntropyList = null;
+                            if (!VisionProcess.Instance.AutoFocusImagesProcess(_receivedCameraDataList.ToArray(), _autoFocusSetting.InitialPos, _autoFocusSetting.AutoFocusStep / 1000F, _autoFocusSetting.Sigma, ref bufZ, ref highSpliceFocusList, ref highSpliceEntropyList, SafeMotorMotion.MotionInitial.GetIsNeedSaveAutoFocusIamge()))
                             {
                                 MessageBox.Show(string.Format("自动对焦图片处理失败"));
                                 return false;
@@ -509,7 +509,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
                                 }
                                 else
                                 {
-                                    eventAg.Publish(new AutoFocus_ResultEvent(bufZ, _SpliceFocusList, _SpliceEntropyList));
+                                    eventAg.Publish(new AutoFocus_ResultEvent(bufZ, highSpliceFocusList, highSpliceEntropyList));
                                 }
                                 break;
                             }
