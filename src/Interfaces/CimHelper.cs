@@ -43,8 +43,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.Interfaces
                 {
                     // Enum values are parsed by name (or numeric string). PorpertiesValue emits
                     // numbers, and Enum.Parse accepts those too.
-                    System.Enum vaslues = (System.Enum)Enum.Parse(info.PropertyType, value);
-                    info.SetValue(obj, Convert.ChangeType(vaslues, info.PropertyType), null);
+                    System.Enum enumValue = (System.Enum)Enum.Parse(info.PropertyType, value);
+                    info.SetValue(obj, Convert.ChangeType(enumValue, info.PropertyType), null);
                 }
                 else
                 {
@@ -68,9 +68,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.Interfaces
         /// <param name="obj"></param>
         /// <param name="isSet"></param>
         /// <param name="recipevalue"></param>
-        /// <param name="qianzui"></param>
+        /// <param name="prefix"></param>
         /// <returns></returns>
-        public Dictionary<string, string> PorpertiesValue(object obj, bool isSet = false, Dictionary<string, string> recipevalue = null, string qianzui = "")
+        public Dictionary<string, string> PorpertiesValue(object obj, bool isSet = false, Dictionary<string, string> recipevalue = null, string prefix = "")
         {
             Dictionary<string, string> dictionary = new Dictionary<string, string>();
             // DeclaredOnly leaves out inherited properties, so base-class members are neither
@@ -83,7 +83,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Interfaces
                 {
                     if (item.PropertyType.IsValueType || item.PropertyType == typeof(string))
                     {
-                        string Keyname = qianzui + item.Name;
+                        string Keyname = prefix + item.Name;
                         // When writing, each value is set from the dictionary first, so the
                         // exported entry reflects the updated value. A read-only property is
                         // only exported.
@@ -95,8 +95,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Interfaces
                         // flags, undefined values and aliases export too.
                         if (item.PropertyType.IsEnum)
                         {
-                            int dddd = Convert.ToInt32(item.GetValue(obj));
-                            dictionary.Add(Keyname, dddd.ToString());
+                            dictionary.Add(Keyname, Convert.ToInt32(item.GetValue(obj)).ToString());
                         }
                         else
                         {
@@ -117,20 +116,20 @@ namespace Zallavo.SemiFramework.WaferCalibration.Interfaces
                         // element's Name under Items with prefix P- becomes "P-Items[2]-Name".
                         // A string, number or null element gives its own value, as "P-Items[2]".
                         int i = 0;
-                        foreach (object cobj in coll)
+                        foreach (object element in coll)
                         {
                             i += 1;
-                            if (cobj == null || cobj is IConvertible)
+                            if (element == null || element is IConvertible)
                             {
-                                dictionary.Add($"{qianzui}{item.Name}[{i}]", Convert.ToString(cobj));
+                                dictionary.Add($"{prefix}{item.Name}[{i}]", Convert.ToString(element));
                                 continue;
                             }
-                            Dictionary<string, string> dictionaries = PorpertiesValue(cobj, isSet, recipevalue, $"{qianzui}{item.Name}[{i}]-");
-                            foreach (var dit in dictionaries)
+                            Dictionary<string, string> dictionaries = PorpertiesValue(element, isSet, recipevalue, $"{prefix}{item.Name}[{i}]-");
+                            foreach (var entry in dictionaries)
                             {
                                 // Add throws on a duplicate key. Distinct property names and
                                 // indices keep the keys unique.
-                                dictionary.Add(dit.Key, dit.Value);
+                                dictionary.Add(entry.Key, entry.Value);
                             }
                         }
                     }
@@ -144,10 +143,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.Interfaces
                         }
                         // Nested objects extend the prefix with "Name-". Null references are
                         // skipped and add no keys.
-                        Dictionary<string, string> dictionaries = PorpertiesValue(value, isSet, recipevalue, qianzui + item.Name + "-");
-                        foreach (var dit in dictionaries)
+                        Dictionary<string, string> dictionaries = PorpertiesValue(value, isSet, recipevalue, prefix + item.Name + "-");
+                        foreach (var entry in dictionaries)
                         {
-                            dictionary.Add(dit.Key, dit.Value);
+                            dictionary.Add(entry.Key, entry.Value);
                         }
                     }
                 }
