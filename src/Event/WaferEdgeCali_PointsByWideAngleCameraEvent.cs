@@ -53,14 +53,14 @@ namespace Zallavo.SemiFramework.WaferCalibration.Event
         /// radius and pixel edge points.
         /// </summary>
         public WaferEdgeCali_PointsByWideAngleCameraEvent(
-            Point centerReal, Point centerPixel, double radius, List<Point> edgeEdgePointList)
+            Point centerReal, Point centerPixel, double radius, List<Point> edgePointPixelList)
         {
             _centerReal = centerReal;
             _centerPixel = centerPixel;
             _radius = radius;
             // The list is stored by reference, not copied, so later changes by the sender show up
             // here; a null argument replaces the empty default list.
-            _edgePointPixelList = edgeEdgePointList;
+            _edgePointPixelList = edgePointPixelList;
         }
     }
 }

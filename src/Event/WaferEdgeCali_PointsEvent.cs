@@ -49,14 +49,14 @@ namespace Zallavo.SemiFramework.WaferCalibration.Event
         /// Real, ruler and pixel lists are passed separately, and nothing here checks that their
         /// counts match.
         /// </summary>
-        public WaferEdgeCali_PointsEvent(int index, List<Point> realEdgePointList, List<Point> rulerEdgePointList, List<Point> edgeEdgePointList)
+        public WaferEdgeCali_PointsEvent(int index, List<Point> realEdgePointList, List<Point> rulerEdgePointList, List<Point> edgePointPixelList)
         {
             // All three lists are kept by reference, so sender and receiver share them; a null
             // argument leaves that property null.
             _index = index;
             _realEdgePointList = realEdgePointList;
             _rulerEdgePointList = rulerEdgePointList;
-            _edgePointPixelList = edgeEdgePointList;
+            _edgePointPixelList = edgePointPixelList;
         }
     }
 }

@@ -42,12 +42,12 @@ namespace Zallavo.SemiFramework.WaferCalibration.Event
         /// <summary>
         /// Carries pixel edge points with both centres, and no radius.
         /// </summary>
-        public WaferEdgeInspectByFragmentEvent(Point centerReal, Point centerPixel, List<Point> edgeEdgePointList, bool isInspectTest)
+        public WaferEdgeInspectByFragmentEvent(Point centerReal, Point centerPixel, List<Point> edgePointPixelList, bool isInspectTest)
         {
             _centerReal = centerReal;
             _centerPixel = centerPixel;
             // Stored by reference; the caller's list and this message share the same points.
-            _edgePointPixelList = edgeEdgePointList;
+            _edgePointPixelList = edgePointPixelList;
             _isInspectTest = isInspectTest;
         }
     }

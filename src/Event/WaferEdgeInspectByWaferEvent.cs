@@ -42,14 +42,14 @@ namespace Zallavo.SemiFramework.WaferCalibration.Event
             set { _centerPixel = value; }
         }
 
-        public WaferEdgeInspectByWaferEvent(Point centerReal, Point centerPixel, double radius, List<Point> edgeEdgePointList)
+        public WaferEdgeInspectByWaferEvent(Point centerReal, Point centerPixel, double radius, List<Point> edgePointPixelList)
         {
             _centerReal = centerReal;
             _centerPixel = centerPixel;
             _radius = radius;
             // The caller's list is stored by reference, not copied; null replaces the default
             // empty list.
-            _edgePointPixelList = edgeEdgePointList;
+            _edgePointPixelList = edgePointPixelList;
         }
     }
 }
