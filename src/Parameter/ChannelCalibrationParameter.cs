@@ -24,7 +24,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
                 // Every read fetches the open recipe's parameter again, so the cached field
                 // reflects the recipe open at the time of the last read rather than a stored copy.
                 IParamList paras = IoC.Get<IParameterManager>() as IParamList;
-                WaferAlignParameter waferAlignParameter = (WaferAlignParameter)paras.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
+                WaferAlignParameter waferAlignParameter = paras.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
                 if (waferAlignParameter == null)
                 {
                     waferAlignParameter = new WaferAlignParameter();
@@ -47,7 +47,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
                 if (_waferAlignParameter != value)
                 {
                     IParamList paras = IoC.Get<IParameterManager>() as IParamList;
-                    WaferAlignParameter waferAlignParameter = (WaferAlignParameter)paras.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
+                    WaferAlignParameter waferAlignParameter = paras.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
                     if (waferAlignParameter != null)
                     {
                         waferAlignParameter = value;
@@ -69,7 +69,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
                 // Same lookup pattern as WaferAlignParameter: each read asks the parameter manager
                 // again and falls back to a fresh instance.
                 IParamList paras = IoC.Get<IParameterManager>() as IParamList;
-                WaferChannelListItem waferChannelListItem = (WaferChannelListItem)paras.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
+                WaferChannelListItem waferChannelListItem = paras.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
                 if (waferChannelListItem == null)
                 {
                     waferChannelListItem = new WaferChannelListItem();
@@ -90,7 +90,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
                 if (_waferChannelList != value)
                 {
                     IParamList paras = IoC.Get<IParameterManager>() as IParamList;
-                    WaferChannelListItem waferChannelListItem = (WaferChannelListItem)paras.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
+                    WaferChannelListItem waferChannelListItem = paras.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
                     if (waferChannelListItem != null)
                     {
                         waferChannelListItem = value;

@@ -402,7 +402,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
                 // DieBlockHeight of the channel matching ChannelType; for example, a height of 0.5
                 // gives -0.5. Without a channel list or a matching channel, the stored field is
                 // used.
-                var waferChannelListItem = (WaferChannelListItem)paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
+                var waferChannelListItem = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
                 if (waferChannelListItem != null && waferChannelListItem.WaferChannelList != null && waferChannelListItem.WaferChannelList.Count > 0)
                 {
                     var waferChannelListItemParam= waferChannelListItem.WaferChannelList.Find(w=>w.ChannelType== ChannelType);
@@ -431,7 +431,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
             get
             {
                 IParamList paramList = IoC.Get<IParameterManager>() as IParamList;
-                var waferChannelListItem = (WaferChannelListItem)paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
+                var waferChannelListItem = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
                 if (waferChannelListItem != null && waferChannelListItem.WaferChannelList != null&& waferChannelListItem.WaferChannelList.Count>0)
                 {
                     // The upper limit is the positive DieBlockHeight, so with a channel list the

@@ -125,10 +125,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
             try
             {
                 IParamList paramList = IoC.Get<IParameterManager>() as IParamList;
-                // Both lookups are cast without a null check. If the open recipe lacks either
+                // Both lookups are used without a null check. If the open recipe lacks either
                 // parameter, the next line throws, and the catch block reports the error.
-                WaferAlignParameter alignParam = (WaferAlignParameter)paramList.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
-                WaferChannelListItem channelListItem = (WaferChannelListItem)paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
+                WaferAlignParameter alignParam = paramList.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
+                WaferChannelListItem channelListItem = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
 
                 // Every channel-dependent store is resized to the current channel count before
                 // RecipeInitialEvent goes out, so listeners see matching data. Cutting data is
@@ -636,7 +636,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
             get
             {
                 IParamList paramList = IoC.Get<IParameterManager>() as IParamList;
-                WaferChannelListItem channelListItem = (WaferChannelListItem)paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
+                WaferChannelListItem channelListItem = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
                 if (channelListItem != null)
                 {
                     _channelList = channelListItem;
@@ -649,7 +649,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
                 {
 
                     IParamList paramList = IoC.Get<IParameterManager>() as IParamList;
-                    WaferChannelListItem channelListItem = (WaferChannelListItem)paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
+                    WaferChannelListItem channelListItem = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
                     if (channelListItem == null)
                     {
                         // Without an open recipe's channel list the assigned value is kept. With
