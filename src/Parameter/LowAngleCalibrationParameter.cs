@@ -374,30 +374,30 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
         {
             // Throws NullReferenceException if other is null or is not a
             // LowAngleCalibrationParameter.
-            LowAngleCalibrationParameter newParameter = other as LowAngleCalibrationParameter;
-            LowCenterOffsetX = newParameter.LowCenterOffsetX;
-            LowCenterOffsetY = newParameter.LowCenterOffsetY;
-            Exposure = newParameter.Exposure;
-            Gain = newParameter.Gain;
-            AngleLimit = newParameter.AngleLimit;
-            ModelFileName = newParameter.ModelFileName;
-            AngleBase = newParameter.AngleBase;
-            MinExposure = newParameter.MinExposure;
-            MaxExposure = newParameter.MaxExposure;
-            MinGain = newParameter.MinGain;
-            MaxGain = newParameter.MaxGain;
-            IsLowAngleCalculateByModelAngle = newParameter.IsLowAngleCalculateByModelAngle;
-            IsLowAngleCalculateByModelCenter = newParameter.IsLowAngleCalculateByModelCenter;
-            OffsetMax = newParameter.OffsetMax;
-            OffsetMin = newParameter.OffsetMin;
+            LowAngleCalibrationParameter source = other as LowAngleCalibrationParameter;
+            LowCenterOffsetX = source.LowCenterOffsetX;
+            LowCenterOffsetY = source.LowCenterOffsetY;
+            Exposure = source.Exposure;
+            Gain = source.Gain;
+            AngleLimit = source.AngleLimit;
+            ModelFileName = source.ModelFileName;
+            AngleBase = source.AngleBase;
+            MinExposure = source.MinExposure;
+            MaxExposure = source.MaxExposure;
+            MinGain = source.MinGain;
+            MaxGain = source.MaxGain;
+            IsLowAngleCalculateByModelAngle = source.IsLowAngleCalculateByModelAngle;
+            IsLowAngleCalculateByModelCenter = source.IsLowAngleCalculateByModelCenter;
+            OffsetMax = source.OffsetMax;
+            OffsetMin = source.OffsetMin;
 
-            if (newParameter.LightValueList != null)
+            if (source.LightValueList != null)
             {
                 LightValueList = new LightValueListParameter();
-                LightValueList = newParameter.LightValueList.Clone() as LightValueListParameter;
+                LightValueList = source.LightValueList.Clone() as LightValueListParameter;
             }
             // The index is set after the new light list arrives, so it selects an entry of it.
-            SelectedLightIndex = newParameter.SelectedLightIndex;
+            SelectedLightIndex = source.SelectedLightIndex;
         }
 
         /// <summary>

@@ -433,31 +433,31 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
         /// <param name="other"></param>
         public void Copy(IRecipeParameter other)
         {
-            // A null or non-matching argument gives a null other1, and the next line then throws.
-            WaferCenterCalibrationParameter other1 = other as WaferCenterCalibrationParameter;
+            // A null or non-matching argument gives a null source, and the next line then throws.
+            WaferCenterCalibrationParameter source = other as WaferCenterCalibrationParameter;
 
-            this.Point_X = other1.Point_X;
-            this.Point_Y = other1.Point_Y;
-            this.RotateInterval = other1.RotateInterval;
-            this.WaferCenterLimit_X = other1.WaferCenterLimit_X;
-            this.WaferCenterLimit_Y = other1.WaferCenterLimit_Y;
-            this.WaferRadiusLimit = other1.WaferRadiusLimit;
-            this.Exposure = other1.Exposure;
-            this.Gain = other1.Gain;
-            this.ModelFileName = other1.ModelFileName;
-            this.MinExposure = other1.MinExposure;
-            this.MaxExposure = other1.MaxExposure;
-            this.MinGain = other1.MinGain;
-            this.MaxGain = other1.MaxGain;
+            this.Point_X = source.Point_X;
+            this.Point_Y = source.Point_Y;
+            this.RotateInterval = source.RotateInterval;
+            this.WaferCenterLimit_X = source.WaferCenterLimit_X;
+            this.WaferCenterLimit_Y = source.WaferCenterLimit_Y;
+            this.WaferRadiusLimit = source.WaferRadiusLimit;
+            this.Exposure = source.Exposure;
+            this.Gain = source.Gain;
+            this.ModelFileName = source.ModelFileName;
+            this.MinExposure = source.MinExposure;
+            this.MaxExposure = source.MaxExposure;
+            this.MinGain = source.MinGain;
+            this.MaxGain = source.MaxGain;
             // The light list is deep-cloned so that the two objects never share light entries; a
             // null source list leaves this list unchanged.
-            if (other1.LightValueList != null)
+            if (source.LightValueList != null)
             {
                 this.LightValueList = new LightValueListParameter();
-                this.LightValueList = other1.LightValueList.Clone() as LightValueListParameter;
+                this.LightValueList = source.LightValueList.Clone() as LightValueListParameter;
             }
             // The index is set after the light list is replaced, so it picks from the new list.
-            this.SelectedLightIndex = other1.SelectedLightIndex;
+            this.SelectedLightIndex = source.SelectedLightIndex;
         }
         #endregion
 
