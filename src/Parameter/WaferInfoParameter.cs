@@ -101,8 +101,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
                 // The reads are there for their side effect only. Each step getter copies the
                 // current channel list values into its backing field when the page loads, so that
                 // later writes to the other channel use fresh numbers.
-                var tmpD = StepCH1;
-                tmpD = StepCH2;
+                var step = StepCH1;
+                step = StepCH2;
 
             }
             catch (Exception ex)
@@ -787,35 +787,35 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
         /// </summary>
         public IRecipeParameter Clone()
         {
-            var id = new WaferInfoParameter();
-            id.WaferName = _waferName;
-            id.WaferShape = _waferShape;
-            id.WaferType = _waferType;
-            id.FlatDistance = _flatDistance;
-            id.WaferSize = _waferSize;
-            id._stepCH1 = _stepCH1;
-            id._stepCH2 = _stepCH2;
-            id.WaferThickness = _waferThickness;
-            id.IsNormalCut = _isNormalCut;
-            id.ChannelNum = _channelNum;
-            id.Diameter = _diameter;
-            id.FilmThickness = _filmThickness;
-            id._angleCH1 = _angleCH1;
-            id._angleCH2 = _angleCH2;
-            id.AngleDifference = _angleDifference;
-            id.FlatPosition = _flatPosition;
-            id.IsMultiSizeCut = _isMultiSizeCut;
+            var newParameter = new WaferInfoParameter();
+            newParameter.WaferName = _waferName;
+            newParameter.WaferShape = _waferShape;
+            newParameter.WaferType = _waferType;
+            newParameter.FlatDistance = _flatDistance;
+            newParameter.WaferSize = _waferSize;
+            newParameter._stepCH1 = _stepCH1;
+            newParameter._stepCH2 = _stepCH2;
+            newParameter.WaferThickness = _waferThickness;
+            newParameter.IsNormalCut = _isNormalCut;
+            newParameter.ChannelNum = _channelNum;
+            newParameter.Diameter = _diameter;
+            newParameter.FilmThickness = _filmThickness;
+            newParameter._angleCH1 = _angleCH1;
+            newParameter._angleCH2 = _angleCH2;
+            newParameter.AngleDifference = _angleDifference;
+            newParameter.FlatPosition = _flatPosition;
+            newParameter.IsMultiSizeCut = _isMultiSizeCut;
 
             if (_channelList != null)
             {
                 // This first instance is replaced right away by the cloned list. Both assignments
                 // go through the ChannelList setter, which looks up the open recipe's list.
-                id.ChannelList = new WaferChannelListItem();
-                id.ChannelList = _channelList.Clone() as WaferChannelListItem;
+                newParameter.ChannelList = new WaferChannelListItem();
+                newParameter.ChannelList = _channelList.Clone() as WaferChannelListItem;
             }
 
 
-            return id;
+            return newParameter;
         }
 
         public void Initial(string ppid)
