@@ -114,12 +114,12 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
 
             // When the step is not configured or no camera axis device has the step's camera id,
             // Find returns null, and all four limits keep their default of 0.
-            var cameraTemp = GlobalDevice.CameraAxisDevices.HardwareDeviceList.Find(w => w.Camera.Id == step?.CameraName);
+            var cameraItem = GlobalDevice.CameraAxisDevices.HardwareDeviceList.Find(w => w.Camera.Id == step?.CameraName);
 
             MwCamera camera = null;
-            if (cameraTemp != null)
+            if (cameraItem != null)
             {
-                camera = cameraTemp.Camera.Camera;
+                camera = cameraItem.Camera.Camera;
             }
             if (camera != null)
             {
