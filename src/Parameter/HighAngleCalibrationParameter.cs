@@ -405,8 +405,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
                 var waferChannelListItem = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
                 if (waferChannelListItem != null && waferChannelListItem.WaferChannelList != null && waferChannelListItem.WaferChannelList.Count > 0)
                 {
-                    var waferChannelListItemParam= waferChannelListItem.WaferChannelList.Find(w=>w.ChannelType== ChannelType);
-                    return waferChannelListItemParam != null ? -1 * waferChannelListItemParam.DieBlockHeight : _offsetMin;
+                    var waferChannelItem= waferChannelListItem.WaferChannelList.Find(w=>w.ChannelType== ChannelType);
+                    return waferChannelItem != null ? -1 * waferChannelItem.DieBlockHeight : _offsetMin;
                 }
                 else
                 {
