@@ -267,10 +267,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
         public CimPorperty GetPorperties()
         {
             CimHelper cimHelper = new CimHelper();
-            CimPorperty port = new CimPorperty();
-            port.Dic = cimHelper.PorpertiesValue(this);
-            port.Obj = this;
-            return port;
+            CimPorperty cim = new CimPorperty();
+            cim.Dic = cimHelper.PorpertiesValue(this);
+            cim.Obj = this;
+            return cim;
         }
 
     }
@@ -395,10 +395,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
         public CimPorperty GetPorperties()
         {
             CimHelper cimHelper = new CimHelper();
-            CimPorperty port = new CimPorperty();
-            port.Dic = cimHelper.PorpertiesValue(this);
-            port.Obj = this;
-            return port;
+            CimPorperty cim = new CimPorperty();
+            cim.Dic = cimHelper.PorpertiesValue(this);
+            cim.Obj = this;
+            return cim;
         }
     }
 
@@ -472,10 +472,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
         public CimPorperty GetPorperties()
         {
             CimHelper cimHelper = new CimHelper();
-            CimPorperty port = new CimPorperty();
-            port.Dic = cimHelper.PorpertiesValue(this);
-            port.Obj = this;
-            return port;
+            CimPorperty cim = new CimPorperty();
+            cim.Dic = cimHelper.PorpertiesValue(this);
+            cim.Obj = this;
+            return cim;
         }
     }
 
@@ -569,10 +569,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
         public CimPorperty GetPorperties()
         {
             CimHelper cimHelper = new CimHelper();
-            CimPorperty port = new CimPorperty();
-            port.Dic = cimHelper.PorpertiesValue(this);
-            port.Obj = this;
-            return port;
+            CimPorperty cim = new CimPorperty();
+            cim.Dic = cimHelper.PorpertiesValue(this);
+            cim.Obj = this;
+            return cim;
         }
     }
 
@@ -644,10 +644,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
         public CimPorperty GetPorperties()
         {
             CimHelper cimHelper = new CimHelper();
-            CimPorperty port = new CimPorperty();
-            port.Dic = cimHelper.PorpertiesValue(this);
-            port.Obj = this;
-            return port;
+            CimPorperty cim = new CimPorperty();
+            cim.Dic = cimHelper.PorpertiesValue(this);
+            cim.Obj = this;
+            return cim;
         }
     }
 
@@ -732,10 +732,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
         public CimPorperty GetPorperties()
         {
             CimHelper cimHelper = new CimHelper();
-            CimPorperty port = new CimPorperty();
-            port.Dic = cimHelper.PorpertiesValue(this);
-            port.Obj = this;
-            return port;
+            CimPorperty cim = new CimPorperty();
+            cim.Dic = cimHelper.PorpertiesValue(this);
+            cim.Obj = this;
+            return cim;
         }
     }
 }
