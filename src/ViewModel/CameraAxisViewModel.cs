@@ -138,15 +138,15 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 
         private AutoFocusMotion _autoFocusMotion;
 
-        private static readonly object _lock1 = new object();
+        private static readonly object _cameraChangedQueueLock = new object();
         /// <summary>
         /// This queue is static, so every instance shares it and the single worker that drains it.
-        /// Access goes through _lock1.
+        /// Access goes through _cameraChangedQueueLock.
         /// </summary>
-        private static Queue<CameraSelectedChangedEvent> _stepQueue = null;
+        private static Queue<CameraSelectedChangedEvent> _cameraChangedQueue = null;
 
 
-        private static readonly object _lock = new object();
+        private static readonly object _movePosLock = new object();
         public CameraAxisViewModel()
         {
             // The dispatcher of the constructing thread is captured here. Background tasks later
@@ -169,20 +169,20 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             ConvertFunYDelegate = new GetConvertValue(ConvertFunY);
 
 
-            var evt = IoC.Get<IEventAggregator>();
+            var eventAggregator = IoC.Get<IEventAggregator>();
             // Unsubscribing first means that calling Subscribe again on this instance does not
             // register the handlers twice.
-            evt.Unsubscribe(this);
-            evt.Subscribe(this);
+            eventAggregator.Unsubscribe(this);
+            eventAggregator.Subscribe(this);
 
 
 
             // Only the first instance starts the worker. It runs for the life of the process and
             // handles queued camera switches one at a time, pausing 20 ms after each item and
             // polling every 50 ms when the queue is empty.
-            if (_stepQueue == null)
+            if (_cameraChangedQueue == null)
             {
-                _stepQueue = new Queue<CameraSelectedChangedEvent>(100);
+                _cameraChangedQueue = new Queue<CameraSelectedChangedEvent>(100);
                 Task.Factory.StartNew(() =>
                 {
                     while (true)
@@ -191,12 +191,12 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                         {
                             // Count is read outside the lock. This is the only consumer, so a
                             // non-zero count still means an item is there to dequeue.
-                            if (_stepQueue.Count > 0)
+                            if (_cameraChangedQueue.Count > 0)
                             {
                                 CameraSelectedChangedEvent item = new CameraSelectedChangedEvent("","");
-                                lock (_lock1)
+                                lock (_cameraChangedQueueLock)
                                 {
-                                    item = _stepQueue.Dequeue();
+                                    item = _cameraChangedQueue.Dequeue();
                                 }
                                 CameraChangedAction(item);
                                 Thread.Sleep(20);
@@ -224,14 +224,14 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
         {
             try
             {
-                lock (_lock)
+                lock (_movePosLock)
                 {
-                    // The move runs on a worker task. Holding _lock only covers scheduling the
-                    // task; the motion itself holds _obj1, the stage lock that camera switches
+                    // The move runs on a worker task. Holding _movePosLock only covers scheduling the
+                    // task; the motion itself holds _stageLock, the stage lock that camera switches
                     // and wafer-map moves take, so it never runs alongside them.
                     Task.Factory.StartNew(() =>
                     {
-                        lock (_obj1)
+                        lock (_stageLock)
                         {
                             try
                             {
@@ -283,9 +283,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 string cameraId = CameraAxisDevices.SelectedHardwareDevice.Camera.Id;
                 double resolutionX, resolutionY;
                 VisionProcess.Instance.GetCameraResolution(cameraId, out resolutionX, out resolutionY);
-                double dDiffX = interval / Math.Abs(resolutionX);
-
-                return dDiffX;
+                return interval / Math.Abs(resolutionX);
             }
             catch (Exception ex)
             {
@@ -304,9 +302,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 string cameraId = CameraAxisDevices.SelectedHardwareDevice.Camera.Id;
                 double resolutionX, resolutionY;
                 VisionProcess.Instance.GetCameraResolution(cameraId, out resolutionX, out resolutionY);
-                double dDiffY = interval /Math.Abs(resolutionY);
-
-                return dDiffY;
+                return interval /Math.Abs(resolutionY);
             }
             catch (Exception ex)
             {
@@ -412,7 +408,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
         {
             if (ControlVisibility != Visibility.Visible)
                 return;
-            lock (_obj)
+            lock (_cameraSelectedLock)
             {
                 // The order of these checks matters. Reselecting the current camera does nothing.
                 // The first selection ever, when the id is empty, only records the camera.
@@ -443,15 +439,15 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                     return;
                 }
 
-                // _lock1 is the same lock the worker takes to dequeue, so enqueue and dequeue
+                // _cameraChangedQueueLock is the same lock the worker takes to dequeue, so enqueue and dequeue
                 // never overlap.
-                lock (_lock1)
+                lock (_cameraChangedQueueLock)
                 {
                     try
                     {
-                        if (_stepQueue != null)
+                        if (_cameraChangedQueue != null)
                         {
-                            _stepQueue.Enqueue(message);
+                            _cameraChangedQueue.Enqueue(message);
                         }
                     }
                     catch (Exception ex)
@@ -465,9 +461,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             }
         }
 
-        public static readonly object _obj = new object();
-        public static readonly object _obj1 = new object();
-        public static readonly object _obj2 = new object();
+        public static readonly object _cameraSelectedLock = new object();
+        public static readonly object _stageLock = new object();
+        public static readonly object _autoFocusLock = new object();
 
         /// <summary>
         /// Moves the stage so the new camera looks at the point the old camera was looking at, then
@@ -475,9 +471,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
         /// </summary>
         void CameraChangedAction(CameraSelectedChangedEvent message)
         {
-            // _obj1 is also taken by click moves, the wafer-map move and autofocus tasks, so only
+            // _stageLock is also taken by click moves, the wafer-map move and autofocus tasks, so only
             // one stage action runs at a time.
-            lock (_obj1)
+            lock (_stageLock)
             {
                 // The switch holds IsEventTrigger only when no wafer-map or autofocus action
                 // holds it, and clears it below only then.
@@ -596,7 +592,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 IsEventTrigger = true;
                 Task.Factory.StartNew(() =>
                 {
-                    lock (_obj1)
+                    lock (_stageLock)
                     {
                         try
                         {
@@ -606,11 +602,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 
                             // While a recipe is being edited, the wafer size comes from the recipe
                             // open in the editor. Otherwise it comes from the current recipe.
-                            bool b = IoC.Get<ISwitchViewMonitor>().GetIsInRecipeEditing();
-                            if (b)
+                            bool isInRecipeEditing = IoC.Get<ISwitchViewMonitor>().GetIsInRecipeEditing();
+                            if (isInRecipeEditing)
                             {
                                 waferInfoParameter =
-                                    (WaferInfoParameter)paramList.GetRecipeOpenParameter<WaferInfoParameter>()?
+                                    paramList.GetRecipeOpenParameter<WaferInfoParameter>()?
                                     .Parameter;
                             }
                             else
@@ -622,13 +618,13 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                             // Scales map coordinates to wafer units using the ratio of the wafer
                             // radius to the drawn radius. For example, diameter 300 with
                             // message.Radius 100 gives 1.5, so a relative X of 40 becomes 60.
-                            var BaselineNormalDis = (double)waferInfoParameter.Diameter / 2 / message.Radius;
+                            var radiusScale = waferInfoParameter.Diameter / 2 / message.Radius;
 
                             // 水平方向均按圆盘的半径
-                            message.RelativePointX = message.RelativePointX * BaselineNormalDis;
+                            message.RelativePointX = message.RelativePointX * radiusScale;
 
                             // 垂直方向均按圆盘的半径
-                            message.RelativePointY = message.RelativePointY * BaselineNormalDis;
+                            message.RelativePointY = message.RelativePointY * radiusScale;
 
                             if ((CameraAxisDevices != null) &&
                                 (CameraAxisDevices.AxisX != null) &&
@@ -712,11 +708,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 if (IsEventTrigger)
                     return;
                 IsEventTrigger = true;
-                lock (_obj2)
+                lock (_autoFocusLock)
                 {
                     Task.Factory.StartNew(() =>
                     {
-                        lock (_obj1)
+                        lock (_stageLock)
                         {
                             try
                             {
