@@ -44,21 +44,21 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
         public double AngleAdjust2
         {
             get { return _angleAdjust2; }
-            set { _angleAdjust2 = value; RaisePropertyChanged(""+ "AngleAdjust2"); }
+            set { _angleAdjust2 = value; RaisePropertyChanged("AngleAdjust2"); }
         }
         private double _finalAngle;
 
         public double FinalAngle
         {
             get { return _finalAngle; }
-            set { _finalAngle = value; RaisePropertyChanged(""+ "FinalAngle"); }
+            set { _finalAngle = value; RaisePropertyChanged("FinalAngle"); }
         }
         private WaferChannelCalibrationParameter _waferChannelCalibrationParameter;
 
         public WaferChannelCalibrationParameter WaferChannelCalibrationParameter
         {
             get { return _waferChannelCalibrationParameter; }
-            set { _waferChannelCalibrationParameter = value; RaisePropertyChanged(""+ "WaferChannelCalibrationParameter"); }
+            set { _waferChannelCalibrationParameter = value; RaisePropertyChanged("WaferChannelCalibrationParameter"); }
         }
         private MwCameraExtend _useCamera = null;       // 使用的相机
         private DelegateBase _highAngleAdjust_CaliMotion;   // 运动
@@ -83,14 +83,14 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
         public MotionStatus MotionStatus
         {
             get { return _motionStatus; }
-            set { _motionStatus = value; RaisePropertyChanged("" + "MotionStatus"); }
+            set { _motionStatus = value; RaisePropertyChanged("MotionStatus"); }
         }
         private ParameterHelper _parameterHelper = new ParameterHelper();
 
         public ParameterHelper ParameterHelper
         {
             get { return _parameterHelper; }
-            set { _parameterHelper = value; RaisePropertyChanged("" + "ParameterHelper"); }
+            set { _parameterHelper = value; RaisePropertyChanged("ParameterHelper"); }
         }
 
         private CameraPorpertyExtend _currentCam;
@@ -98,7 +98,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
         public CameraPorpertyExtend CurrentCam
         {
             get { return _currentCam; }
-            set { _currentCam = value; RaisePropertyChanged("" + "CurrentCam"); }
+            set { _currentCam = value; RaisePropertyChanged("CurrentCam"); }
         }
 
         public HighAngleAdjust_CaliModel()
@@ -262,18 +262,18 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                     string drivePath = AppDomain.CurrentDomain.BaseDirectory.Split(':')[0];
                     string now = DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss");
                     // 保存路径
-                    string content = @drivePath + @":\MosaicImage\" + now;
+                    string folderPath = drivePath + @":\MosaicImage\" + now;
                     // 判断路径是否存在
-                    if (!Directory.Exists(content))
+                    if (!Directory.Exists(folderPath))
                     {
-                        Directory.CreateDirectory(content);
+                        Directory.CreateDirectory(folderPath);
                     }
-                    string filePath = content + @"\" + i.ToString() + ".bmp";
+                    string filePath = folderPath + @"\" + i.ToString() + ".bmp";
                     CalibManager process = new CalibManager();
                     // A second image wrapper over the same snapped handle is used only for writing
                     // the bmp. camArray keeps its own wrapper for the mosaic.
-                    Camera des = new Camera((int)cameraData.Height,(int)cameraData.Width,"byte",ImageHelper.GetImageHandle(cameraData));
-                    process.WriteImage(des, filePath);
+                    Camera bmpImage = new Camera((int)cameraData.Height,(int)cameraData.Width,"byte",ImageHelper.GetImageHandle(cameraData));
+                    process.WriteImage(bmpImage, filePath);
                 }
 
                 // Returns to the start position before stitching, so the stage ends where the
@@ -285,22 +285,22 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 GlobalDevice.CameraAxisDevices.AxisY.WaitPosition();
 
                 // 图像拼接
-                SemiWafer layice = new SemiWafer();
-                Camera cam = new Camera();
-                bool result = layice.MosaicImage(ref cam,camArray,3,3,5);
+                SemiWafer semiWafer = new SemiWafer();
+                Camera mosaicImage = new Camera();
+                bool result = semiWafer.MosaicImage(ref mosaicImage,camArray,3,3,5);
                 if (!result)
                 {
                     MessageBox.Show("图片拼接失败");
                     return;
                 }
-                int mNums = 0;
-                VisionProcess.Instance.PatternModels(cam,_useCamera.Id, modelName, ref mNums);
+                int matchCount = 0;
+                VisionProcess.Instance.PatternModels(mosaicImage,_useCamera.Id, modelName, ref matchCount);
                 // More than one match in the stitched 3x3 area means the template is not unique
                 // near the point. The operator is asked to pick another feature. Zero matches
                 // gives no message.
-                if (mNums > 1)
+                if (matchCount > 1)
                 {
-                    MessageBox.Show(string.Format("周围有{0}个相似特征点，请重新寻找特征点制作模板", mNums));
+                    MessageBox.Show(string.Format("周围有{0}个相似特征点，请重新寻找特征点制作模板", matchCount));
                 }
             }
             catch (Exception ex)
@@ -361,9 +361,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 // many lights as the list has entries.
                 for(int i = 0;i< highAngleMarkParameter.LightValueList.Count;i++)
                 {
-                    int val = 0;
-                    val = lights[i].Intensity;
-                    highAngleMarkParameter.LightValueList[i].Value = val;
+                    highAngleMarkParameter.LightValueList[i].Value = lights[i].Intensity;
                 }
                 highAngleMarkParameter.Gain = camDevice.Gain;
                 highAngleMarkParameter.Exposure = camDevice.Exposure;
@@ -444,14 +442,13 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
         {
             try
             {
-                var model = (HighAngleAdjust_CaliMotion)_highAngleAdjust_CaliMotion;
-                model.SelectedCamera = _useCamera;
-                model.HighAngleCalibrationSetting = WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.HighAngleCalibrationParameter;
-                model.WaferChannelItem = WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.WaferChannelItem;
+                var motion = (HighAngleAdjust_CaliMotion)_highAngleAdjust_CaliMotion;
+                motion.SelectedCamera = _useCamera;
+                motion.HighAngleCalibrationSetting = WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.HighAngleCalibrationParameter;
+                motion.WaferChannelItem = WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.WaferChannelItem;
                 // The task takes a placeholder argument. All inputs are set on the motion object
                 // before it starts.
-                object objParameter = new object();
-                TaskManager.Instance.AsyncStart(_highAngleAdjust_CaliMotion, objParameter);
+                TaskManager.Instance.AsyncStart(_highAngleAdjust_CaliMotion, new object());
             }
             catch (Exception ex)
             {
@@ -483,10 +480,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
         {
             try
             {
-                UserControl UI = (UserControl)sender;
-                if (UI != null)
+                UserControl userControl = (UserControl)sender;
+                if (userControl != null)
                 {
-                    if (UI.IsVisible)
+                    if (userControl.IsVisible)
                     {
                         IEventAggregator myAggregator = IoC.Get<IEventAggregator>();
                         // Unsubscribing first keeps repeated Loaded events from subscribing twice.
@@ -507,8 +504,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                             // calibration settings.
                             GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Gain = highAngleMarkParameter.Gain;
                             GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Exposure = highAngleMarkParameter.Exposure;
-                            var parameter = highAngleMarkParameter.LightValueList;
-                            CommonOperation.Instance.TurnLightsOn(parameter, _useCamera.Id);
+                            CommonOperation.Instance.TurnLightsOn(highAngleMarkParameter.LightValueList, _useCamera.Id);
                         }
                     }
                 }
@@ -539,15 +535,15 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 // final-angle event arrives. It is not the FinalAngle value in the message.
                 var angle = GlobalDevice.CameraAxisDevices.AxisTurn.GetCmdPosition();
                 var channelData = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.ChannelType);
-                var wafetInfoParam = (WaferInfoParameter)_paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
-                var channelData2 = (WaferChannelListItem)_paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
+                var waferInfoParam = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
+                var channelListItem = _paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
 
                 if (channelData == null)
                 {
-                    if(wafetInfoParam !=null)
+                    if(waferInfoParam !=null)
                     {
                         // 初始化
-                        CuttingDataManager.CuttingData.Initial(wafetInfoParam.ChannelNum);
+                        CuttingDataManager.CuttingData.Initial(waferInfoParam.ChannelNum);
                         channelData = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.ChannelType);
                         // For the central path, every channel in the recipe list gets an angle.
                         // The first channel takes the current turn-axis position. Each later
@@ -555,26 +551,26 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                         // their nominal recipe angles. For example, with nominal angles 0 and 90
                         // and a turn position of 0.3, the angles become 0.3 and 90.3. Without a
                         // recipe channel list only the selected channel's own angle is stored.
-                        if(WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.ChannelType == SemiTermDef.EChannelType.CH1 && channelData2 != null)
+                        if(WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.ChannelType == SemiTermDef.EChannelType.CH1 && channelListItem != null)
                         {
                             // This depends on the recipe channel list order: index 0 is the
                             // anchor, and each entry is offset from the one before it.
-                            for(int i = 0; i< channelData2.WaferChannelList.Count; i++)
+                            for(int i = 0; i< channelListItem.WaferChannelList.Count; i++)
                             {
                                 if(i == 0)
                                 {
-                                    var type = channelData2.WaferChannelList[i].ChannelType;
+                                    var type = channelListItem.WaferChannelList[i].ChannelType;
                                     channelData = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == type);
                                     channelData.ChannelAngle = angle;
                                 }
                                 else
                                 {
-                                    double multiple = channelData2.WaferChannelList[i].Angle- channelData2.WaferChannelList[i-1].Angle;
-                                    var typePre = channelData2.WaferChannelList[i - 1].ChannelType;
-                                    var type = channelData2.WaferChannelList[i].ChannelType;
+                                    double deltaAngle = channelListItem.WaferChannelList[i].Angle- channelListItem.WaferChannelList[i-1].Angle;
+                                    var typePre = channelListItem.WaferChannelList[i - 1].ChannelType;
+                                    var type = channelListItem.WaferChannelList[i].ChannelType;
                                     var pre = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == typePre);
                                     var current = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == type);
-                                    current.ChannelAngle = pre.ChannelAngle + multiple;
+                                    current.ChannelAngle = pre.ChannelAngle + deltaAngle;
                                 }
                             }
                         }
@@ -588,13 +584,13 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                         // absolute angle difference to the central path and saves the wafer info.
                         // The central angle must already be stored for this difference to mean
                         // anything.
-                        if (wafetInfoParam.IsNormalCut)
+                        if (waferInfoParam.IsNormalCut)
                         {
                             if (WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.ChannelType == SemiTermDef.EChannelType.CH2)
                             {
                                 var central = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == SemiTermDef.EChannelType.CH1);
                                 var surrounding = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == SemiTermDef.EChannelType.CH2);
-                                wafetInfoParam.AngleDifference = Math.Abs(surrounding.ChannelAngle - central.ChannelAngle);
+                                waferInfoParam.AngleDifference = Math.Abs(surrounding.ChannelAngle - central.ChannelAngle);
                                 _paramList.GetRecipeOpenParameter<WaferInfoParameter>().Write();
                             }
                         }
@@ -602,24 +598,24 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 }
                 else
                 {
-                    if (WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.ChannelType == SemiTermDef.EChannelType.CH1 && channelData2 != null)
+                    if (WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.ChannelType == SemiTermDef.EChannelType.CH1 && channelListItem != null)
                     {
-                        for (int i = 0; i < channelData2.WaferChannelList.Count; i++)
+                        for (int i = 0; i < channelListItem.WaferChannelList.Count; i++)
                         {
                             if (i == 0)
                             {
-                                var type = channelData2.WaferChannelList[i].ChannelType;
+                                var type = channelListItem.WaferChannelList[i].ChannelType;
                                 channelData = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == type);
                                 channelData.ChannelAngle = angle;
                             }
                             else
                             {
-                                double multiple = channelData2.WaferChannelList[i].Angle - channelData2.WaferChannelList[i - 1].Angle;
-                                var typePre = channelData2.WaferChannelList[i - 1].ChannelType;
-                                var type = channelData2.WaferChannelList[i].ChannelType;
+                                double deltaAngle = channelListItem.WaferChannelList[i].Angle - channelListItem.WaferChannelList[i - 1].Angle;
+                                var typePre = channelListItem.WaferChannelList[i - 1].ChannelType;
+                                var type = channelListItem.WaferChannelList[i].ChannelType;
                                 var pre = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == typePre);
                                 var current = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == type);
-                                current.ChannelAngle = pre.ChannelAngle + multiple;
+                                current.ChannelAngle = pre.ChannelAngle + deltaAngle;
                             }
                         }
                     }
@@ -629,13 +625,13 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                     }
                     CuttingDataManager.CuttingData.Write();
 
-                    if (wafetInfoParam != null && wafetInfoParam.IsNormalCut)
+                    if (waferInfoParam != null && waferInfoParam.IsNormalCut)
                     {
                         if (WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.ChannelType == SemiTermDef.EChannelType.CH2)
                         {
                             var central = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == SemiTermDef.EChannelType.CH1);
                             var surrounding = CuttingDataManager.CuttingData.ChannelDataList.Find(w => w.ChannelType == SemiTermDef.EChannelType.CH2);
-                            wafetInfoParam.AngleDifference = Math.Abs(surrounding.ChannelAngle - central.ChannelAngle);
+                            waferInfoParam.AngleDifference = Math.Abs(surrounding.ChannelAngle - central.ChannelAngle);
                             _paramList.GetRecipeOpenParameter<WaferInfoParameter>().Write();
                         }
                     }
@@ -763,8 +759,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 // records the match and moves onto it. The second pass refines the position
                 // reached by the first. A failed match breaks out early, but the range check below
                 // still runs.
-                var num = 2;
-                while (num > 0)
+                var passesLeft = 2;
+                while (passesLeft > 0)
                 {
                     var point = new System.Windows.Point();
                     var startVal = new System.Windows.Point(GlobalDevice.CameraAxisDevices.AxisX.GetCmdPosition(),
@@ -832,7 +828,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                         }
                         break;
                     }
-                    num--;
+                    passesLeft--;
                 }
                 InspectRangePoint();
             }
