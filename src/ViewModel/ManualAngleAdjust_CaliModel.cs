@@ -47,7 +47,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
         /// <summary>
         /// 是否可以进行角度调整
         /// </summary>
-        private bool _canAngleAjust = false;
+        private bool _canAngleAdjust = false;
         /// <summary>
         /// 是否可以设置CH1角度
         /// </summary>
@@ -104,11 +104,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 
         public bool CanAngleAdjust
         {
-            get { return _canAngleAjust; }
+            get { return _canAngleAdjust; }
 
             set
             {
-                _canAngleAjust = value; RaisePropertyChanged("CanAngleAdjust");
+                _canAngleAdjust = value; RaisePropertyChanged("CanAngleAdjust");
             }
         }
 
@@ -209,7 +209,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             _isInRecipe = isInRecipe;
             //初始化命令
             Set1stPtCommand = new DelegateCommand(Set1stPoint);
-            Set2ndPtCommand = new DelegateCommand(Set2stPoint);
+            Set2ndPtCommand = new DelegateCommand(Set2ndPoint);
             CalculateAngleAndAdjustCommand = new DelegateCommand(CalculateAngleAndAdjust);
             MoveTo1stPtCommand = new DelegateCommand(MoveTo1stPt);
             MoveTo2ndPtCommand=new DelegateCommand(MoveTo2ndPt);
@@ -219,18 +219,18 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
         /// <summary>
         /// 初始化角度校准用到的两个点的位置信息
         /// </summary>
-        private void InititialPoint()
+        private void InitialPoint()
         {
             //获取当前的配方参数
             _paramList = IoC.Get<IParameterManager>() as IParamList;
             WaferInfoParameter waferInfoParameter = null;
             if (_isInRecipe)
             {
-                waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter as WaferInfoParameter;
+                waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
             }
             else
             {
-                waferInfoParameter = _paramList.GetRecipeParameter<WaferInfoParameter>() as WaferInfoParameter;
+                waferInfoParameter = _paramList.GetRecipeParameter<WaferInfoParameter>();
             }
 
             // With no wafer parameter a default-constructed one is used, so the default points
@@ -314,11 +314,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 WaferInfoParameter waferInfoParameter = null;
                 if (_isInRecipe)
                 {
-                    waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter as WaferInfoParameter;
+                    waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
                 }
                 else
                 {
-                    waferInfoParameter = _paramList.GetRecipeParameter<WaferInfoParameter>() as WaferInfoParameter;
+                    waferInfoParameter = _paramList.GetRecipeParameter<WaferInfoParameter>();
                 }
 
                 // If the wafer parameter is missing, point 2 keeps its previous wafer position.
@@ -380,7 +380,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
         /// 设置第二个点
         /// </summary>
         /// <param name="obj"></param>
-        private void Set2stPoint(object obj)
+        private void Set2ndPoint(object obj)
         {
             try
             {
@@ -460,17 +460,17 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 Task.Factory.StartNew(() => {
                 try {
                     //获取坐标调整量
-                    double adjustdistance = Algorithm.Instance.GetTwoPointLineAngle_Ruler(_point_1, _point_2);
+                    double adjustAngle = Algorithm.Instance.GetTwoPointLineAngle_Ruler(_point_1, _point_2);
                     // A line through two marked points more than 45 degrees off is rejected, the
                     // stage is not turned, and CanSetCH1Angle stays false so nothing is saved.
-                    if(Math.Abs(adjustdistance)>45)
+                    if(Math.Abs(adjustAngle)>45)
                     {
-                        Controls.MessageBox.Show(string.Format("调整角度过大，值为{0}",adjustdistance.ToString("#0.0000")),  null,"报警", MessageBoxButton.OK, MessageBoxImage.Hand);
+                        Controls.MessageBox.Show(string.Format("调整角度过大，值为{0}",adjustAngle.ToString("#0.0000")),  null,"报警", MessageBoxButton.OK, MessageBoxImage.Hand);
                         CanSetCH1Angle = false;
                         return;
                     }
                     //角度值
-                    AdjustAngle = adjustdistance;
+                    AdjustAngle = adjustAngle;
 
                     Point point_1 = new Point();
                     Point point_2 = new Point();
@@ -481,10 +481,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                     point_2 = Algorithm.Instance.GetRealByCamera(GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Camera.Id,
                         new Point(_point_2.X, _point_2.Y));
                     //获取相机坐标系下的旋转中心，转换到机械坐标系的坐标
-                    Point point = Algorithm.Instance.GetRotateCenter_Real();
+                    Point rotateCenter = Algorithm.Instance.GetRotateCenter_Real();
                     //基于旋转中心进行旋转
-                    Point point_1_rotate = Algorithm.Instance.GetPointAfterRotation_Real(point_1, point, AdjustAngle);
-                    Point point_2_rotate = Algorithm.Instance.GetPointAfterRotation_Real(point_2, point, AdjustAngle);
+                    Point point_1_rotate = Algorithm.Instance.GetPointAfterRotation_Real(point_1, rotateCenter, AdjustAngle);
+                    Point point_2_rotate = Algorithm.Instance.GetPointAfterRotation_Real(point_2, rotateCenter, AdjustAngle);
                     //结果坐标开始转换到表盘上的物理坐标
                     Point rulerPoint1 = Algorithm.Instance.GetRulerInCamera(GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Camera.Id, point_1_rotate);
                     Point rulerPoint2 = Algorithm.Instance.GetRulerInCamera(GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Camera.Id, point_2_rotate);
@@ -577,11 +577,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                     WaferInfoParameter waferInfoParameter = null;
                     if (_isInRecipe)
                     {
-                        waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter as WaferInfoParameter;
+                        waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
                     }
                     else
                     {
-                        waferInfoParameter = _paramList.GetRecipeParameter<WaferInfoParameter>() as WaferInfoParameter;
+                        waferInfoParameter = _paramList.GetRecipeParameter<WaferInfoParameter>();
                     }
                     if (waferInfoParameter != null)
                     {
@@ -590,11 +590,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                         WaferChannelListItem waferChannelListitem = null;
                         if (_isInRecipe)
                         {
-                            waferChannelListitem = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter as WaferChannelListItem;
+                            waferChannelListitem = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
                         }
                         else
                         {
-                            waferChannelListitem = paramList.GetRecipeParameter<WaferChannelListItem>() as WaferChannelListItem;
+                            waferChannelListitem = paramList.GetRecipeParameter<WaferChannelListItem>();
                         }
 
                         currentChannelData = CuttingDataManager.CuttingData.ChannelDataList.Find(c => c.ChannelType == _currentChannelType);
@@ -647,11 +647,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 
                     if (_isInRecipe)
                     {
-                        waferChannelListitem = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter as WaferChannelListItem;
+                        waferChannelListitem = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
                     }
                     else
                     {
-                        waferChannelListitem = paramList.GetRecipeParameter<WaferChannelListItem>() as WaferChannelListItem;
+                        waferChannelListitem = paramList.GetRecipeParameter<WaferChannelListItem>();
                     }
 
                     //如果当前是称重通道，则将该通道的角度写入，并且算出双通道配置的其他通道的角度
@@ -701,13 +701,13 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             try
             {
                 // The view passes itself as the sender; its IsInRecipe replaces the value given to
-                // the constructor, and InititialPoint reads the matching recipe source.
-                var _this = (ManualAngleAdjust_Cali)sender;
-                if (_this != null)
+                // the constructor, and InitialPoint reads the matching recipe source.
+                var view = (ManualAngleAdjust_Cali)sender;
+                if (view != null)
                 {
-                    IsInRecipe = _this.IsInRecipe;
+                    IsInRecipe = view.IsInRecipe;
                     //初始化标定需要用到的两个点相关信息
-                    InititialPoint();
+                    InitialPoint();
 
                     //初始化各种参数
                     CanAngleAdjust = false;
@@ -730,7 +730,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                     }
                     else
                     {
-                        WaferInfoParameter waferInfoParameter = _paramList.GetRecipeParameter<WaferInfoParameter>() as WaferInfoParameter;
+                        WaferInfoParameter waferInfoParameter = _paramList.GetRecipeParameter<WaferInfoParameter>();
 
                         //当前角度和配方中的角度的比较，如果角度差在45°以内，则默认是称重通道1，否则是称重通道2
                         double currentAngle = GlobalDevice.CameraAxisDevices.AxisTurn.GetCmdPosition();//当前角度
