@@ -148,8 +148,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             MoveToSettingPosCommand = new ZallavoFramework.Core.Common.Command.DelegateCommand(MoveToSettingPos);
 
             this._paramList = IoC.Get<IParameterManager>() as IParamList;
-            WaferAlignParameter wafer = (WaferAlignParameter)_paramList.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
-            WaferChannelListItem waferList = (WaferChannelListItem)_paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
+            WaferAlignParameter wafer = _paramList.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
+            WaferChannelListItem waferList = _paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
             // With no open recipe parameter a new one is built, and an empty
             // HighAngleCalibrationList also triggers Initial(2), so LowAngleCali is available from
             // here on.
@@ -182,11 +182,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             StepItem step = StepConfigManager.Instance.GetStepItem("低倍角度");
             if (step != null)
             {
-                var hwt = GlobalDevice.CameraAxisDevices.HardwareDeviceList.Find(w => w.Camera.Id == step.CameraName);
-                if (hwt != null)
+                var hardwareDevice = GlobalDevice.CameraAxisDevices.HardwareDeviceList.Find(w => w.Camera.Id == step.CameraName);
+                if (hardwareDevice != null)
                 {
-                    _useCamera = hwt.Camera;
-                    _currentCam = new CameraPorpertyExtend(hwt.Camera.Camera);
+                    _useCamera = hardwareDevice.Camera;
+                    _currentCam = new CameraPorpertyExtend(hardwareDevice.Camera.Camera);
                 }
             }
 
@@ -319,9 +319,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 //保存光源
                 for (int i = 0; i < this._lowAngleCalibrationSetting.LightValueList.Count; i++)
                 {
-                    int valueLight = 0;
-                    valueLight = mwLightList[i].Intensity;
-                    this._lowAngleCalibrationSetting.LightValueList[i].Value = valueLight;
+                    this._lowAngleCalibrationSetting.LightValueList[i].Value = mwLightList[i].Intensity;
                 }
                 this._lowAngleCalibrationSetting.Gain = item.Gain;
                 this._lowAngleCalibrationSetting.Exposure = item.Exposure;
@@ -633,8 +631,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                     // construction.
                     if (uc.IsVisible)
                     {
-                        WaferAlignParameter wafer = (WaferAlignParameter)_paramList.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
-                        WaferChannelListItem waferList = (WaferChannelListItem)_paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
+                        WaferAlignParameter wafer = _paramList.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
+                        WaferChannelListItem waferList = _paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
                         // When the recipe has no WaferAlignParameter the previously shown setting
                         // is kept.
                         if (wafer != null)
@@ -666,8 +664,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                             // settings for this step.
                             GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Gain = _lowAngleCalibrationSetting.Gain;
                             GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Exposure = _lowAngleCalibrationSetting.Exposure;
-                            LightValueListParameter light = _lowAngleCalibrationSetting.LightValueList;
-                            CommonOperation.Instance.TurnLightsOn(light, _useCamera.Id);
+                            CommonOperation.Instance.TurnLightsOn(_lowAngleCalibrationSetting.LightValueList, _useCamera.Id);
                         }
                     }
                 }
