@@ -204,7 +204,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             // Visibility follows the open recipe's multi-size flag. It is set here and again on
             // every load, because the recipe can change while this view model lives. With no
             // recipe open the screen is hidden.
-            var waferInfoParameter = (WaferInfoParameter)_paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
+            var waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
             if (waferInfoParameter != null && waferInfoParameter.IsMultiSizeCut)
             {
                 ThisVisibility = Visibility.Visible;
@@ -224,7 +224,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
         {
             try
             {
-                var waferInfoParameter = (WaferInfoParameter)_paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
+                var waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
                 if (waferInfoParameter != null && waferInfoParameter.IsMultiSizeCut)
                 {
                     ThisVisibility = Visibility.Visible;
@@ -520,8 +520,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 {
                     // The recipe's channel-list parameter is written as a whole. The taught values
                     // reach it through the shared channel item edited above.
-                    var s_model = _paramList.GetRecipeOpenParameter<WaferChannelListItem>();
-                    s_model.Write();
+                    _paramList.GetRecipeOpenParameter<WaferChannelListItem>().Write();
 
                     // Raised only after Write returns. If the write throws, the catch block below
                     // runs and accept is never signalled.
