@@ -92,7 +92,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             _paramList = IoC.Get<IParameterManager>() as IParamList;
             // Null when no recipe is open; Handle(AutoFocus_ResultEvent) then only shows the
             // measured thickness, because there is no parameter to record it in.
-            _waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter as WaferInfoParameter;
+            _waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
 
             _autoFocusMotion = TaskManager.Instance.GetIntance(typeof(AutoFocusMotion)) as AutoFocusMotion;
 
@@ -169,8 +169,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
         {
             try
             {
-                var resultmessbox = MessageBox.Show("是否保存", null, "确认保存", MessageBoxButton.OKCancel, MessageBoxImage.Question, MessageBoxResult.Cancel);
-                if (resultmessbox != MessageBoxResult.OK)
+                var result = MessageBox.Show("是否保存", null, "确认保存", MessageBoxButton.OKCancel, MessageBoxImage.Question, MessageBoxResult.Cancel);
+                if (result != MessageBoxResult.OK)
                     return;
                 _paramList.GetRecipeOpenParameter<WaferInfoParameter>().Write();
             }
@@ -224,12 +224,12 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 {
                     if (usercontrol.IsVisible)
                     {
-                        var eventAgregator = IoC.Get<IEventAggregator>();
-                        eventAgregator.Unsubscribe(this);
-                        eventAgregator.Subscribe(this);
+                        var eventAggregator = IoC.Get<IEventAggregator>();
+                        eventAggregator.Unsubscribe(this);
+                        eventAggregator.Subscribe(this);
                         // The open recipe can change while the screen is hidden, so the parameter
                         // is reloaded here. A null result keeps the previous instance.
-                        WaferInfoParameter param = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter as WaferInfoParameter;
+                        WaferInfoParameter param = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
                         if (param != null)
                         {
                             WaferInfoParameter = param;
