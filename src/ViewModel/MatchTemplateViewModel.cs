@@ -31,8 +31,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             // list and no axes. The view then always has a non-null Service to bind to.
             if (DefaultConfig.GlobalDevice.CameraAxisDevices == null)
             {
-                List<HardwareDevice> list = new List<HardwareDevice>();
-                Service = new MwFramework.Controls.PatternTemplate.ViewModel.MatchTemplateService(list, null, null, null, null);
+                Service = new MwFramework.Controls.PatternTemplate.ViewModel.MatchTemplateService(new List<HardwareDevice>(), null, null, null, null);
             }
             else
             {
