@@ -209,10 +209,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                     }
                 }
             }
-            catch (Exception eM)
+            catch (Exception ex)
             {
-                eM.ToString().LogInfoWrite("SemiFramework");
-                MessageBox.Show(eM.Message.ToString(), "", "报警", MessageBoxButton.OK, MessageBoxImage.Hand);
+                ex.ToString().LogInfoWrite("SemiFramework");
+                MessageBox.Show(ex.Message.ToString(), "", "报警", MessageBoxButton.OK, MessageBoxImage.Hand);
             }
         }
         #endregion Method
