@@ -264,7 +264,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             SaveCommand = new DelegateCommand(Save);
             this._paramList = (IParamList)IoC.Get<IParameterManager>();
             this.WaferChannelCalibrationParameter = WaferChannelCalibrationParameter.Instance;
-            _streetCaliMotion = (DelegateBase)TaskManager.Instance.GetIntance(typeof(StreetCaliMotion));
+            _streetCaliMotion = TaskManager.Instance.GetIntance(typeof(StreetCaliMotion));
 
             // The camera is chosen by matching the step's camera name against device camera Ids;
             // if the step or device is missing, _useCamera stays null and the commands that use it
@@ -387,7 +387,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 
                 // The null-conditional leaves WaferInfoSetting null when no open recipe parameter
                 // of that type exists instead of throwing here.
-                motion.WaferInfoSetting = (WaferInfoParameter)(_paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter);
+                motion.WaferInfoSetting = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
                 motion.HighAngleCalibrationSetting = WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter
                     .HighAngleCalibrationParameter;
                 motion.WaferChannelItem = WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter
@@ -397,7 +397,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 motion.StepInterval = StepInterval;
                 // The argument object is only a placeholder passed to AsyncStart.
                 object arg = new object();
-                TaskManager.Instance.AsyncStart((IRunDelegate)_streetCaliMotion, arg);
+                TaskManager.Instance.AsyncStart(_streetCaliMotion, arg);
 
             }
             catch (Exception ex)

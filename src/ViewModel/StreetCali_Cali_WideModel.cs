@@ -123,7 +123,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 
             WaferChannelCalibrationParameter = WaferChannelCalibrationParameter.Instance;
 
-            _streetCaliMotion = (DelegateBase)TaskManager.Instance.GetIntance(typeof(StreetCaliMotion));
+            _streetCaliMotion = TaskManager.Instance.GetIntance(typeof(StreetCaliMotion));
 
             // If the step or its camera is not found, _useCamera stays null. Only
             // DoInspectPointAndMove and LoadedCommand check for that case; the other commands
@@ -403,7 +403,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 autoStreetCaliMotion.SelectedCamera = _useCamera;
                 // If no WaferInfoParameter recipe entry is open, the null-conditional leaves
                 // WaferInfoSetting null rather than throwing here.
-                autoStreetCaliMotion.WaferInfoSetting = (WaferInfoParameter)_paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
+                autoStreetCaliMotion.WaferInfoSetting = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
                 autoStreetCaliMotion.HighAngleCalibrationSetting = WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.HighAngleCalibrationParameter;
                 autoStreetCaliMotion.WaferChannelItem = WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.WaferChannelItem;
                 autoStreetCaliMotion.LineCenterPosition_Ruler_X_1 = _lineCenterPosition_X1;

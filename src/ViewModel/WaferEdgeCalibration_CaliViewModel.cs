@@ -232,7 +232,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             // If the recipe has no alignment parameter, a new one is built with Initial(2).
             // Initial(2) is also run when the high-angle calibration list is empty. The edge
             // calibration settings always come from this object, so they are never null here.
-            WaferAlignParameter waferAlignParameter = _paramList.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter as WaferAlignParameter;
+            WaferAlignParameter waferAlignParameter = _paramList.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
 
             if (waferAlignParameter == null)
             {
@@ -318,7 +318,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                             SafeMotorMotion.SafeMoveToCameraFocus(_useCamera.Id);
 
                             IParamList paramList = IoC.Get<IParameterManager>() as IParamList;
-                            WaferChannelListItem waferChannelListItem = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter as WaferChannelListItem;
+                            WaferChannelListItem waferChannelListItem = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
 
                             // The rotation axis is turned to the angle of the first channel of
                             // type CH1 in the open recipe's channel list.
@@ -335,7 +335,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                             SafeMotorMotion.SafeMoveToCameraFocus(GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Camera.Id);
 
                             IParamList paramList = IoC.Get<IParameterManager>() as IParamList;
-                            WaferChannelListItem assistWaferChannelListItem = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter as WaferChannelListItem;
+                            WaferChannelListItem assistWaferChannelListItem = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
                             WaferChannelItem assistWi = assistWaferChannelListItem.WaferChannelList.Find(w => w.ChannelType == Zallavo.SemiFramework.DefaultConfig.SemiTermDef.EChannelType.CH1);
                             double targetAngle = assistWi.Angle;
                             SafeMotorMotion.SafeAbsoluteMove_Turn(targetAngle);
@@ -491,7 +491,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 		{
 			try
 			{
-				WaferInfoParameter waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter as WaferInfoParameter;
+				WaferInfoParameter waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
 				WaferRegionPointsList.Clear();
 				WaferRegionInspectMotion waferRegionInspectMotion = (WaferRegionInspectMotion)_waferRegionInspectMotion;
 				waferRegionInspectMotion.IsStop = false;
@@ -643,7 +643,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                         {
                             throw new Exception("计算晶圆中心Y方向误差过大！误差: " + Math.Abs(center_y_All - checkPoint.Y).ToString("#0.0000") + " 请重新校正");
                         }
-                        WaferInfoParameter waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter as WaferInfoParameter;
+                        WaferInfoParameter waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
                         if (Math.Abs(radius_All - (waferInfoParameter.Diameter / 2)) > _waferCenterInspectParameter.WaferRadiusLimit)
                         {
                             throw new Exception("计算晶圆半径误差过大！误差: " + Math.Abs(radius_All - (waferInfoParameter.Diameter / 2)).ToString("#0.0000") + " 请重新校正");
@@ -726,7 +726,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                         eventAggregator.Unsubscribe(this);
                         eventAggregator.Subscribe(this);
 
-						WaferAlignParameter waferAlignParameter = _paramList.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter as WaferAlignParameter;
+						WaferAlignParameter waferAlignParameter = _paramList.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
 						if (waferAlignParameter != null)
 						{
 							WaferCenterInspectParameter = waferAlignParameter.WaferEdgeCali;
@@ -825,7 +825,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 {
                     MessageBox.Show("计算晶圆中心误差过大！请重新校正");
                 }
-                WaferInfoParameter waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter as WaferInfoParameter;
+                WaferInfoParameter waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
                 if (Math.Abs(message.Radius - (waferInfoParameter.Diameter / 2)) > _waferCenterInspectParameter.WaferRadiusLimit)
                 {
                     MessageBox.Show("计算晶圆半径误差过大！请重新校正");

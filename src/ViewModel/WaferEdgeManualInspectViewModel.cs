@@ -139,7 +139,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             _paramList = IoC.Get<IParameterManager>() as IParamList;
             // A missing recipe parameter, or one with an empty high-angle list, is replaced with
             // Initial(2) defaults. The screen then binds to that object's WaferEdgeCali.
-            var alignParam = _paramList.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter as WaferAlignParameter;
+            var alignParam = _paramList.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
             if (alignParam == null)
             {
                 alignParam = new WaferAlignParameter();
@@ -152,7 +152,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 
             WaferCenterInspectParameter = alignParam.WaferEdgeCali;
 
-            var channelListParameter = _paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter as WaferChannelListItem;
+            var channelListParameter = _paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
             if (channelListParameter != null  )
             {
                 if(channelListParameter.WaferChannelList!=null)
@@ -211,7 +211,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                             SafeMotorMotion.SafeAbsoluteMove_Y(current_y, true, false);
                             SafeMotorMotion.SafeMoveToCameraFocus(_useCamera.Id, true, false);
                             IParamList paramList = IoC.Get<IParameterManager>() as IParamList;
-                            var channelListParameter = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter as WaferChannelListItem;
+                            var channelListParameter = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
                             var channel = channelListParameter.WaferChannelList
                                                 .Find(w => w.ChannelType == SemiTermDef.EChannelType.CH1);
                             var initialAngle = channel.Angle;
@@ -230,7 +230,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                             SafeMotorMotion.SafeMoveToCameraFocus(GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Camera.Id, true, false);
 
                             IParamList paramList = IoC.Get<IParameterManager>() as IParamList;
-                            var channelListParameter = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter as WaferChannelListItem;
+                            var channelListParameter = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
                             var channel = channelListParameter.WaferChannelList
                                                 .Find(w => w.ChannelType == SemiTermDef.EChannelType.CH1);
                             var initialAngle = channel.Angle;
@@ -363,7 +363,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 {
                     throw new Exception("计算晶圆中心Y方向误差过大！误差: " + Math.Abs(center_y - waferCenter.Y).ToString("#0.0000") + " 请重新校正");
                 }
-                WaferInfoParameter waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter as WaferInfoParameter;
+                WaferInfoParameter waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
                 // The expected radius is half the recipe diameter; a diameter of 100 means 50 is
                 // expected.
                 if (Math.Abs(radius - waferInfoParameter.Diameter / 2.0) > WaferCenterInspectParameter.WaferRadiusLimit)
@@ -516,7 +516,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 {
                     if (usc.IsVisible == true)
                     {
-                        var alignParam = _paramList.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter as WaferAlignParameter;
+                        var alignParam = _paramList.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
                         if (alignParam != null)
                         {
                             this.WaferCenterInspectParameter = alignParam.WaferEdgeCali;

@@ -433,7 +433,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 if (result == MessageBoxResult.Yes)
                 {
                     // If no recipe is open, nothing is saved and the save button stays enabled.
-                    var waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter as WaferInfoParameter;
+                    var waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
                     if (null != waferInfoParameter)
                     {
                         waferInfoParameter.StepCH1 = StepCH1;
@@ -470,7 +470,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 {
                     return;
                 }
-                var waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter as WaferInfoParameter;
+                var waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
                 if (null != waferInfoParameter)
                 {
                     // Show the recipe's stored steps rather than the built-in defaults.
@@ -565,7 +565,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                     return;
                 }
                 double keepLen = 0.0;
-                var waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter as WaferInfoParameter;
+                var waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
                 if (null != waferInfoParameter)
                 {
                     // Worked example: a diameter of 200 with StepInterval 10 gives keepLen = 200 *

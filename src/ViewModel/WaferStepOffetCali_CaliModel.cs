@@ -378,7 +378,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             WaferChannelCalibrationParameter = WaferChannelCalibrationParameter.Instance;
             // The scan motion is a shared instance held by TaskManager. StartScan and StopScan
             // cast this same object.
-            _waferStepOffetCaliMotion = (DelegateBase)TaskManager.Instance.GetIntance(typeof(WaferStepOffetCaliMotion));
+            _waferStepOffetCaliMotion = TaskManager.Instance.GetIntance(typeof(WaferStepOffetCaliMotion));
             // The camera comes from the step entry named in the config. If the entry or a matching
             // camera is missing, _useCamera stays null, and the camera checks below report it as
             // not ready.
@@ -411,7 +411,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 // 获得芯片坐标系下的点在平台坐标系下的坐标
                 Point curPoint = HighAngleCalculate.Instance.GetPointFromBaseToRuler(_useCamera, temp, new Point(highAngleCalibrationParameter.Point_X, highAngleCalibrationParameter.Point_Y));
 
-                WaferInfoParameter waferInfoParameter = (WaferInfoParameter)_paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
+                WaferInfoParameter waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
                 double distance = 0;
                 if (waferInfoParameter != null)
                 {
@@ -628,11 +628,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 // during a scan do not reach the running scan.
                 waferStepOffetCaliMoiton.StepInterval = StepInterval;
 
-                waferStepOffetCaliMoiton.WaferInfoSetting = (WaferInfoParameter)_paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
+                waferStepOffetCaliMoiton.WaferInfoSetting = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
 
                 waferStepOffetCaliMoiton.LineCenterPosition_Ruler_X_1 = LineCenterPosition_X1;
                 waferStepOffetCaliMoiton.LineCenterPosition_Ruler_Y_1 = LineCenterPosition_Y1;
-                TaskManager.Instance.AsyncStart((IRunDelegate)_waferStepOffetCaliMotion, new object());
+                TaskManager.Instance.AsyncStart(_waferStepOffetCaliMotion, new object());
             }
             catch (Exception ex)
             {
@@ -908,7 +908,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                     MessageBox.Show("跳跃间隔请设置非零值", null, "提示", MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.None);
                     return;
                 }
-                WaferInfoParameter waferInfoParameter = (WaferInfoParameter)_paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
+                WaferInfoParameter waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
                 double distance = 0;
                 if (waferInfoParameter != null)
                 {

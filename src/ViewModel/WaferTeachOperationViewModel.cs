@@ -121,7 +121,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             _paramList = IoC.Get<ZallavoFramework.Core.Interfaces.IParameterManager>() as IParamList;
             // The recipe that is currently open supplies the alignment settings. With no open
             // recipe, or no parameter of this type, a fresh one is created and initialised with 2.
-            _waferAlignSetting = (WaferAlignParameter)_paramList.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
+            _waferAlignSetting = _paramList.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
             if (_waferAlignSetting == null)
             {
                 _waferAlignSetting = new WaferAlignParameter();
@@ -140,7 +140,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             // This single motion instance is shared by every automatic command. Its flags persist
             // between runs, so each command sets all five flags rather than only the ones it
             // needs.
-            _motion = (DelegateBase)TaskManager.Instance.GetIntance(typeof(AutoAlignMotion));
+            _motion = TaskManager.Instance.GetIntance(typeof(AutoAlignMotion));
 
             Stylet.IEventAggregator _eventAggregator = IoC.Get<Stylet.IEventAggregator>();
             // Unsubscribing before subscribing keeps this instance registered only once with the
@@ -380,7 +380,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                     {
                         // Without an open alignment parameter the current settings, the
                         // constructor's fallback included, are kept.
-                        WaferAlignParameter alignSetting = (WaferAlignParameter)_paramList.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
+                        WaferAlignParameter alignSetting = _paramList.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
                         if (alignSetting != null)
                         {
                             WaferAlignSetting = alignSetting;
