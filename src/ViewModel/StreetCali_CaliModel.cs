@@ -419,7 +419,6 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 // The stop flag is raised before Cancel so the motion can see the request even if
                 // it checks the flag rather than the cancellation.
                 motion.IsStopScan = true;
-                object arg = new object();
                 _streetCaliMotion.Cancel();
             }
             catch (Exception ex)

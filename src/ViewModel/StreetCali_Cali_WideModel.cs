@@ -431,7 +431,6 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 // The stop flag is raised before Cancel so that the scan loop can also see the
                 // request at its own checkpoints.
                 autoStreetCaliMotion.IsStopScan = true;
-                object result = new object();
                 _streetCaliMotion.Cancel();
             }
             catch (Exception e)

@@ -860,7 +860,6 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                     // point is added with region index 1.
                     for (int i = 0; i < message.EdgeRulerPoints.Count; i++)
                     {
-                        Point point = new Point(message.EdgeRulerPoints[i].X, message.EdgeRulerPoints[i].Y);
                         WaferRegionPointsList.Add(new WaferRegionPosInfo(1, message.EdgeRulerPoints[i].X, message.EdgeRulerPoints[i].Y));
                         ShowPatternResult(message.EdgePixelPoints[i]);
                     }

@@ -480,11 +480,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 
                 // The quadratic has two candidate centers, one on each side of the chord; only the
                 // "+" root is taken. Its X then follows from the bisector line.
-                var center_y1 = (-1 * b + Math.Sqrt(b * b - 4 * a * c)) / (2 * a);
-                var center_x1 = c1 - m * center_y1;
-
-                center_x = center_x1;
-                center_y = center_y1;
+                center_y = (-1 * b + Math.Sqrt(b * b - 4 * a * c)) / (2 * a);
+                center_x = c1 - m * center_y;
 
                 return;
             }
