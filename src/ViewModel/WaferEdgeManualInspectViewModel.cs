@@ -164,14 +164,14 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             }
             // The camera is looked up by the camera name stored for this step. If no match is
             // found, _useCamera stays null and the move and add commands report an error.
-            var navInspectParam = DefaultConfig.Config.StepConfigManager.Instance.GetStepItem("边缘识别");
-            if (navInspectParam != null)
+            var stepItem = DefaultConfig.Config.StepConfigManager.Instance.GetStepItem("边缘识别");
+            if (stepItem != null)
             {
-                var cam = GlobalDevice.CameraAxisDevices.HardwareDeviceList.Find(w => w.Camera.Id == navInspectParam.CameraName);
-                if (cam != null)
+                var hardwareDevice = GlobalDevice.CameraAxisDevices.HardwareDeviceList.Find(w => w.Camera.Id == stepItem.CameraName);
+                if (hardwareDevice != null)
                 {
-                    _useCamera = cam.Camera;
-                    _currentCam = new CameraPorpertyExtend(cam.Camera.Camera);
+                    _useCamera = hardwareDevice.Camera;
+                    _currentCam = new CameraPorpertyExtend(hardwareDevice.Camera.Camera);
                 }
             }
             MoveToCurrentPosCommand = new DelegateCommand(MoveToCurrentPos);
@@ -222,8 +222,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                         else
                         {
                             //将使用相机坐标系转换到当前相机坐标系下
-                            Point currentCam_ruler = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm.Instance.GetRealByCamera(_useCamera.Id, new Point(current_x, current_y));
-                            Point current_ruler = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm.Instance.GetRulerInCamera(GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Camera.Id, currentCam_ruler);
+                            Point current_real = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm.Instance.GetRealByCamera(_useCamera.Id, new Point(current_x, current_y));
+                            Point current_ruler = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm.Instance.GetRulerInCamera(GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Camera.Id, current_real);
                             SafeMotorMotion.SafeAbsoluteMove_X(current_ruler.X, true, false);
                             SafeMotorMotion.SafeAbsoluteMove_Y(current_ruler.Y, true, false);
                             // Focus uses the selected camera, which now looks at the point.
@@ -442,15 +442,15 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 foreach (WaferRegionManualPosInfo item in WaferRegionPointsList)
                 {
                     //使用相机坐标转换到实际坐标系下
-                    Point currentCam = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm.Instance.GetRealByCamera(_useCamera.Id, new Point(item.X, item.Y));
+                    Point realPoint = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm.Instance.GetRealByCamera(_useCamera.Id, new Point(item.X, item.Y));
                     //获取实际坐标系下的晶圆中心点
-                    Point cent_current = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm.Instance.GetRotateCenter_Real();
+                    Point rotateCenter = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm.Instance.GetRotateCenter_Real();
                     // Each point is turned back by its own RelativeAngle about the rotation
                     // center. This places all points in the frame of the channel-1 angle, so they
                     // can be fitted as one circle.
-                    Point customCurrent = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm.Instance.GetPointAfterRotation_Real(currentCam, cent_current, -item.RelativeAngle);
-                    x_list.Add(customCurrent.X);
-                    y_list.Add(customCurrent.Y);
+                    Point rotatedPoint = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm.Instance.GetPointAfterRotation_Real(realPoint, rotateCenter, -item.RelativeAngle);
+                    x_list.Add(rotatedPoint.X);
+                    y_list.Add(rotatedPoint.Y);
                 }
                 // The difference between the two capture angles, in degrees, is converted to
                 // radians. A difference of 90 gives π/2.
@@ -460,28 +460,28 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 double x1 = x_list[1];
                 double y1 = y_list[1];
 
-                var temp8 = Math.Sqrt((x0 - x1) * (x0 - x1) + (y0 - y1) * (y0 - y1));
+                var chord = Math.Sqrt((x0 - x1) * (x0 - x1) + (y0 - y1) * (y0 - y1));
                 // This is the chord relation, chord = 2·r·sin(θ/2), solved for r. The rotation
                 // step is used as the central angle. Example: chord 70.71 with θ = 90° gives 70.71
                 // / 2 / 0.7071 = 50.
-                radius = (temp8) / 2 / (Math.Sin(angle / 2));
+                radius = chord / 2 / (Math.Sin(angle / 2));
 
-                // Points equidistant from both edge points satisfy x = c1 − m·y (the perpendicular
-                // bisector). Both c1 and m divide by (x1 − x0), so the two points must differ in
-                // X.
-                var c1 = (x1 * x1 - x0 * x0 + y1 * y1 - y0 * y0) / (2 * (x1 - x0));
+                // Points equidistant from both edge points satisfy x = intercept − m·y (the
+                // perpendicular bisector). Both intercept and m divide by (x1 − x0), so the two
+                // points must differ in X.
+                var intercept = (x1 * x1 - x0 * x0 + y1 * y1 - y0 * y0) / (2 * (x1 - x0));
                 var m = (y1 - y0) / (x1 - x0);
 
-                // Substituting x = c1 − m·y into the circle of radius r about point 0 gives the
-                // quadratic a·y² + b·y + c = 0 in the center's Y.
+                // Substituting x = intercept − m·y into the circle of radius r about point 0 gives
+                // the quadratic a·y² + b·y + c = 0 in the center's Y.
                 var a = m * m + 1;
-                var b = 2 * x0 * m - 2 * c1 * m - 2 * y0;
-                var c = x0 * x0 - 2 * x0 * c1 + c1 * c1 + y0 * y0 - radius * radius;
+                var b = 2 * x0 * m - 2 * intercept * m - 2 * y0;
+                var c = x0 * x0 - 2 * x0 * intercept + intercept * intercept + y0 * y0 - radius * radius;
 
                 // The quadratic has two candidate centers, one on each side of the chord; only the
                 // "+" root is taken. Its X then follows from the bisector line.
                 center_y = (-1 * b + Math.Sqrt(b * b - 4 * a * c)) / (2 * a);
-                center_x = c1 - m * center_y;
+                center_x = intercept - m * center_y;
 
                 return;
             }
@@ -490,14 +490,14 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             foreach (WaferRegionManualPosInfo item in WaferRegionPointsList)
             {
                 //使用相机坐标转换到实际坐标系下
-                Point currentCam = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm.Instance.GetRealByCamera(_useCamera.Id, new Point(item.X, item.Y));
+                Point realPoint = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm.Instance.GetRealByCamera(_useCamera.Id, new Point(item.X, item.Y));
                 //获取实际坐标系下的晶圆中心点
-                Point cent_current = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm.Instance.GetRotateCenter_Real();
+                Point rotateCenter = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm.Instance.GetRotateCenter_Real();
                 // Same back-rotation as in the two-point case, so FitCircle receives every point
                 // in the frame of the channel-1 angle.
-                Point customCurrent = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm.Instance.GetPointAfterRotation_Real(currentCam, cent_current, -item.RelativeAngle);
-                point_x.Add(customCurrent.X);
-                point_y.Add(customCurrent.Y);
+                Point rotatedPoint = Zallavo.SemiFramework.DefaultConfig.Vision.Algorithm.Instance.GetPointAfterRotation_Real(realPoint, rotateCenter, -item.RelativeAngle);
+                point_x.Add(rotatedPoint.X);
+                point_y.Add(rotatedPoint.Y);
             }
             // Three or more points go to the library circle fit instead of the closed-form
             // two-point solution.
@@ -508,10 +508,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
         {
             try
             {
-                UserControl usc = (UserControl)sender;
-                if (usc != null)
+                UserControl userControl = (UserControl)sender;
+                if (userControl != null)
                 {
-                    if (usc.IsVisible == true)
+                    if (userControl.IsVisible == true)
                     {
                         var alignParam = _paramList.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
                         if (alignParam != null)
