@@ -217,62 +217,62 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                     switch (stepItem.Name)
                     {
                         case "厚度测量":
-                            StepFrameItem item_1 = new StepFrameItem();
-                            item_1.Header = stepItem.ShowName;
-                            item_1.Content = new ThicknessMeassure();
-                            StepList.Add(item_1);
+                            StepFrameItem thicknessItem = new StepFrameItem();
+                            thicknessItem.Header = stepItem.ShowName;
+                            thicknessItem.Content = new ThicknessMeassure();
+                            StepList.Add(thicknessItem);
                             break;
                         case "边缘识别":
-                            StepFrameItem item_2 = new StepFrameItem();
-                            item_2.Header = stepItem.ShowName;
-                            item_2.Content = new WaferEdgeInspectionView();
-                            StepList.Add(item_2);
+                            StepFrameItem edgeItem = new StepFrameItem();
+                            edgeItem.Header = stepItem.ShowName;
+                            edgeItem.Content = new WaferEdgeInspectionView();
+                            StepList.Add(edgeItem);
                             break;
                         case "手动拉直":
-                            StepFrameItem item_3 = new StepFrameItem();
-                            item_3.Header = stepItem.ShowName;
+                            StepFrameItem manualAngleItem = new StepFrameItem();
+                            manualAngleItem.Header = stepItem.ShowName;
                             ManualAngleAdjust_Cali manualAngleAdjust_Cali = new ManualAngleAdjust_Cali();
                             // This marks the manual straightening view as running inside the
                             // recipe wizard.
                             manualAngleAdjust_Cali.IsInRecipe = true;
-                            item_3.Content = manualAngleAdjust_Cali;
-                            StepList.Add(item_3);
+                            manualAngleItem.Content = manualAngleAdjust_Cali;
+                            StepList.Add(manualAngleItem);
                             break;
                         case "低倍角度":
-                            StepFrameItem item_4 = new StepFrameItem();
-                            item_4.Header = stepItem.ShowName;
-                            item_4.Content = new LowAngleAdjust_Cali();
-                            StepList.Add(item_4);
+                            StepFrameItem lowAngleItem = new StepFrameItem();
+                            lowAngleItem.Header = stepItem.ShowName;
+                            lowAngleItem.Content = new LowAngleAdjust_Cali();
+                            StepList.Add(lowAngleItem);
                             break;
                         case "CH选择":
-                            StepFrameItem item_6 = new StepFrameItem();
-                            item_6.Header = stepItem.ShowName;
-                            item_6.Content = new ChannelSelect_Cali();
-                            StepList.Add(item_6);
+                            StepFrameItem channelSelectItem = new StepFrameItem();
+                            channelSelectItem.Header = stepItem.ShowName;
+                            channelSelectItem.Content = new ChannelSelect_Cali();
+                            StepList.Add(channelSelectItem);
                             break;
                         case "步进初步标定":
-                            StepFrameItem item_8 = new StepFrameItem();
-                            item_8.Header = stepItem.ShowName;
-                            item_8.Content = new WaferStepCali_Cali();
-                            StepList.Add(item_8);
+                            StepFrameItem stepCaliItem = new StepFrameItem();
+                            stepCaliItem.Header = stepItem.ShowName;
+                            stepCaliItem.Content = new WaferStepCali_Cali();
+                            StepList.Add(stepCaliItem);
                             break;
                         case "高倍角度":
-                            StepFrameItem item_9 = new StepFrameItem();
-                            item_9.Header = stepItem.ShowName;
-                            item_9.Content = new HighAngleAdjust_Cali();
-                            StepList.Add(item_9);
+                            StepFrameItem highAngleItem = new StepFrameItem();
+                            highAngleItem.Header = stepItem.ShowName;
+                            highAngleItem.Content = new HighAngleAdjust_Cali();
+                            StepList.Add(highAngleItem);
                             break;
                         case "步进补偿":
-                            StepFrameItem item_10 = new StepFrameItem();
-                            item_10.Header = stepItem.ShowName;
-                            item_10.Content = new WaferStepOffetCali_Cali();
-                            StepList.Add(item_10);
+                            StepFrameItem stepOffsetItem = new StepFrameItem();
+                            stepOffsetItem.Header = stepItem.ShowName;
+                            stepOffsetItem.Content = new WaferStepOffetCali_Cali();
+                            StepList.Add(stepOffsetItem);
                             break;
                         case "切割道标定":
-                            StepFrameItem item_11 = new StepFrameItem();
-                            item_11.Header = stepItem.ShowName;
-                            item_11.Content = new StreetCaliView();
-                            StepList.Add(item_11);
+                            StepFrameItem streetCaliItem = new StepFrameItem();
+                            streetCaliItem.Header = stepItem.ShowName;
+                            streetCaliItem.Content = new StreetCaliView();
+                            StepList.Add(streetCaliItem);
                             break;
                     }
                 }
