@@ -406,10 +406,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 HighAngleCalibrationParameter highAngleCalibrationParameter = WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.HighAngleCalibrationParameter;
 
                 // 获得当前旋转轴位置
-                double temp = GlobalDevice.CameraAxisDevices.AxisTurn.GetCmdPosition();
+                double turnPosition = GlobalDevice.CameraAxisDevices.AxisTurn.GetCmdPosition();
 
                 // 获得芯片坐标系下的点在平台坐标系下的坐标
-                Point curPoint = HighAngleCalculate.Instance.GetPointFromBaseToRuler(_useCamera, temp, new Point(highAngleCalibrationParameter.Point_X, highAngleCalibrationParameter.Point_Y));
+                Point curPoint = HighAngleCalculate.Instance.GetPointFromBaseToRuler(_useCamera, turnPosition, new Point(highAngleCalibrationParameter.Point_X, highAngleCalibrationParameter.Point_Y));
 
                 WaferInfoParameter waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
                 double distance = 0;
@@ -549,7 +549,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                     {
                         // 寻找识别得到的位置偏差
 
-                        Point result = new Point();
+                        Point rulerCenter = new Point();
 
                         // The current command position is passed as the model center so that
                         // RulerCenter comes back in ruler coordinates.
@@ -558,7 +558,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 
                         if (VisionProcess.Instance.PatternModel(_useCamera.SnapImage(), _useCamera.Id, modelPath, modelCenter, ref imageIdentificationResult))
                         {
-                            result = imageIdentificationResult.RulerCenter;
+                            rulerCenter = imageIdentificationResult.RulerCenter;
 
                             ShowPatternResult(imageIdentificationResult);
                             // The overlay is drawn before the score check, so a rejected match is
@@ -571,8 +571,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 
                             // 移动到识别点附近
 
-                            SafeMotorMotion.SafeAbsoluteMove_X(result.X, true, false);
-                            SafeMotorMotion.SafeAbsoluteMove_Y(result.Y, true, false);
+                            SafeMotorMotion.SafeAbsoluteMove_X(rulerCenter.X, true, false);
+                            SafeMotorMotion.SafeAbsoluteMove_Y(rulerCenter.Y, true, false);
                             // Wait for both axes to settle before the next pass snaps an image.
                             GlobalDevice.CameraAxisDevices.AxisX.WaitPosition(10000000);
                             GlobalDevice.CameraAxisDevices.AxisY.WaitPosition(10000000);
@@ -617,21 +617,21 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
         {
             try
             {
-                WaferStepOffetCaliMotion waferStepOffetCaliMoiton = (WaferStepOffetCaliMotion)_waferStepOffetCaliMotion;
-                waferStepOffetCaliMoiton.SelectedCamera = _useCamera;
+                WaferStepOffetCaliMotion waferStepOffetCaliMotion = (WaferStepOffetCaliMotion)_waferStepOffetCaliMotion;
+                waferStepOffetCaliMotion.SelectedCamera = _useCamera;
                 // Clear the stop flag before starting. Otherwise a previous StopScan would end the
                 // new scan at once.
-                waferStepOffetCaliMoiton.IsStopScan = false;
-                waferStepOffetCaliMoiton.HighAngleCalibrationSetting = WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.HighAngleCalibrationParameter;
-                waferStepOffetCaliMoiton.WaferChannelItem = WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.WaferChannelItem;
+                waferStepOffetCaliMotion.IsStopScan = false;
+                waferStepOffetCaliMotion.HighAngleCalibrationSetting = WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.HighAngleCalibrationParameter;
+                waferStepOffetCaliMotion.WaferChannelItem = WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.WaferChannelItem;
                 // Scan settings are copied into the motion object at each start, so edits made
                 // during a scan do not reach the running scan.
-                waferStepOffetCaliMoiton.StepInterval = StepInterval;
+                waferStepOffetCaliMotion.StepInterval = StepInterval;
 
-                waferStepOffetCaliMoiton.WaferInfoSetting = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
+                waferStepOffetCaliMotion.WaferInfoSetting = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
 
-                waferStepOffetCaliMoiton.LineCenterPosition_Ruler_X_1 = LineCenterPosition_X1;
-                waferStepOffetCaliMoiton.LineCenterPosition_Ruler_Y_1 = LineCenterPosition_Y1;
+                waferStepOffetCaliMotion.LineCenterPosition_Ruler_X_1 = LineCenterPosition_X1;
+                waferStepOffetCaliMotion.LineCenterPosition_Ruler_Y_1 = LineCenterPosition_Y1;
                 TaskManager.Instance.AsyncStart(_waferStepOffetCaliMotion, new object());
             }
             catch (Exception ex)
@@ -649,11 +649,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
         {
             try
             {
-                WaferStepOffetCaliMotion waferStepOffetCaliMoiton = (WaferStepOffetCaliMotion)_waferStepOffetCaliMotion;
+                WaferStepOffetCaliMotion waferStepOffetCaliMotion = (WaferStepOffetCaliMotion)_waferStepOffetCaliMotion;
                 // Set the flag and also call Cancel, so the scan can be stopped either by the flag
                 // or by cancellation.
-                waferStepOffetCaliMoiton.IsStopScan = true;
-                waferStepOffetCaliMoiton.Cancel();
+                waferStepOffetCaliMotion.IsStopScan = true;
+                waferStepOffetCaliMotion.Cancel();
             }
             catch (Exception ex)
             {
@@ -776,10 +776,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
         {
             try
             {
-                var dd = (System.Windows.Controls.UserControl)sender;
-                if (dd != null)
+                var userControl = (System.Windows.Controls.UserControl)sender;
+                if (userControl != null)
                 {
-                    if (dd.IsVisible)
+                    if (userControl.IsVisible)
                     {
                         IEventAggregator eventAggregator = IoC.Get<IEventAggregator>();
                         // Unsubscribe first so that repeated Loaded events do not register this
