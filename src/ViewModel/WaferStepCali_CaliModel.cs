@@ -282,10 +282,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             {
                 // Takes the wafer centre for the current rotation axis position and then moves X,
                 // Y and focus in turn.
-                Point tempWaferCenterPos = CommonOperation.Instance.GetWaferCenter_Ruler(_useCamera.Id, GlobalDevice.CameraAxisDevices.AxisTurn.GetCmdPosition(), true);
+                Point waferCenter = CommonOperation.Instance.GetWaferCenter_Ruler(_useCamera.Id, GlobalDevice.CameraAxisDevices.AxisTurn.GetCmdPosition(), true);
 
-                SafeMotorMotion.SafeAbsoluteMove_X(tempWaferCenterPos.X, true);
-                SafeMotorMotion.SafeAbsoluteMove_Y(tempWaferCenterPos.Y, true);
+                SafeMotorMotion.SafeAbsoluteMove_X(waferCenter.X, true);
+                SafeMotorMotion.SafeAbsoluteMove_Y(waferCenter.Y, true);
                 SafeMotorMotion.SafeMoveToCameraFocus(_useCamera.Id, true);
             }
             catch (Exception ex)
@@ -365,7 +365,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 // Also kept in a field; only the local value is used for the step.
                 _dieBlockWidth = Algorithm.Instance.GetTwoPointXDistance_Ruler(point1, point2);
                 double dieWidth = Algorithm.Instance.GetTwoPointXDistance_Ruler(point1, point2);
-                double moveLen = Algorithm.Instance.GetTwoPointYDistance_Ruler(point1, point2);
+                double dieHeight = Algorithm.Instance.GetTwoPointYDistance_Ruler(point1, point2);
                 // A gap of 0.01 mm or less means the two points were taught at the same place, or
                 // on the wrong axis.
                 if (dieWidth <= 0.01)
@@ -373,7 +373,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                     MessageBox.Show("示教芯片宽度小于0.01mm，请重新示教", "", "报警", MessageBoxButton.OK, MessageBoxImage.Hand);
                     return;
                 }
-                if (moveLen <= 0.01)
+                if (dieHeight <= 0.01)
                 {
                     MessageBox.Show("示教芯片高度小于0.01mm，请重新示教", "", "报警", MessageBoxButton.OK, MessageBoxImage.Hand);
                     return;
@@ -381,7 +381,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 // Worked example: centres at (10, 5) and (14.02, 9) give StepCH1 = 4 from the Y
                 // gap and StepCH2 = 4.02 from the X gap, assuming the ruler distances are those
                 // plain differences.
-                StepCH1 = moveLen; //每步步长更改为两条中心线间距
+                StepCH1 = dieHeight; //每步步长更改为两条中心线间距
                 StepCH2 = dieWidth;
 
                 // Forces both centres to be taught again before the next calculation. Saving stays
@@ -489,13 +489,13 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                     GlobalDevice.CameraAxisDevices.Shapes.Clear();
                     // Gain, exposure and lights come from the selected channel's high-angle
                     // calibration.
-                    HighAngleCalibrationParameter tempHighAngleCalibrationParameter = WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.HighAngleCalibrationParameter;
+                    HighAngleCalibrationParameter highAngleCalibrationParameter = WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.HighAngleCalibrationParameter;
                     //设置当前相机曝光增益
-                    GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Gain = tempHighAngleCalibrationParameter.Gain;
-                    GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Exposure = tempHighAngleCalibrationParameter.Exposure;
+                    GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Gain = highAngleCalibrationParameter.Gain;
+                    GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Exposure = highAngleCalibrationParameter.Exposure;
                     //打开光源
-                    LightValueListParameter LightValueList = tempHighAngleCalibrationParameter.LightValueList;
-                    CommonOperation.Instance.TurnLightsOn(LightValueList, _useCamera.Id);
+                    LightValueListParameter lightValueList = highAngleCalibrationParameter.LightValueList;
+                    CommonOperation.Instance.TurnLightsOn(lightValueList, _useCamera.Id);
                 }
                 // Each visit starts both flows from scratch, so half-taught points from an earlier
                 // visit are never reused.
@@ -564,24 +564,24 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                     MessageBox.Show("跳跃间隔请设置非零值", "", "提示", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                     return;
                 }
-                double keepLen = 0.0;
+                double jumpLength = 0.0;
                 var waferInfoParameter = _paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
                 if (null != waferInfoParameter)
                 {
-                    // Worked example: a diameter of 200 with StepInterval 10 gives keepLen = 200 *
-                    // 10 / 100 = 20. The integer product is promoted by the double diameter, so
-                    // nothing is truncated.
-                    keepLen = waferInfoParameter.Diameter * StepInterval / 100;
+                    // Worked example: a diameter of 200 with StepInterval 10 gives jumpLength =
+                    // 200 * 10 / 100 = 20. The integer product is promoted by the double diameter,
+                    // so nothing is truncated.
+                    jumpLength = waferInfoParameter.Diameter * StepInterval / 100;
                 }
                 else
                 {
                     //先以扩膜方案为直径，硅片或碳化硅方案为后续使用
-                    keepLen = CuttingDataManager.CuttingData.Radius * 2 * StepInterval / 100;
+                    jumpLength = CuttingDataManager.CuttingData.Radius * 2 * StepInterval / 100;
                 }
-                // Truncated to whole die blocks. With keepLen 20 and a block height of 3, this
-                // gives 6 blocks and an 18 mm move. A block height of 0 makes the division
+                // Truncated to whole die blocks. With jumpLength 20 and a block height of 3,
+                // this gives 6 blocks and an 18 mm move. A block height of 0 makes the division
                 // infinite and the int cast gives an undefined value.
-                _stepNum = (int)(keepLen / WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.WaferChannelItem.DieBlockHeight);
+                _stepNum = (int)(jumpLength / WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.WaferChannelItem.DieBlockHeight);
                 if (0 == _stepNum)
                 {
                     // A jump shorter than one block still moves one block, so CaliStep never
