@@ -620,20 +620,20 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                         System.Windows.MessageBoxResult.None);
                     return;
                 }
-                double Exposure = WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter
+                double exposure = WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter
                     .HighAngleCalibrationParameter.Exposure;
-                double Gain = WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter
+                double gain = WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter
                     .HighAngleCalibrationParameter.Gain;
 
                 // A zero exposure stops the command outright, while a zero gain or a zero light
                 // channel only asks the operator, with No as the default.
-                if (Exposure == 0)
+                if (exposure == 0)
                 {
                     MessageBox.Show("相机曝光值为【0】", "", "提示", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk,
                         System.Windows.MessageBoxResult.None);
                     return;
                 }
-                if (Gain == 0)
+                if (gain == 0)
                 {
                     MessageBoxResult messageResult =  MessageBox.Show("相机增益为【0】，是否继续？", "", "提示", 
                         System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Asterisk,
@@ -650,10 +650,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 {
                     if (item.Value == 0)
                     {
-                        MessageBoxResult PointResult = ZallavoControl.Controls.MessageBox.Show("光源【" + item.Name + "】光强为【0】，是否继续？"
+                        MessageBoxResult lightResult = ZallavoControl.Controls.MessageBox.Show("光源【" + item.Name + "】光强为【0】，是否继续？"
                         , "", "提示", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Asterisk,
                        System.Windows.MessageBoxResult.No);
-                        if (PointResult == MessageBoxResult.No)
+                        if (lightResult == MessageBoxResult.No)
                         {
                             return;
                         }
@@ -662,7 +662,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 }
                 HighAngleCalibrationParameter highAngleCalibrationParameter =
                         WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.HighAngleCalibrationParameter;
-                string str = WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter
+                string modelFileName = WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter
                 .HighAngleCalibrationParameter.ModelFileName;
                 ImageIdentificationResult result = null;
                 // Runs the find-and-centre pass at most twice, each time re-reading the commanded
@@ -678,7 +678,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                     // PatternModel takes the current commanded ruler position so the match can be
                     // reported back as a ruler coordinate in result.RulerCenter; result is passed
                     // by ref and may be left null on failure, which the else branch relies on.
-                    if ((VisionProcess.Instance.PatternModel(_useCamera.SnapImage(), _useCamera.Id, str, point_ruler_fir, ref result)))
+                    if ((VisionProcess.Instance.PatternModel(_useCamera.SnapImage(), _useCamera.Id, modelFileName, point_ruler_fir, ref result)))
                     {
                         point_ruler_new = result.RulerCenter;
                         ShowPatternResult(result);

@@ -409,8 +409,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 autoStreetCaliMotion.LineCenterPosition_Ruler_X_1 = _lineCenterPosition_X1;
                 autoStreetCaliMotion.LineCenterPosition_Ruler_Y_1 = _lineCenterPosition_Y1;
                 autoStreetCaliMotion.StepInterval = StepInterval;              
-                object result = new object();
-                TaskManager.Instance.AsyncStart(_streetCaliMotion, result);
+                object arg = new object();
+                TaskManager.Instance.AsyncStart(_streetCaliMotion, arg);
             }
             catch (Exception e)
             {
@@ -546,8 +546,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                             HighAngleCalibrationParameter highAngleCalibrationParameter = WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter.HighAngleCalibrationParameter;
                             GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Gain = highAngleCalibrationParameter.Gain;
                             GlobalDevice.CameraAxisDevices.SelectedHardwareDevice.Exposure = highAngleCalibrationParameter.Exposure;
-                            LightValueListParameter lightValueRowData = highAngleCalibrationParameter.LightValueList;
-                            CommonOperation.Instance.TurnLightsOn(lightValueRowData, _useCamera.Id);
+                            LightValueListParameter lightValueList = highAngleCalibrationParameter.LightValueList;
+                            CommonOperation.Instance.TurnLightsOn(lightValueList, _useCamera.Id);
                         }
                         // Every step flag is reset each time the view becomes visible, so the
                         // calibration sequence starts again from the first step.
