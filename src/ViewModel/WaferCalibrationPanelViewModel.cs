@@ -184,11 +184,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             // Event handlers run on publisher threads, so each one marshals property changes
             // through this dispatcher.
             _currentDispatcher = Dispatcher.CurrentDispatcher;
-            var eventAgregator = IoC.Get<IEventAggregator>();
+            var eventAggregator = IoC.Get<IEventAggregator>();
             // Unsubscribing first prevents a double registration if this instance is ever
             // subscribed elsewhere as well.
-            eventAgregator.Unsubscribe(this);
-            eventAgregator.Subscribe(this);
+            eventAggregator.Unsubscribe(this);
+            eventAggregator.Subscribe(this);
         }
 
         /// <summary>

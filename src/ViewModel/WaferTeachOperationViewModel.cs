@@ -142,11 +142,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             // needs.
             _motion = TaskManager.Instance.GetIntance(typeof(AutoAlignMotion));
 
-            Stylet.IEventAggregator _eventAggregator = IoC.Get<Stylet.IEventAggregator>();
+            Stylet.IEventAggregator eventAggregator = IoC.Get<Stylet.IEventAggregator>();
             // Unsubscribing before subscribing keeps this instance registered only once with the
             // aggregator. After this, both event types reach the Handle methods below.
-            _eventAggregator.Unsubscribe(this);
-            _eventAggregator.Subscribe(this);
+            eventAggregator.Unsubscribe(this);
+            eventAggregator.Subscribe(this);
         }
 
         private void TurnToChannel(object obj)
@@ -316,14 +316,14 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 // published, which hides every button on this screen.
                 router.Push("WaferCalibration");
 
-                Stylet.IEventAggregator _eventAggregator = IoC.Get<Stylet.IEventAggregator>();
+                Stylet.IEventAggregator eventAggregator = IoC.Get<Stylet.IEventAggregator>();
                 // Without an aggregator, navigation has already happened but the step does not
                 // change. The remembered step is still kept.
-                if (_eventAggregator is null)
+                if (eventAggregator is null)
                 {
                     return;
                 }
-                _eventAggregator.Publish(new WaferTeachOperationVisibillityEvent(EWaferTeachOperationType.ManualAngle));
+                eventAggregator.Publish(new WaferTeachOperationVisibillityEvent(EWaferTeachOperationType.ManualAngle));
             }
             catch (Exception ex)
             {
@@ -342,12 +342,12 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 // from any other step does it pop the router and release the view switch.
                 if (_currentWaferTeachOperationType == EWaferTeachOperationType.ManualAngle)
                 {
-                    Stylet.IEventAggregator _eventAggregator = IoC.Get<Stylet.IEventAggregator>();
-                    if (_eventAggregator is null)
+                    Stylet.IEventAggregator eventAggregator = IoC.Get<Stylet.IEventAggregator>();
+                    if (eventAggregator is null)
                     {
                         return;
                     }
-                    _eventAggregator.Publish(new WaferTeachOperationVisibillityEvent(_oldWaferTeachOperationType));
+                    eventAggregator.Publish(new WaferTeachOperationVisibillityEvent(_oldWaferTeachOperationType));
                 }
                 else
                 {
@@ -373,10 +373,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             {
                 // A sender that is not a UserControl throws here and is reported through the
                 // catch, not ignored.
-                UserControl us = (UserControl)sender;
-                if (us != null)
+                UserControl userControl = (UserControl)sender;
+                if (userControl != null)
                 {
-                    if (us.IsVisible)
+                    if (userControl.IsVisible)
                     {
                         // Without an open alignment parameter the current settings, the
                         // constructor's fallback included, are kept.
