@@ -951,8 +951,8 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                         CuttingDataManager.CuttingData.EdgePixelPoints.Clear();
                         for (int i = 0; i < message.EdgePointPixelList.Count; i++)
                         {
-                            Point RealPoint = new Point(message.EdgePointPixelList[i].X, message.EdgePointPixelList[i].Y);
-                            CuttingDataManager.CuttingData.EdgePixelPoints.Add(RealPoint);
+                            Point pixelPoint = new Point(message.EdgePointPixelList[i].X, message.EdgePointPixelList[i].Y);
+                            CuttingDataManager.CuttingData.EdgePixelPoints.Add(pixelPoint);
                         }
 
                         Point rulerCenter = Algorithm.Instance.GetRuler(checkCenter);
