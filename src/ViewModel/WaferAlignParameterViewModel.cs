@@ -12,10 +12,10 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
 
         public override Parameter.WaferAlignParameter GetInstance()
         {
-            var _parameter = new Parameter.WaferAlignParameter();
+            var parameter = new Parameter.WaferAlignParameter();
             // The instance is initialised with 2.
-            _parameter.Initial(2);
-            return _parameter;
+            parameter.Initial(2);
+            return parameter;
         }
 
         public override void InjectProperties()
