@@ -461,9 +461,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
                 // block. Intensities are truncated to int.
                 for (int i = 0; i < _waferCenterInspectParameter.LightValueList.Count; i++)
                 {
-                    int intensity = 0;
-                    intensity = (int)mwLights[i].Intensity;
-                    _waferCenterInspectParameter.LightValueList[i].Value = intensity;
+                    _waferCenterInspectParameter.LightValueList[i].Value = (int)mwLights[i].Intensity;
                 }
 
                 if (_waferCenterInspectParameter.LightValueList.Count > 0)
