@@ -49,15 +49,14 @@ namespace Zallavo.SemiFramework.WaferCalibration.View
                         manualangle.Header = configItem.ShowName;
                         // IsInRecipe is set before the view is hosted so the manual angle step
                         // runs in its recipe mode here.
-                        var x = new ManualAngleAdjust_Cali() { IsInRecipe = true };
-                        manualangle.Content = x;
+                        manualangle.Content = new ManualAngleAdjust_Cali() { IsInRecipe = true };
                         this.stepContainer.Items.Add(manualangle);
                         break;
                     case "低倍角度":
-                        var StepFrameItem1 = new StepFrameItem();
-                        StepFrameItem1.Header = configItem.ShowName;
-                        StepFrameItem1.Content = new LowAngleAdjust_Cali();
-                        this.stepContainer.Items.Add(StepFrameItem1);
+                        var lowAngleView = new StepFrameItem();
+                        lowAngleView.Header = configItem.ShowName;
+                        lowAngleView.Content = new LowAngleAdjust_Cali();
+                        this.stepContainer.Items.Add(lowAngleView);
                         break;
                     case "CH选择":
                         var channelselectView = new StepFrameItem();
