@@ -93,11 +93,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.MyPage.ViewModel
             // Invoke is synchronous, so the publisher waits until the UI update is done.
             // ChannelCalibrationList must have at least one entry, because the handler resets the
             // selection to index 0.
-            _currentDispatcher.Invoke((Action)(() =>
+            _currentDispatcher.Invoke(() =>
             {
                 Service.WaferCalibrationTailViewModelSevice.CurrentStepIndex = message.Index;
                 Service.WaferCalibrationTailViewModelSevice.WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter = Service.WaferCalibrationTailViewModelSevice.WaferChannelCalibrationParameter.ChannelCalibrationList[0];
-            }));
+            });
         }
 
         /// <summary>
@@ -106,12 +106,12 @@ namespace Zallavo.SemiFramework.WaferCalibration.MyPage.ViewModel
         /// <param name="message"></param>
         public void Handle(RefreshCurrentWaferChannelEvent message)
         {
-            _currentDispatcher.Invoke((Action)(() =>
+            _currentDispatcher.Invoke(() =>
             {
                 // Find returns null when no channel has the message type, which clears the
                 // selection.
                 Service.WaferCalibrationTailViewModelSevice.WaferChannelCalibrationParameter.SelectedChannelCalibrationParameter = Service.WaferCalibrationTailViewModelSevice.WaferChannelCalibrationParameter.ChannelCalibrationList.Find(w => w.ChannelType == message.CurrentWaferChannel);
-            }));
+            });
         }
 
         /// <summary>
