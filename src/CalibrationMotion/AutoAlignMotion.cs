@@ -169,9 +169,9 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
                 // Either parameter is null when the open recipe lacks it. The edge and coarse
                 // steps dereference WaferAlignParameter, so the catch below ends the run and
                 // reports the fault.
-                WaferAlignParameter rWaferAlignParameter = (WaferAlignParameter)rParameterManager.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
+                WaferAlignParameter rWaferAlignParameter = rParameterManager.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
                 
-                WaferInfoParameter rWaferInfoParameter = (WaferInfoParameter)rParameterManager.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
+                WaferInfoParameter rWaferInfoParameter = rParameterManager.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
 
                 MwCameraExtend selectedCamera = null;
 
@@ -563,7 +563,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
             {
                 IParamList rParameterManager = IoC.Get<IParameterManager>() as IParamList;
 
-                WaferAlignParameter rWaferAlignParameter = (WaferAlignParameter)rParameterManager.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
+                WaferAlignParameter rWaferAlignParameter = rParameterManager.GetRecipeOpenParameter<WaferAlignParameter>()?.Parameter;
 
                 WaferCenterCalibrationParameter rWaferCenterCali = rWaferAlignParameter.WaferEdgeCali;
 
@@ -593,7 +593,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion
 
                 //调整角度
                 IParamList rParameterManagerOther = (IParamList)IoC.Get<IParameterManager>();
-                WaferChannelListItem waferChannelListItem = (WaferChannelListItem)rParameterManagerOther.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
+                WaferChannelListItem waferChannelListItem = rParameterManagerOther.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
                 // Throws when the open recipe has no CH1 street entry. The catch logs the
                 // exception and shows its message.
                 var ch1Channel = waferChannelListItem.WaferChannelList.Find(w => w.ChannelType == Zallavo.SemiFramework.DefaultConfig.SemiTermDef.EChannelType.CH1);

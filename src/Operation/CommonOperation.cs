@@ -120,7 +120,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
             // is used.
             if (isInRecipe)
             {
-                waferChannelListItem = (WaferChannelListItem)gIParamList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
+                waferChannelListItem = gIParamList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
             }
             else
             {
@@ -158,7 +158,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
             WaferChannelListItem waferChannelListItem = null;
             if (isInRecipe)
             {
-                waferChannelListItem = (WaferChannelListItem)gIParamList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
+                waferChannelListItem = gIParamList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
             }
             else
             {
@@ -237,7 +237,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
             WaferInfoParameter waferInfoParameter = null;
             if (isInRecipe)
             {
-                waferInfoParameter = (WaferInfoParameter)gIParamList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
+                waferInfoParameter = gIParamList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
             }
             else
             {
@@ -327,7 +327,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Operation
             WaferInfoParameter waferInfoParameter = null;
             if (isInRecipe)
             {
-                waferInfoParameter = (WaferInfoParameter)gIParamList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
+                waferInfoParameter = gIParamList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
             }
             else
             {

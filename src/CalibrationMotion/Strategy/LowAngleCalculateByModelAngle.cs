@@ -81,7 +81,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
         
 
                         IParamList paramList = (IParamList)IoC.Get<IParameterManager>();
-                        var channelList = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter as WaferChannelListItem;
+                        var channelList = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
    
                         // Both limits come from the CH1 channel's die block size. With a
                         // DieBlockWidth of 5, a valueX of 6 or -6 is rejected.
@@ -113,12 +113,12 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
                         // absent, nothing is set or written.
                         if (c0 == null)
                         {
-                            var waferinfo = paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter as WaferInfoParameter;
+                            var waferinfo = paramList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
                             if (waferinfo != null)
                             {
                                 CuttingDataManager.CuttingData.Initial(waferinfo.ChannelNum);
 
-                                var channelListItem = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter as WaferChannelListItem;
+                                var channelListItem = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
                                     
                                 // The recipe list order defines the chain. The first entry gets
                                 // the turn position plus the matched angle. Each later entry gets
@@ -154,7 +154,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
                         }
                         else
                         {
-                            var channelListItem = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter as WaferChannelListItem;
+                            var channelListItem = paramList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
                             // The same chain as above is applied to the existing cutting data
                             // without initialising it again.
                             for (var i = 0; i < channelListItem.WaferChannelList.Count; i++)

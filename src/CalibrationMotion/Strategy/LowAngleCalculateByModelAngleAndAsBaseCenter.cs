@@ -74,7 +74,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
                         double offsetY = worldImageIdentificationPointAfterRotation.Y - worldWaferCenter.Y;
 
                         IParamList paraList = (IParamList)IoC.Get<IParameterManager>();
-                        WaferChannelListItem waferChannelTable = (WaferChannelListItem)paraList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
+                        WaferChannelListItem waferChannelTable = paraList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
                         WaferChannelItem waferChannelItem = waferChannelTable.WaferChannelList.Find(w => w.ChannelType == EChannelType.CH1);
                         // The rotated point must lie within one die block of the theoretical
                         // centre on each axis, using the sizes of channel 0. Otherwise the
@@ -129,11 +129,11 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
                         // parameter is missing, no angles are written at all.
                         if (channelData == null)
                         {
-                            WaferInfoParameter waferInfoParameter = (WaferInfoParameter)paraList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
+                            WaferInfoParameter waferInfoParameter = paraList.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
                             if (waferInfoParameter != null)
                             {
                                 CuttingDataManager.CuttingData.Initial(waferInfoParameter.ChannelNum);
-                                WaferChannelListItem waferChannelList = (WaferChannelListItem)paraList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
+                                WaferChannelListItem waferChannelList = paraList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
                                 for (int i = 0; i < waferChannelList.WaferChannelList.Count; i++)
                                 {
                                     if (i == 0)
@@ -163,7 +163,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
                         {
                             #region   	由于上面出现误差后，后面的再进行计算就是不准的了
 
-                            WaferChannelListItem waferChannelList = (WaferChannelListItem)paraList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
+                            WaferChannelListItem waferChannelList = paraList.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
                             for (int i = 0; i < waferChannelList.WaferChannelList.Count; i++)
                             {
                                 if (i == 0)

@@ -80,12 +80,12 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
                         if (channelData_0 == null)
                         {
                             WaferInfoParameter waferInfoParameter =
-                                (WaferInfoParameter)paramGet.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
+                                paramGet.GetRecipeOpenParameter<WaferInfoParameter>()?.Parameter;
                             if (waferInfoParameter != null)
                             {
                                 CuttingDataManager.CuttingData.Initial(waferInfoParameter.ChannelNum);
                                 WaferChannelListItem channellist =
-                                    (WaferChannelListItem)paramGet.GetRecipeOpenParameter<WaferChannelListItem>()
+                                    paramGet.GetRecipeOpenParameter<WaferChannelListItem>()
                                         ?.Parameter;
                                 // Channel angles are chained: the first listed channel gets the
                                 // measured angle and each next one gets the previous channel's
@@ -132,7 +132,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.CalibrationMotion.Strategy
                             // cutting data; the first listed channel is looked up by its own type,
                             // not assumed to be CH1.
                             WaferChannelListItem channellist =
-                                (WaferChannelListItem)paramGet.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
+                                paramGet.GetRecipeOpenParameter<WaferChannelListItem>()?.Parameter;
                             for (int i = 0; i < channellist.WaferChannelList.Count; i++)
                             {
                                 if (i == 0)
