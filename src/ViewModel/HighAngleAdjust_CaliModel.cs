@@ -115,7 +115,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.ViewModel
             SaveCommand = new DelegateCommand(Save);
             StartCommand = new DelegateCommand(Start);
             StopCommand = new DelegateCommand(Stop);
-            _highAngleAdjust_CaliMotion = (DelegateBase)TaskManager.Instance.GetIntance(typeof(HighAngleAdjust_CaliMotion));
+            _highAngleAdjust_CaliMotion = TaskManager.Instance.GetIntance(typeof(HighAngleAdjust_CaliMotion));
             _paramList = IoC.Get<IParameterManager>() as IParamList;
             WaferChannelCalibrationParameter = WaferChannelCalibrationParameter.Instance;
 
