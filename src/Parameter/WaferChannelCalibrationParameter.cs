@@ -13,7 +13,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
     /// </summary>
     public class WaferChannelCalibrationParameter : ViewModelBase
     {
-        private static readonly object instanceLock = new object();
+        private static readonly object syncRoot = new object();
         private static volatile WaferChannelCalibrationParameter instance;
         public static WaferChannelCalibrationParameter Instance
         {
@@ -23,7 +23,7 @@ namespace Zallavo.SemiFramework.WaferCalibration.Parameter
                 // even when several threads ask for it at the same time.
                 if (instance == null)
                 {
-                    lock (instanceLock)
+                    lock (syncRoot)
                     {
                         if (instance == null)
                         {
